@@ -332,7 +332,7 @@ public sealed class BackupEngine
 
             RunCommand(_settings.PostBackupCommand, "nach dem Backup", Log, warnings);
 
-            rec.Status = warnings.Count > 0 || rec.FilesSkipped > 0 ? RunStatus.Warning : RunStatus.Ok;
+            rec.Status = warnings.Count > 0 || rec.FilesSkipped > 0 ? RunStatus.Warning : RunStatus.Success;
             if (rec.Status == RunStatus.Warning)
             {
                 rec.Reason = (rec.FilesSkipped > 0 ? $"{rec.FilesSkipped} Datei(en) konnten nicht gesichert werden. " : "")

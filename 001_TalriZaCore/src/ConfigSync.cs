@@ -81,7 +81,7 @@ public static class ConfigSync
                 job.Enabled = false;
             }
             // Liegt die Quelle auf diesem PC nicht vor → Hinweis (nur Ordner-Jobs).
-            if (sourceExists is not null && job.Type == JobType.Folder
+            if (sourceExists is not null && job.Type == JobType.Files
                 && job.Sources.Any(p => !sourceExists(p)))
                 missingSources.Add(job.Name);
             jobs.Add(job);
@@ -222,7 +222,7 @@ public static class ConfigSync
                 if (jn["icon"] != null) { var ic = Str(jn["icon"], 30); if (ic.Length == 0 || Regex.IsMatch(ic, "^[a-z0-9-]{1,30}$")) j.Icon = ic; }
                 if (jn["color"] != null) { var c = Str(jn["color"], 7); if (c.Length == 0 || Regex.IsMatch(c, "^#[0-9a-fA-F]{6}$")) j.Color = c.ToUpperInvariant(); }
                 // Sources are only taken for folder jobs; an empty list is rejected, not stored.
-                if (jn["sources"] != null && j.Type == JobType.Folder)
+                if (jn["sources"] != null && j.Type == JobType.Files)
                 {
                     var s = StrList(jn["sources"]);
                     if (s.Count == 0) throw new BackupException("QUELLE-LEER", $"„{j.Name}“: Bitte mindestens einen Ordner angeben.");
@@ -252,7 +252,7 @@ public static class ConfigSync
                     if (cn["interval"] != null) { var iv = Str(cn["interval"], 10); if (iv is "daily" or "weekly" or "monthly") j.Consistency.Interval = iv; }
                     if (cn["full"] != null) j.Consistency.Full = cn["full"]!.GetValue<bool>();
                 }
-                if (j.Target.Kind == TargetKind.UsbRotate)
+                if (j.Target.Kind == TargetKind.Usb)
                 {
                     if (jn["usbRotate"] != null) j.Target.UsbRotate = jn["usbRotate"]!.GetValue<bool>();
                     if (jn["usbRotateDays"] != null) j.Target.UsbRotateDays = Math.Clamp(jn["usbRotateDays"]!.GetValue<int>(), 1, 90);

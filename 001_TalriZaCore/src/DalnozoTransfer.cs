@@ -93,7 +93,7 @@ public static class DalnozoTransfer
     {
         // Only a plain BareMetal job with neither Browser nor Hyper-V enabled counts; any other
         // job covers nothing.
-        if (job.Type != BackupType.BareMetal || job.Browser.Enabled || job.HyperV.Enabled)
+        if (job.Type != JobType.Files || job.Browser.Enabled || job.HyperV.Enabled)
             return new List<DalnozoTransferInstall>();
         // A source covers an install if it is the same folder, holds the folder, or lies inside
         // it.

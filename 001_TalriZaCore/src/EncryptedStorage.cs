@@ -31,7 +31,7 @@ public sealed class EncryptedStorage : IStorage
 
     /// <summary>true, wenn die aktuelle Backup-Kombination unterstuetzt wird.</summary>
     public static bool Applies(BackupJob job) =>
-        job.Target.Kind == TargetKind.DalnozoStorage && job.Type == BackupType.Image
+        job.Target.Kind == TargetKind.DalnozoStorage && job.Type == JobType.Files
         && !job.Archive.Enabled && !(job.Browser?.Enabled ?? false);
 
     /// <summary>

@@ -17,7 +17,7 @@ public sealed class BackupException : Exception
     /// <summary>
     /// The message of the base exception is Reason, so ex.Message shows the plain text.
     /// </summary>
-    public BackupException(string code, string reason, string fix, Exception? inner = null)
+    public BackupException(string code, string reason, string fix = "", Exception? inner = null)
         : base(reason, inner)
     {
         Code = code;

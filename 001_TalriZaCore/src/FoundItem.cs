@@ -11,5 +11,5 @@ public sealed record FoundItem(
     string Note,              // "viele Savegame-Dateien", "45 GB belegt"
     bool Recommended,
     long? Size,               // belegter Speicherplatz in Byte
-    bool SizeMore,            // true: mehr, als im Zeitlimit zählbar war (»mehr als …«)
+    bool SizeMore = false,    // true: mehr, als im Zeitlimit zählbar war (»mehr als …«)
     string Action = "");      // was aus der Sicherung wird

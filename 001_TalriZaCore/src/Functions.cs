@@ -24,7 +24,7 @@ public static class UsbRotation
     public static Info? Evaluate(TargetConfig t, JobState s, DateTime? nowUtc = null)
     {
         // No result for non-USB targets or when no disk is registered.
-        if (t.Kind != TargetKind.UsbDrive || t.UsbDiskIds.Count == 0) return null;
+        if (t.Kind != TargetKind.Usb || t.UsbDiskIds.Count == 0) return null;
         var now = nowUtc ?? DateTime.UtcNow;
         Func<string, DateTime?> lastOf = id => s.UsbDiskLastUtc.TryGetValue(id, out var d) ? d : null;
         // „dran" = die zuletzt benutzte Platte.
@@ -209,7 +209,7 @@ public sealed class ConfigStore
         if (c.Version < 5)
         {
             // Spiegel-Aufträge auf DALNOZO-Speicher laufen ohne ZIP, aber verschlüsselt und mit Versionen.
-            foreach (var j in c.Jobs.Where(j => j.Target.Kind == TargetKind.DalnozoStorage && j.Type == JobType.Mirror && !(j.Browser?.Enabled ?? false)))
+            foreach (var j in c.Jobs.Where(j => j.Target.Kind == TargetKind.DalnozoStorage && j.Type == JobType.Files && !(j.Browser?.Enabled ?? false)))
             {
                 j.Archive.Enabled = false; j.Archive.Encrypt = true;
                 if (j.Mode == BackupMode.FullEachTime) j.Mode = BackupMode.LiveWithVersions;

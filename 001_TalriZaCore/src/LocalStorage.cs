@@ -7,13 +7,13 @@ namespace TalriZa.Core;
 public sealed class LocalStorage : IStorage
 {
     private readonly string _root;
-    private readonly Action? _onDispose;
+    private readonly Action? _after;
 
-    public LocalStorage(string root, string describe, Action? onDispose = null)
+    public LocalStorage(string root, string describe, Action? after = null)
     {
         _root = root;
         Describe = describe;
-        _onDispose = onDispose;
+        _after = after;
         // The root is created right away, so every later operation can assume it exists.
         Directory.CreateDirectory(_root);
     }
@@ -115,5 +115,5 @@ public sealed class LocalStorage : IStorage
     /// The callback passed in is responsible for releasing what it holds, for example a mounted
     /// share.
     /// </summary>
-    public void Dispose() => _onDispose?.Invoke();
+    public void Dispose() => _after?.Invoke();
 }

@@ -4,7 +4,24 @@ using System.Text.RegularExpressions;
 namespace TalriZa.Core;
 
 // === Backup-Ziel ===
-public enum TargetKind { Network, Usb, Ftp, StorageBox, DalnozoStorage }
+/// <summary>
+/// Stored by name, so renaming a member breaks existing settings files, while reordering or
+/// inserting members is harmless.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum TargetKind { Usb, Network, Ftp, Local, StorageBox, DalnozoStorage }
+
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum ScheduleKind { Manual, Hourly, Daily, Weekly, Monthly, OnUsbConnect, OnStartup, AfterJob, Desktop }
+
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum RunStatus { Running, Success, Warning, Error, Alarm, Cancelled }
+
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum SuccessMail { Never, Always, Weekly }
+
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum SmtpSecurity { StartTls, SslTls, None }
 
 /// <summary>
 /// Target of a backup job. Which members apply depends on Kind; the others keep their defaults and
@@ -237,9 +254,9 @@ public sealed class BackupJob
     /// <summary>Benutzer für den Zugriff auf die Quellen.</summary>
     public string SourceUser { get; set; } = "";
     public string SourcePasswordProtected { get; set; } = "";
-    public BackupMode Mode { get; set; } = BackupMode.Mirror;
+    public BackupMode Mode { get; set; } = BackupMode.LiveWithVersions;
     /// <summary>Woran geänderte Dateien erkannt werden.</summary>
-    public ChangeDetection Detection { get; set; } = ChangeDetection.Signature;
+    public ChangeDetection Detection { get; set; } = ChangeDetection.DateAndSize;
 
     public TargetConfig Target { get; set; } = new();
 

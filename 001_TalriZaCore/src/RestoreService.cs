@@ -33,7 +33,7 @@ public sealed class RestoreService(IPlatform platform)
         // Kopie der Zielangaben, damit das Profil selbst unverändert bleibt.
         var target = JsonSerializer.Deserialize<TargetConfig>(JsonSerializer.Serialize(job.Target, Json.Options), Json.Options)!;
         target.EjectAfterBackup = false; // beim Wiederherstellen nichts auswerfen
-        var storage = _resolver.Open(target, job.FolderName, log, allowCreate: true);
+        var storage = _resolver.Open(target, job.FolderName, log, readOnly: true);
         if (!EncryptedStorage.Applies(job))
             return storage;
         // Verschlüsseltes Backup: Ziel mit Entschlüsselung öffnen.

@@ -183,7 +183,7 @@ app.MapGet("/api/status", (HttpContext http) =>
                         && !j.SourceLabels[x].Contains("Local State")).Select(x => j.SourceLabels[x]).ToList()
                     : j.Sources,
             isBrowser = j.Browser.Enabled,
-            isHyperV = j.HyperV.Enabled && j.Type == JobType.Backup,
+            isHyperV = j.HyperV.Enabled && j.Type == JobType.Files,
             imported = j.Imported, scheduleText = Schedule.Describe(j.Schedule, cfg.Jobs.FirstOrDefault(x => x.Id == j.Schedule.AfterJobId)?.Name),
             nextRun = next, lastRun = st.LastRunUtc, lastStatus = st.LastStatus, acknowledged = st.Acknowledged,
             lastSummary = st.LastSummary, lastErrorCode = st.LastErrorCode, running = orch.IsRunning(j.Id),
@@ -202,7 +202,7 @@ app.MapGet("/api/status", (HttpContext http) =>
         };
     }).ToList();
     var nextJob = jobs.Where(j => j.nextRun.HasValue).OrderBy(j => j.nextRun).FirstOrDefault();
-    var failures = history.FirstOrDefault(r => r.Status == RunStatus.Failed || r.Status == RunStatus.Partial);
+    var failures = history.FirstOrDefault(r => r.Status == RunStatus.Error || r.Status == RunStatus.Alarm);
     // Welche Vorsorge- und Prüfeinstellungen stehen an? Nur der Anzeigecount; die Einstellungsseite
     // kennt die Einzelheiten
     var r = cfg.Settings.Ransomware;
@@ -214,7 +214,7 @@ app.MapGet("/api/status", (HttpContext http) =>
         bandwidthLimit = Bandwidth.Limit(cfg.Settings, 0, DateTime.Now, orch.UserActive), jobs,
         nextRun = nextJob is null ? null : new { name = nextJob.name, nextRun = nextJob.nextRun },
         counts = new { success = history.Count(r => r.Status == RunStatus.Success), warning = history.Count(r => r.Status == RunStatus.Warning),
-            failed = history.Count(r => r.Status == RunStatus.Failed || r.Status == RunStatus.Partial), bytes = history.Sum(r => r.BytesCopied) },
+            failed = history.Count(r => r.Status == RunStatus.Error || r.Status == RunStatus.Alarm), bytes = history.Sum(r => r.BytesCopied) },
         lastError = failures == null || jobs.Any(j => j.id == failures.JobId && j.lastStatus == RunStatus.Success) || orch.State.Get(failures.JobId).Acknowledged || orch.IsRunning(failures.JobId) || orch.IsQueued(failures.JobId) ? null
             : new { id = failures.Id, jobId = failures.JobId, job = failures.JobName, time = failures.StartUtc,
                 reason = failures.Reason, fix = failures.Fix, status = failures.Status, mail = failures.MailInfo },

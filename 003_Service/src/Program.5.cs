@@ -199,7 +199,7 @@ public partial class Program
                     Target = target,
                     Imported = true,
                     Enabled = false,
-                    Type = JobType.Image,
+                    Type = JobType.DiskImage,
                     Schedule = new ScheduleConfig { Kind = ScheduleKind.Manual, WatchdogEnabled = false },
                     Archive = new ArchiveConfig { Enabled = false, Encrypt = true }
                 };

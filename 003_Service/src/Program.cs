@@ -134,7 +134,7 @@ public partial class Program
 
     internal static string? FindKnownImagePassword(string path, Orchestrator orch)
     {
-        foreach (var job in orch.Config.Current.Jobs.Where(j => j.Type == JobType.Image && j.Archive.Encrypt && j.Archive.PasswordProtected.Length > 0))
+        foreach (var job in orch.Config.Current.Jobs.Where(j => j.Type == JobType.DiskImage && j.Archive.Encrypt && j.Archive.PasswordProtected.Length > 0))
         {
             string pw;
             try { pw = orch.Platform.UnprotectSecret(job.Archive.PasswordProtected); }
@@ -257,7 +257,7 @@ public partial class Program
             throw new BackupException("PASSWORT-LEER", "Für die Verschlüsselung bitte ein Passwort eingeben.", "", null);
         if (job.Archive.SplitSizeMB < 1) job.Archive.SplitSizeMB = 1;
 
-        if (job.Target.Kind == TargetKind.TalriZaStorage)
+        if (job.Target.Kind == TargetKind.DalnozoStorage)
         {
             if (job.Target.StorageId <= 0)
                 throw new BackupException("ZIEL-LEER", "Bitte beim TalriZa Speicher einen Speicher auswählen, einen Code eingeben oder Speicher kaufen.", "", null);
@@ -276,7 +276,7 @@ public partial class Program
             job.Archive.Encrypt = true;
             if (job.Type == JobType.Files) job.Archive.Enabled = job.Browser?.Enabled ?? false;
             // Without an archive, incremental mode is not kept, and the job falls back to mirror.
-            if (job.Type == JobType.Files && !job.Archive.Enabled && job.Mode == BackupMode.Incremental) job.Mode = BackupMode.Mirror;
+            if (job.Type == JobType.Files && !job.Archive.Enabled && job.Mode == BackupMode.FullEachTime) job.Mode = BackupMode.LiveWithVersions;
             if (string.IsNullOrEmpty(job.Archive.PasswordProtected))
                 throw new BackupException("PASSWORT-LEER", "Im TalriZa Speicher wird immer verschlüsselt gesichert. Bitte unter „Verschlüsselung“ ein Passwort eingeben – und gut aufbewahren: Ohne Passwort kommt niemand an die Daten, auch TalriZa nicht.", "", null);
         }

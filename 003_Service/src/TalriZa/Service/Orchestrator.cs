@@ -630,7 +630,7 @@ public sealed class Orchestrator
             {
                 if (w.Done)
                 {
-                    var (kind, label) = w.Status switch { RunStatus.Ok => ("ok", "✓ Erfolgreich"), RunStatus.Warning => ("warn", "! Fertig mit Warnungen"), RunStatus.Cancelled => ("warn", "Abgebrochen"), RunStatus.CriticalError => ("err", "✗ ALARM – Backup gestoppt"), _ => ("err", "✗ Fehlgeschlagen") };
+                    var (kind, label) = w.Status switch { RunStatus.Success => ("ok", "✓ Erfolgreich"), RunStatus.Warning => ("warn", "! Fertig mit Warnungen"), RunStatus.Cancelled => ("warn", "Abgebrochen"), RunStatus.Alarm => ("err", "✗ ALARM – Backup gestoppt"), _ => ("err", "✗ Fehlgeschlagen") };
                     list.Add(new { key = w.Key, name = w.Name, kind, percent = 100, text = label + (w.Summary.Length > 0 ? " – " + w.Summary : "") });
                 }
                 else if (_progress.TryGetValue(w.JobId, out var p))
@@ -674,7 +674,7 @@ public sealed class Orchestrator
             if (w == null) return;            // stiller Start (Plan) = keine Meldung
             w.Done = true; w.DoneUtc = DateTime.UtcNow; w.Status = r.Status;
             // For success or warnings the summary is shown, otherwise the reason.
-            w.Summary = r.Status is RunStatus.Ok or RunStatus.Warning ? r.Summary : r.Reason;
+            w.Summary = r.Status is RunStatus.Success or RunStatus.Warning ? r.Summary : r.Reason;
             // A hidden entry is removed instead of being completed, so that a cleared message does
             // not come back.
             if (w.Hidden) _watch.Remove(w);     // schon weggelegt (Meldung gelöscht) → kein Ergebnis mehr, sonst erscheint sie erneut
@@ -731,7 +731,7 @@ public sealed class Orchestrator
     public void Acknowledge(string jobId)
     {
         var st = State.Get(jobId);
-        if (st.LastStatus is RunStatus.Failed or RunStatus.CriticalError)
+        if (st.LastStatus is RunStatus.Error or RunStatus.Alarm)
         { State.Update(jobId, s => s.Acknowledged = true); Watchdog.SendAsync("heartbeat", Runner.Plans(Config.Current)); }
     }
 
@@ -831,12 +831,12 @@ public sealed class Orchestrator
         var np = Config.Current.Settings.WindowsNotifications;
         // A critical error always raises the alarm and a tray message, whatever the notification
         // setting.
-        if (r.Status == RunStatus.CriticalError)
+        if (r.Status == RunStatus.Alarm)
         { Alarm = new AlarmInfo(DateTime.UtcNow, "Verdacht auf Ransomware", r.Reason, r.JobId); _trayNotes.Enqueue(new TrayNote(r.Id, "ALARM: Verdacht auf Ransomware", r.JobName + ": Backup gestoppt. Bitte sofort prüfen!", "alarm")); }
-        else if (r.Status == RunStatus.Failed && r.ErrorCode is "VOLL" or "TEMP-VOLL")
+        else if (r.Status == RunStatus.Error && r.ErrorCode is "VOLL" or "TEMP-VOLL")
             _trayNotes.Enqueue(new TrayNote(r.Id, "Zu wenig Speicherplatz – " + r.JobName, r.Reason, "error"));   // immer melden
-        else if (r.Status == RunStatus.Failed && np != "never") _trayNotes.Enqueue(new TrayNote(r.Id, "Backup fehlgeschlagen: " + r.JobName, r.Reason, "error"));
-        else if (np == "always" && r.Status is RunStatus.Ok or RunStatus.Warning) _trayNotes.Enqueue(new TrayNote(r.Id, (r.Status == RunStatus.Ok ? "Backup erfolgreich: " : "Backup mit Warnungen: ") + r.JobName, r.Status == RunStatus.Ok ? r.Summary : (r.Summary + ". " + r.Reason).Trim('.', ' '), r.Status == RunStatus.Ok ? "ok" : "warn"));
+        else if (r.Status == RunStatus.Error && np != "never") _trayNotes.Enqueue(new TrayNote(r.Id, "Backup fehlgeschlagen: " + r.JobName, r.Reason, "error"));
+        else if (np == "always" && r.Status is RunStatus.Success or RunStatus.Warning) _trayNotes.Enqueue(new TrayNote(r.Id, (r.Status == RunStatus.Success ? "Backup erfolgreich: " : "Backup mit Warnungen: ") + r.JobName, r.Status == RunStatus.Success ? r.Summary : (r.Summary + ". " + r.Reason).Trim('.', ' '), r.Status == RunStatus.Success ? "ok" : "warn"));
     }
 
     public async Task RunAsync(CancellationToken stop)
@@ -1023,7 +1023,7 @@ public sealed class Orchestrator
         if (_lastLicenseState is { } prev && prev != l.State)
         {
             Watchdog.SendAsync("heartbeat", null, null, default);                 // Website sofort aktuell
-            if (l.State == LicenseState.Licensed) _trayNotes.Enqueue(new TrayNote("lic" + DateTime.UtcNow.Ticks, "DALNOZO-Backup ist aktiviert", "Vielen Dank! Key " + l.Key, "ok"));
+            if (l.State == LicenseState.Active) _trayNotes.Enqueue(new TrayNote("lic" + DateTime.UtcNow.Ticks, "DALNOZO-Backup ist aktiviert", "Vielen Dank! Key " + l.Key, "ok"));
             else if (!l.CanRun) _trayNotes.Enqueue(new TrayNote("lic" + DateTime.UtcNow.Ticks, "DALNOZO-Backup ist nicht mehr aktiviert", l.BlockedText, "error"));
         }
         _lastLicenseState = l.State;
@@ -1246,7 +1246,7 @@ public sealed class Orchestrator
             var st = State.Get(job.Id);
             // Without mains power no new slot is detected. The marker stays, and the slot is
             // caught up later once power is available.
-            if (powerOk && job.Schedule.Kind is not (ScheduleKind.Manual or ScheduleKind.WhenConnected or ScheduleKind.Desktop))
+            if (powerOk && job.Schedule.Kind is not (ScheduleKind.Manual or ScheduleKind.OnUsbConnect or ScheduleKind.Desktop))
             {
                 var last = Schedule.LastSlotAtOrBefore(job.Schedule, now);
                 if (last != null)
@@ -1286,7 +1286,7 @@ public sealed class Orchestrator
                     _usbPresent.Add(job.Id);
                     // A newly plugged-in disk gets its health check at most one minute later.
                     if (_nextDiskCheck > DateTime.UtcNow.AddMinutes(1)) _nextDiskCheck = DateTime.UtcNow.AddMinutes(1);   // angesteckte Platte bald auf Gesundheit prüfen
-                    if (job.Schedule.Kind == ScheduleKind.WhenConnected) Enqueue(job.Id, false);
+                    if (job.Schedule.Kind == ScheduleKind.OnUsbConnect) Enqueue(job.Id, false);
                     else if (job.Schedule.CatchUpMissed && st.LastErrorCode == "USB-404") Enqueue(job.Id, false, catchUp: true);
                 }
                 else if (!present && was) _usbPresent.Remove(job.Id);
@@ -1361,7 +1361,7 @@ public sealed class Orchestrator
             if (!worse && st.CapacityNoticeUtc is { } cu && (DateTime.UtcNow - cu).TotalDays < 7) continue;
             if (now.Hour < 8 && !worse) continue;   // Wiederholungen erst ab 8 Uhr
             State.Update(job.Id, s => { s.CapacityNoticeUtc = DateTime.UtcNow; s.CapacityNoticeLevel = cap.Level; });
-            var title = job.Target.Kind == TargetKind.Instance ? "TalriZa Speicher wird voll" : "Backup-Ziel wird voll";
+            var title = job.Target.Kind == TargetKind.DalnozoStorage ? "TalriZa Speicher wird voll" : "Backup-Ziel wird voll";
             _trayNotes.Enqueue(new TrayNote("cap" + job.Id + now.Ticks, title, job.Name + ": " + cap.Text, cap.Level == "bad" ? "warn" : "info"));
             if (job.Notify.OnTargetFull) _ = Watchdog.SendMailAsync(new Dictionary<string, object> { ["kind"] = "notice", ["title"] = title, ["level"] = cap.Level, ["text"] = $"Backup „{job.Name}“: {cap.Text}" });
         }
@@ -1579,7 +1579,7 @@ public sealed class Orchestrator
             if (d.DiskId != null) letters.Add(d.Root.TrimEnd('\\', '/').ToUpperInvariant());
         // Folder targets with a drive letter add that letter, for example "D:" from
         // "D:\Sicherung".
-        foreach (var j in Config.Current.Jobs.Where(j => j.Target.Kind == TargetKind.Folder && j.Target.Path.Length >= 2 && j.Target.Path[1] == ':'))
+        foreach (var j in Config.Current.Jobs.Where(j => j.Target.Kind == TargetKind.Local && j.Target.Path.Length >= 2 && j.Target.Path[1] == ':'))
             letters.Add(j.Target.Path[..2].ToUpperInvariant());
         return letters;
     }
@@ -1667,11 +1667,11 @@ public sealed class Orchestrator
             Alarm = new AlarmInfo(DateTime.UtcNow, "Schutzdatei verändert", text, null);
             _trayNotes.Enqueue(new TrayNote("hp" + DateTime.UtcNow.Ticks, "ALARM: Schutzdatei verändert", text, "alarm"));
             var cfg = Config.Current;
-            var rec = new RunRecord { JobName = "Ransomware-Wächter", Status = RunStatus.CriticalError, Summary = "Schutzdatei verändert", ErrorCode = "RANSOMWARE", Reason = text,
+            var rec = new RunRecord { JobName = "Ransomware-Wächter", Status = RunStatus.Alarm, Summary = "Schutzdatei verändert", ErrorCode = "RANSOMWARE", Reason = text,
                 Fix = "PC prüfen, im Zweifel vom Netz trennen und IT-Betreuer anrufen. Fehlalarm? Im Programm unter Ransomware-Schutz freigeben.", EndUtc = DateTime.UtcNow };
             rec.Lines.AddRange(tampered);
             try { Log.Append(rec); } catch { }
-            var job = new BackupJob { Name = "Ransomware-Wächter", Target = new TargetConfig { Kind = TargetKind.Folder, Path = folder } };
+            var job = new BackupJob { Name = "Ransomware-Wächter", Target = new TargetConfig { Kind = TargetKind.Local, Path = folder } };
             await Watchdog.SendMailAsync(JobRunner.RunMail(job, rec));
             _ = Watchdog.SendAsync("alarm", Runner.Plans(cfg), new { message = text });
         });
@@ -1714,14 +1714,14 @@ public sealed class Orchestrator
     private string? KeyUpgradeNote(int gen)
     {
         // Only for licensed keys from an older major version. Otherwise null.
-        var l = License.Info; if (l.State != LicenseState.Licensed || l.Generation >= gen) return null;
+        var l = License.Info; if (l.State != LicenseState.Active || l.Generation >= gen) return null;
         return $"Für die neue Version ist ein neuer Key nötig (Ihr Key {l.Key} gilt für Version {l.Generation}.x). Bitte bei TalriZa einen neuen Key anfordern: support@vendor.example · 0123 / 4567890. Bis dahin läuft Version {AppInfo.Version} ganz normal weiter.";
     }
     private void SetProgress(ProgressInfo p) => _progress[p.JobId] = p;
 
     /// <summary>Ist der Fehler dieses Backups schon bestätigt?</summary>
     private bool IsAcknowledged(string id)
-    { var st = State.Get(id); return st.Acknowledged && st.LastStatus is RunStatus.Failed or RunStatus.CriticalError; }
+    { var st = State.Get(id); return st.Acknowledged && st.LastStatus is RunStatus.Error or RunStatus.Alarm; }
     private (DateTime StartUtc, double? RemainingSeconds)? LiveTiming(string id)
     {
         if (!_live.TryGetValue(id, out var l)) return null;

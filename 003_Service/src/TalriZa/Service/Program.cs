@@ -74,7 +74,7 @@ public partial class Program
             else
             {
                 var reported = cfg.Jobs
-                    .Where(j => j.Enabled && j.Has(JobType.Backup) && j.Schedule.Type != ScheduleType.Manual)
+                    .Where(j => j.Enabled && j.Type == JobType.Files && j.Schedule.Kind != ScheduleKind.Manual)
                     .Select(j => orch.State.Get(j.Id)).ToList();
                 var report = reported.Where(s => s.LastStatus != null).Select(s => s.LastStatus).ToList();
                 if (report.Any(s => s == RunStatus.Error))
@@ -211,7 +211,7 @@ public partial class Program
             }
             var old = orch.Config.FindJob(job.Id);
             ApplyJobRequest(body, job, old, platform, orch.Config.FindJob);
-            if (job.Browser.Enabled && job.Type == JobType.Backup)
+            if (job.Browser.Enabled && job.Type == JobType.Files)
             {
                 if (job.Browser.Profiles.Count == 0)
                     throw new BackupException("BROWSER-LEER", "Bitte mindestens einen Browser bzw. ein Profil auswählen.");
@@ -221,7 +221,7 @@ public partial class Program
                 if (string.IsNullOrEmpty(job.Archive.PasswordProtected))
                     throw new BackupException("PASSWORT-LEER", "Browser-Daten werden immer verschlüsselt gesichert. Bitte unter „Verschlüsselung“ ein Passwort eingeben.");
             }
-            if (job.HyperV.Enabled && job.Type == JobType.Backup)
+            if (job.HyperV.Enabled && job.Type == JobType.Files)
             {
                 if (!Addons.IsActive("hyperv") && old?.HyperV.Enabled != true)
                     throw new BackupException("HYPERV-ZUSATZ", "Für Hyper-V-Backups muss der Zusatz „Hyper-V sichern“ freigeschaltet sein.", "Im Programm unter „Hyper-V“ freischalten.");
@@ -255,7 +255,7 @@ public partial class Program
         });
         app.MapGet("/api/run-all", () =>
         {
-            foreach (var j in orch.Config.Current.Jobs.Where(j => j.Enabled && j.Type == JobType.Backup))
+            foreach (var j in orch.Config.Current.Jobs.Where(j => j.Enabled && j.Type == JobType.Files))
             {
                 if (orch.Enqueue(j.Id, true)) orch.Watch(j.Id);
             }
