@@ -4,6 +4,12 @@ namespace TalriZa.Core;
 /// Die Funktionen nehmen nur ausgelesene Texte entgegen, damit sie ohne Signaturdatei testbar bleiben.
 public static class UpdateSignature
 {
+    /// Im Build fest eingetragener Herausgeber der Updates; leer = keiner (dann gilt der festgehaltene bzw. der der eigenen Dateien).
+    public const string ExpectedSubject = "";
+
+    /// Dateiname des Dienstes (Assembly „TalriZaService“) im Programmordner.
+    public const string ServiceExeName = "TalriZaService.exe";
+
     /// <returns>
     /// <c>ok</c> heißt: installieren erlaubt.
     /// <c>gate</c> heißt: signiert, aber ohne erwarteten Herausgeber zum Vergleich.
