@@ -16,7 +16,7 @@ using Microsoft.AspNetCore.Http.Features;
 /// Erreichbar nur über 127.0.0.1.</summary>
 public partial class Program
 {
-    private const int Port = 47811;
+    internal const int Port = 47811;
 
     public static async Task ServeAsync(CancellationToken stop)
     {
@@ -225,7 +225,7 @@ public partial class Program
             var dirs = dir.EnumerateDirectories()
                 .Where(d => (d.Attributes & (FileAttributes.Hidden | FileAttributes.System)) == 0)
                 .OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase)
-                .Select(d => new { name = d.Name, path = d.FullName, hasChildren = HasSubfolders(d) })
+                .Select(d => new { name = d.Name, path = d.FullName, hasChildren = HasVisibleSubfolders(d) })
                 .Take(1000)
                 .ToList();
             // ext is a "|"-separated list, and dots are optional, so "pdf|.docx" works. The

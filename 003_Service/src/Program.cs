@@ -33,6 +33,8 @@ public partial class Program
         return 0;
     }
 
+    static Task RunCore(CancellationToken stop) => ServeAsync(stop);
+
     internal static async Task RunService(CancellationToken stop)
     {
         try { await RunCore(stop); }
@@ -330,6 +332,31 @@ public partial class Program
         return root;
     }
 
+    /// <summary>Übernommene Sicherung in die Konfiguration; eine frühere Übernahme desselben Ziels wird ersetzt.</summary>
+    internal static void AddImportedJob(TalriZa.Core.Configuration cfg, BackupJob job)
+    {
+        cfg.Jobs.RemoveAll(j => j.Imported && j.Target.Kind == job.Target.Kind && j.Target.StorageId == job.Target.StorageId
+            && j.Target.Path == job.Target.Path && j.Target.SubFolder == job.Target.SubFolder && j.FolderName == job.FolderName);
+        cfg.Jobs.Add(job);
+    }
+
+    /// <summary>Datei-Sicherung auf dem Ziel als Auftrag übernehmen (aus, nur von Hand); liest dazu ihr Manifest – ein falsches Passwort scheitert hier.</summary>
+    internal static BackupJob ImportFilesJob(RestoreService restore, TargetConfig target, string folder, string pw)
+    {
+        var job = new BackupJob
+        {
+            Name = folder, TargetFolderName = folder, Target = target, Imported = true, Enabled = false,
+            Schedule = new ScheduleConfig { Kind = ScheduleKind.Manual, WatchdogEnabled = false },
+            Archive = new ArchiveConfig { Enabled = false, Encrypt = pw.Length > 0, PasswordProtected = pw.Length > 0 ? DalnozoStorage.Platform.ProtectSecret(pw) : "" }
+        };
+        var m = restore.LoadManifest(job, _ => { }, preferCache: false);
+        job.Mode = m.Mode;
+        job.Archive.Enabled = m.ArchiveMode;
+        if (m.JobName.Length > 0) job.Name = m.JobName;
+        if (m.Machine.Length > 0) job.Name += " (von " + m.Machine + (target.Kind == TargetKind.DalnozoStorage ? ", TalriZa Speicher)" : ")");
+        return job;
+    }
+
     internal static string RestoreTargetPath(BackupJob job, RestoreDto dto)
     {
         var fileName = dto.Key.Split('/').Last();
@@ -347,3 +374,7 @@ public partial class Program
         return RestoreService.SafeJoin(src.Item2, dto.Key[(srcName.Length + 1)..]);
     }
 }
+
+internal record DriveDto(string Root);
+internal record LoginDto(string Password);
+internal record PasswordDto(string NewPassword);

@@ -78,6 +78,31 @@ public sealed class Orchestrator
     public TaskState? UpdateTask { get; private set; }
     public IReadOnlyDictionary<string, ProgressInfo> Progress => _progress;
 
+    public Orchestrator(IPlatform platform)
+    {
+        AppPaths.Ensure();
+        Platform = platform;
+        StartedUtc = DateTime.UtcNow;
+        Config = new ConfigStore();
+        State = new StateStore();
+        Log = new RunLog();
+        DalnozoStorage.Platform = platform;
+        DalnozoStorage.Identity = WebsiteLink;
+        Watchdog = new WatchdogClient(WebConfig, platform)
+        { LiveOf = LiveTiming, AcknowledgedOf = IsAcknowledged, LicenseReport = LicenseReport, DiskReport = DiskHealthReport, StateOf = JobStateOf };
+        Watchdog.DeletedOnServer += ServerDeleted;
+        License = new LicenseManager(platform, AdminConfig, WatchdogIdentity);
+        Runner = new JobRunner(Config, State, Log, platform, Watchdog)
+        { UserActive = IsUserActive, PreLog = TakePreLog, SpeedOverride = SpeedOf, BeforeFiles = BeforeFilesAsync };
+        Runner.Started += SetLive;
+        Runner.Progress += SetProgress;
+        Runner.Finished += OnFinished;
+        Updater = new Updater(TrayConfig) { KeyGenBlock = KeyUpgradeNote };
+        Config.Changed += SyncDesktopShortcutsSoon;
+        FillMissingHistory();
+        SyncDesktopShortcutsNow();
+    }
+
     public void DisconnectServer()
     {
         Config.Update(c =>
@@ -434,7 +459,7 @@ public sealed class Orchestrator
                 List<string> lines; lock (w.Log) lines = w.Log.ToList();
                 // Skipping counts as an error only for scheduled runs. Cancelling a manual start
                 // is not counted as an error.
-                Runner.RecordSkipped(job, lines, answer == "cancel" ? "Nicht gestartet – Backup-Festplatte nicht angesteckt („Abbrechen“)" : "Ausgelassen – Backup-Festplatte nicht angesteckt („Heute nicht mehr“)", countAsError: !w.Manual);
+                Runner.RecordSkipped(job, lines, answer == "cancel" ? "Nicht gestartet – Backup-Festplatte nicht angesteckt („Abbrechen“)" : "Ausgelassen – Backup-Festplatte nicht angesteckt („Heute nicht mehr“)", !w.Manual);
                 return "";
             }
             default: return "Unbekannte Antwort.";

@@ -8,7 +8,6 @@ using System.Runtime.Versioning;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text.Json;
-using static TalriZa.Core.Lib;
 
 // --- JSON DTO'S ---
 internal record AccountDto(string Mode, string Username, string Password, string Email);
@@ -25,7 +24,7 @@ internal record VmExportDto(int Disk, string Folder, string Name, bool CreateInH
 /// Folders maps one string to another, and because it is a Dictionary, JSON holding a repeated key
 /// may fail to deserialize instead of keeping one entry.
 /// </summary>
-internal record TrayUserDto(string Name, string Profile, Dictionary<string, string> Folders, DalnozoTransferInstall Transfer);
+internal record TrayUserDto(string User, string Home, Dictionary<string, string> Folders, DalnozoTransferInstall? Transfer);
 internal record TransferResultDto(string Id, int Code);
 internal record WebRestoreDto(string Username, string Password, string SourcePc, bool Replace);
 

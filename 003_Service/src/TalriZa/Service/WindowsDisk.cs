@@ -443,10 +443,10 @@ public static class WindowsDisk
     }
 
     /// <summary>Wert als PowerShell-Ausdruck (Base64) – kein Quoting im Skript nötig</summary>
-    private static string PsString(string value) =>
+    internal static string PsString(string value) =>
         "([System.Text.Encoding]::UTF8.GetString([System.Convert]::FromBase64String('" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value)) + "')))";
 
-    private static (int code, string outp) PowerShell(string script, int timeoutSeconds, CancellationToken ct = default)
+    internal static (int code, string outp) PowerShell(string script, int timeoutSeconds, CancellationToken ct = default)
     {
         // EncodedCommand expects UTF-16LE text, which Encoding.Unicode produces.
         var b64 = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(script));   // Base64 vermeidet Quoting-Probleme
