@@ -70,7 +70,7 @@ app.MapPost("/waechter/api.php", async (HttpRequest req) =>
                 if (mode == "restore")
                 {
                     if (!configs.TryGetValue(S(a["sourcePc"]), out var src) || !acc.Pcs.ContainsKey(S(a["sourcePc"])))
-                        return Results.NotFound(new { error = "Für diesen PC ist keine Konfiguration gespeichert." });
+                        return Results.BadRequest(new { error = "Für diesen PC ist keine Konfiguration gespeichert." });
                     ans["config"] = src.DeepClone();
                 }
                 ans["pcs"] = new JsonArray(acc.Pcs.Keys.Where(pcs.ContainsKey).Select(k => (JsonNode?)pcs[k].DeepClone()).ToArray());

@@ -219,8 +219,9 @@ internal sealed partial class Endpoints
         }
         catch (Exception e)
         {
-            var (code, reason, fix) = ErrorExplainer.Explain(e);
-            return Results.BadRequest(new { ok = false, error = reason, fix, category = code, log });
+            var be = e as BackupException ?? new BackupException("ZIEL-SCHREIBEN", $"In das Ziel „{job.Target.Describe()}“ lässt sich nicht schreiben: {e.Message}",
+                "Prüfen, ob das Ziel erreichbar und beschreibbar ist und genug Platz frei ist.");
+            return Results.BadRequest(new { ok = false, error = be.Reason, fix = be.Fix, category = be.Code, log });
         }
     }
 }
