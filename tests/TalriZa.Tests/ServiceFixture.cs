@@ -17,6 +17,9 @@ public sealed class ServiceFixture : IAsyncLifetime
     public const string Base = "http://127.0.0.1:47811";
     public string Data { get; } = Temp("data");
     public string Disks { get; } = Temp("disks");
+    /// <summary>DALNOZO_TEST_HYPERV and DALNOZO_TEST_SMART point here; a test writes them when it needs them.</summary>
+    public string HyperVFile { get; } = Path.Combine(Temp("hyperv"), "vms.json");
+    public string SmartFile { get; } = Path.Combine(Temp("smart"), "smart.json");
     public HttpClient Http { get; } = new() { BaseAddress = new Uri(Base), Timeout = TimeSpan.FromSeconds(60) };
     public HttpClient StubHttp { get; } = new() { BaseAddress = new Uri(Stub) };
     readonly CancellationTokenSource _stop = new();
@@ -47,6 +50,8 @@ public sealed class ServiceFixture : IAsyncLifetime
         Environment.SetEnvironmentVariable("DALNOZO_LICENSE_URL", Stub + "/waechter/lizenz.php");
         Environment.SetEnvironmentVariable("DALNOZO_STORAGE_URL", Stub + "/waechter/speicher.php");
         Environment.SetEnvironmentVariable("DALNOZO_TEST_DISKS", Disks);
+        Environment.SetEnvironmentVariable("DALNOZO_TEST_HYPERV", HyperVFile);
+        Environment.SetEnvironmentVariable("DALNOZO_TEST_SMART", SmartFile);
         AppPaths.Ensure();
         var store = new ConfigStore();
         store.Update(c => { c.Settings.Watchdog.ServerUrl = Stub + "/waechter/api.php"; c.Settings.WelcomeDone = true; });
@@ -91,18 +96,18 @@ public sealed class ServiceFixture : IAsyncLifetime
     /// <summary>Saves a file job (POST /api/jobs) and returns its id.</summary>
     public async Task<string> SaveJob(JsonObject job) => (string)(await Ok("/api/jobs", job))["id"]!;
 
-    /// <summary>Runs the job and waits until it is no longer running; returns the newest run record.</summary>
-    public async Task<JsonNode> RunAndWait(string id)
+    /// <summary>Runs the job (POST /api/jobs/{id}/run) and waits for its run record in /api/runs.</summary>
+    public async Task<JsonNode> RunAndWait(string id, object? body = null)
     {
-        await Ok($"/api/jobs/{id}/run");
-        for (int i = 0; i < 600; i++)
+        var before = (await Get($"/api/runs?job={id}")).AsArray().Count;
+        await Ok($"/api/jobs/{id}/run", body);
+        for (int i = 0; i < 900; i++)
         {
             await Task.Delay(200);
-            var live = await Get($"/api/jobs/{id}/live");
-            if (live["running"]?.GetValue<bool>() != true && live["queued"]?.GetValue<bool>() != true) break;
+            var runs = (await Get($"/api/runs?job={id}")).AsArray();
+            if (runs.Count > before && (await Get($"/api/jobs/{id}/live"))["running"]?.GetValue<bool>() != true) return runs[0]!;
         }
-        var runs = await Get($"/api/runs?job={id}");
-        return runs["runs"]?[0] ?? runs[0]!;
+        throw new TimeoutException("Der Lauf wurde nicht fertig.");
     }
 
     public async Task DisposeAsync()

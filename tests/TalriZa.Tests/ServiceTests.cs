@@ -1,0 +1,59 @@
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace TalriZa.Tests;
+
+/// <summary>The service as it starts: guard, status, jobs, a run to a local folder, its history and restore view, the tray's poll, the browser window.</summary>
+[Collection("service")]
+public class ServiceTests(ServiceFixture f)
+{
+    public static JsonObject LocalJob(string name, string source, string target) => new()
+    {
+        ["name"] = name,
+        ["type"] = "Files",
+        ["sources"] = new JsonArray(source),
+        ["target"] = new JsonObject { ["kind"] = "Local", ["path"] = target },
+        ["schedule"] = new JsonObject { ["kind"] = "Manual" },
+    };
+
+    public static string Source(params (string name, string text)[] files)
+    {
+        var d = ServiceFixture.Temp("Quelle");
+        foreach (var (n, t) in files) { Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(d, n))!); File.WriteAllText(Path.Combine(d, n), t); }
+        return d;
+    }
+
+    [Fact]
+    public async Task RequestsWithoutTokenAreRefused()
+    {
+        using var bare = new HttpClient { BaseAddress = new Uri(ServiceFixture.Base) };
+        Assert.Equal(401, (int)(await bare.GetAsync("/api/status")).StatusCode);
+        var st = await f.Get("/api/status");
+        Assert.False(string.IsNullOrEmpty((string?)st["version"]));
+    }
+
+    [Fact]
+    public async Task FileJobRunsToLocalFolderAndShowsInHistoryAndRestore()
+    {
+        var (code, err) = await f.Post("/api/jobs", LocalJob("", Source(("a.txt", "x")), ServiceFixture.Temp("Ziel")));
+        Assert.Equal(400, code);
+        Assert.Contains("Namen", (string?)err?["error"]);
+
+        var src = Source(("a.txt", "Hallo"), ("Unter/b.txt", "Welt"));
+        var id = await f.SaveJob(LocalJob("Dokumente", src, ServiceFixture.Temp("Ziel")));
+        var run = await f.RunAndWait(id);
+        Assert.Equal("Success", (string?)run["status"]);
+
+        var browse = await f.Get($"/api/restore/{id}/browse?folder=Quelle");
+        Assert.Contains("Unter", browse.ToJsonString());
+        var poll = await f.Get("/api/tray/poll?idle=0");
+        foreach (var k in new[] { "level", "text", "notes", "actions" }) Assert.NotNull(poll[k]);
+    }
+
+    [Fact]
+    public async Task BrowserWindowIsServed()
+    {
+        var html = await f.Http.GetStringAsync("/");
+        Assert.Contains("<title>DALNOZO-Backup</title>", html);
+    }
+}
