@@ -41,6 +41,6 @@ CFG
 pkill -f "sshd -f $D/sshd_config" 2>/dev/null || true
 pkill -f "vsftpd $D/vsftpd.conf" 2>/dev/null || true
 sleep 0.5
-/usr/sbin/sshd -f $D/sshd_config
-/usr/sbin/vsftpd $D/vsftpd.conf
+/usr/sbin/sshd -f $D/sshd_config </dev/null >/dev/null 2>&1
+/usr/sbin/vsftpd $D/vsftpd.conf </dev/null >/dev/null 2>&1
 echo "SFTP 127.0.0.1:2222, FTP 127.0.0.1:2121, Konto dalnozo / dalnozo-test"
