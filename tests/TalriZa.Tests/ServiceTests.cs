@@ -51,6 +51,18 @@ public class ServiceTests(ServiceFixture f)
     }
 
     [Fact]
+    public async Task FolderPickerListsAndCreatesFolders()
+    {
+        var root = ServiceFixture.Temp("Wurzel");
+        var made = await f.Ok("/api/fs/mkdir", new { parent = root, name = "Neu" });
+        Assert.True(Directory.Exists((string)made["path"]!));
+        Assert.Equal(400, (await f.Post("/api/fs/mkdir", new { parent = root, name = ".." })).status);
+        var list = await f.Get("/api/fs?path=" + Uri.EscapeDataString(root));
+        Assert.Equal("Neu", (string?)list["dirs"]![0]!["name"]);
+        Assert.NotNull((await f.Get("/api/networks")));
+    }
+
+    [Fact]
     public async Task BrowserWindowIsServed()
     {
         var html = await f.Http.GetStringAsync("/");
