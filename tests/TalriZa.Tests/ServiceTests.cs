@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using TalriZa.Core;
 using Xunit;
 
 namespace TalriZa.Tests;
@@ -48,6 +49,21 @@ public class ServiceTests(ServiceFixture f)
         Assert.Contains("Unter", browse.ToJsonString());
         var poll = await f.Get("/api/tray/poll?idle=0");
         foreach (var k in new[] { "level", "text", "notes", "actions" }) Assert.NotNull(poll[k]);
+    }
+
+    [Fact]
+    public async Task ScanHonoursExcludesHiddenFilesSizeLimitAndSingleFileSources()
+    {
+        var src = Source(("a.txt", "a"), ("x.tmp", "t"), (".versteckt", "h"), ("Cache/c.txt", "c"), ("gross.bin", new string('g', 2_000_000)));
+        var single = Path.Combine(Source(("Einzeln.cfg", "e")), "Einzeln.cfg");
+        var target = ServiceFixture.Temp("Ziel");
+        var job = LocalJob("Auswahl", src, target);
+        job["sources"]!.AsArray().Add(single);
+        job["excludes"] = new JsonArray("*.tmp", "Cache");
+        job["maxFileSizeGB"] = 0.001;
+        Assert.Equal("Success", (string?)(await f.RunAndWait(await f.SaveJob(job)))["status"]);
+        var keys = Manifest.LoadFrom(new LocalStorage(Path.Combine(target, "Auswahl"), "x"))!.Files.Keys.Where(k => !k.Contains("~dalnozo"));
+        Assert.Equal(new[] { "Einzeln.cfg/Einzeln.cfg", "Quelle/a.txt" }, keys.Order());
     }
 
     [Fact]
