@@ -39,7 +39,7 @@ internal static class TaskbarId
             try
             {
                 IntPtr h = FindWindowW("Chrome_WidgetWin_1", "DALNOZO-Backup");
-                if (h == IntPtr.Zero) return false;
+                if (h == IntPtr.Zero || !IsWindowVisible(h)) return false;
                 if (h == _done) return true;
                 var iid = typeof(IPropertyStore).GUID;
                 if (SHGetPropertyStoreForWindow(h, ref iid, out var store) != 0) return false;
@@ -76,4 +76,5 @@ internal static class TaskbarId
     [StructLayout(LayoutKind.Sequential)] internal struct PROPVARIANT { public ushort vt, r1, r2, r3; public IntPtr p, p2; }
     [DllImport("shell32.dll")] private static extern int SHGetPropertyStoreForWindow(IntPtr h, ref Guid iid, [MarshalAs(UnmanagedType.Interface)] out IPropertyStore store);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern IntPtr FindWindowW(string cls, string title);
+    [DllImport("user32.dll")] private static extern bool IsWindowVisible(IntPtr h);
 }

@@ -24,7 +24,7 @@ public static class Authenticode
         {
             Marshal.StructureToPtr(file, filePtr, false);
             // keine Oberfläche, keine Sperrlisten-Abfrage im Netz; Zustand danach wieder freigeben
-            var data = new TrustData { Size = Marshal.SizeOf<TrustData>(), Ui = 2, Choice = 1, File = filePtr, Action = 1 };
+            var data = new TrustData { Size = Marshal.SizeOf<TrustData>(), Ui = 2, Choice = 1, File = filePtr, Action = 1, ProvFlags = 0x1000 };   // WTD_CACHE_ONLY_URL_RETRIEVAL
             var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");   // WINTRUST_ACTION_GENERIC_VERIFY_V2
             bool valid = WinVerifyTrust(-1, ref action, ref data) == 0;
             data.Action = 2;

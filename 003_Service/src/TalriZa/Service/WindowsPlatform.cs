@@ -30,7 +30,7 @@ public sealed class WindowsPlatform : IPlatform
 
     public string MachineName => Environment.MachineName;
     public string? HardwareId => _hardwareId.Value;
-    [SupportedOSPlatform("windows")] public string? MachineKey => Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography")?.GetValue("MachineGuid") as string;
+    [SupportedOSPlatform("windows")] public string? MachineKey { get { using var k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"); return k?.GetValue("MachineGuid") as string; } }
 
     /// <summary>UUID und Seriennummer der Hauptplatine; null, wenn Windows sie nicht liefert.</summary>
     private static string? ReadHardwareId()
@@ -181,7 +181,7 @@ public sealed class WindowsPlatform : IPlatform
             $r = @(Get-PhysicalDisk | ForEach-Object {
               $c = $_ | Get-StorageReliabilityCounter; $n = [int]$_.DeviceId
               [pscustomobject]@{ Number=$n; Model="$($_.FriendlyName)".Trim(); Serial="$($_.SerialNumber)".Trim(); Bus="$($_.BusType)"; Media=$(if ("$($_.MediaType)" -in 'SSD','HDD') { "$($_.MediaType)" } else { '' }); Size=[int64]$_.Size
-                Drives=@(Get-Partition -DiskNumber $n | Where-Object DriveLetter | ForEach-Object { "$($_.DriveLetter):" }); Health="$($_.HealthStatus)"; Status=@($_.OperationalStatus | ForEach-Object { "$_" })
+                Drives=@(Get-Partition -DiskNumber $n | Where-Object { $_.DriveLetter -match '[A-Z]' } | ForEach-Object { "$($_.DriveLetter):" }); Health="$($_.HealthStatus)"; Status=@($_.OperationalStatus | ForEach-Object { "$_" })
                 Temperature=$c.Temperature; TemperatureMax=$c.TemperatureMax; Wear=$c.Wear; PowerOnHours=$c.PowerOnHours; ReadErrors=$c.ReadErrorsUncorrected; WriteErrors=$c.WriteErrorsUncorrected; IsSystem=($n -eq $sys) } })
             ConvertTo-Json -InputObject $r -Depth 3 -Compress
             """, 180);
@@ -466,7 +466,8 @@ public sealed class WindowsPlatform : IPlatform
     private static extern bool CancelWaitableTimer(nint timer);
 
     [DllImport("powrprof.dll", SetLastError = true)]
-    private static extern bool SetSuspendState(bool hibernate, bool force, bool wakeupEventsDisabled);
+    [return: MarshalAs(UnmanagedType.U1)]
+    private static extern bool SetSuspendState([MarshalAs(UnmanagedType.U1)] bool hibernate, [MarshalAs(UnmanagedType.U1)] bool force, [MarshalAs(UnmanagedType.U1)] bool wakeupEventsDisabled);
 
     [DllImport("advapi32.dll", SetLastError = true)]
     private static extern bool OpenProcessToken(nint process, int access, out nint token);
