@@ -68,7 +68,8 @@ public static class ConsistencyChecker
             if (ct.IsCancellationRequested) { r.Cursor = r.Cursor.Length > 0 ? r.Cursor : cursor; return r; }
 
             var f = m.Files[rel];
-            var live = RelPath.Combine("Live", rel);
+            // Same layout as RestoreService reads: "Jedes Mal komplett" keeps files under Voll/<Stempel>.
+            var live = m.Mode == BackupMode.FullEachTime ? RelPath.Combine("Voll", f.Stamp, rel) : RelPath.Combine("Live", rel);
             try
             {
                 if (!storage.FileExists(live))
@@ -153,9 +154,10 @@ public static class ConsistencyChecker
         var r = new ConsistencyResult { Kind = "archives" };
         var list = m.Archives.OrderBy(a => a.Name, StringComparer.Ordinal).ToList();
         r.Total = list.Count;
-        // ohne Vollständigkeitsprüfung nur die Archive ab dem letzten Vollarchiv
+        // ohne Vollständigkeitsprüfung nur die Archive ab dem letzten Vollarchiv (zeitlich)
+        var byTime = list.OrderBy(a => a.Stamp, StringComparer.Ordinal).ToList();
         var deep = full ? list.Select(a => a.Name).ToHashSet()
-                        : list.SkipWhile(a => a != list.LastOrDefault(x => x.Full)).Select(a => a.Name).ToHashSet();
+                        : byTime.SkipWhile(a => a != byTime.LastOrDefault(x => x.Full)).Select(a => a.Name).ToHashSet();
 
         foreach (var a in list)
         {

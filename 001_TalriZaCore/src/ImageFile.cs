@@ -7,7 +7,9 @@ public static class ImageFile
 {
     private static string WithoutEnc(string path)
     {
+        // An image still being written carries ".dalnozo-partial" behind its real name.
         var n = Path.GetFileName(path);
+        if (n.EndsWith(".dalnozo-partial", StringComparison.OrdinalIgnoreCase)) n = n[..^".dalnozo-partial".Length];
         return n.EndsWith(ImageCrypto.Extension, StringComparison.OrdinalIgnoreCase) ? n[..^ImageCrypto.Extension.Length] : n;
     }
 

@@ -197,7 +197,8 @@ public sealed class RestoreService(IPlatform platform)
                 ct.ThrowIfCancellationRequested();
                 // Progress is reported before the file is processed, so the count includes the
                 // file in work.
-                progress?.Invoke(++done, keys.Count);
+                done++;
+                progress?.Invoke(done, keys.Count);
                 if (rp != null) { rp.FilesDone = done - 1; rp.FilesTotal = keys.Count; rp.File = key; rp.Files("Dateien werden wiederhergestellt", done - 1, keys.Count); }
                 var e = m.Files[key];
                 var (pick, stamp) = PickAt(e, atStamp);

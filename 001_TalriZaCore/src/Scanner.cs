@@ -37,7 +37,9 @@ public sealed class Scanner(BackupJob job)
         foreach (var e in entries)
         {
             string r = rel.Length == 0 ? e.Name : rel + "/" + e.Name;
-            if ((!hidden && e.Attributes.HasFlag(FileAttributes.Hidden)) || Excluded(r, e.Name)) continue;
+            // Decoys of the ransomware guard are never backed up, hidden or not.
+            if ((!hidden && e.Attributes.HasFlag(FileAttributes.Hidden)) || Excluded(r, e.Name)
+                || FileSystemName.MatchesSimpleExpression(Honeypots.NamePattern, e.Name)) continue;
             // Linked folders (junctions) are not followed, so loops cannot occur.
             if (e is DirectoryInfo d) { if (!d.Attributes.HasFlag(FileAttributes.ReparsePoint)) Walk(files, d, name, r, hidden, map, ct); }
             else Add(files, (FileInfo)e, name + "/" + r, map);

@@ -149,14 +149,21 @@ public sealed class BasicPlatform : IPlatform
         return s;
     }
 
-    // Rechnerweit wie HKLM unter Windows, nicht im (verschiebbaren) Datenordner.
-    private const string MarkerDir = "/var/lib/dalnozo-backup";
-    private static string MarkerFile(string name) => Path.Combine(MarkerDir, "merker-" + name + ".txt");
+    // Rechnerweit wie HKLM unter Windows, nicht im (verschiebbaren) Datenordner; ohne Schreibrecht
+    // dort (Start ohne root) im Anwendungsdaten-Ordner des Benutzers.
+    private static readonly Lazy<string> MarkerDir = new(() =>
+    {
+        const string machine = "/var/lib/dalnozo-backup";
+        try { Directory.CreateDirectory(machine); File.Create(Path.Combine(machine, ".probe"), 1, FileOptions.DeleteOnClose).Dispose(); return machine; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "dalnozo-backup"); }
+    });
+    private static string MarkerFile(string name) => Path.Combine(MarkerDir.Value, "merker-" + name + ".txt");
     public string? ReadMarker(string name) => File.Exists(MarkerFile(name)) ? File.ReadAllText(MarkerFile(name)) : null;
 
     public void WriteMarker(string name, string value)
     {
-        Directory.CreateDirectory(MarkerDir);
+        Directory.CreateDirectory(MarkerDir.Value);
         File.WriteAllText(MarkerFile(name), value);
     }
 

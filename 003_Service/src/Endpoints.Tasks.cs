@@ -83,13 +83,16 @@ internal sealed partial class Endpoints
     internal IResult LiveJob(string id)
     {
         var r = orch.LiveRecord(id);
+        // The runner adds lines under lock (rec.Lines), so the copy is taken under the same lock.
+        string[] lines = [];
+        if (r != null) lock (r.Lines) lines = r.Lines.ToArray();
         orch.Progress.TryGetValue(id, out var p);
         return Results.Ok(new
         {
             running = orch.IsRunning(id), queued = orch.IsQueued(id),
             waitingForDisk = orch.IsWaitingForDisk(id), waitingForNetwork = orch.IsWaitingForNetwork(id),
             startUtc = r?.StartUtc, progress = p,
-            lines = r == null ? new List<string>() : r.Lines.ToArray().TakeLast(200).ToList()
+            lines = lines.TakeLast(200).ToList()
         });
     }
 
@@ -292,6 +295,8 @@ internal sealed partial class Endpoints
     internal IResult HyperVRestore(string id, HyperVRestoreDto dto)
     {
         var job = Job(id);
+        if (string.IsNullOrWhiteSpace(dto.Folder))
+            throw new BackupException("ZIEL-LEER", "Für die Wiederherstellung ist kein Ordner eingetragen.", "Zielordner eintragen.");
         var task = orch.StartTask("Hyper-V wiederherstellen: " + dto.Vm, async (t, ct) =>
         {
             var rp = new RestoreService.Progress();

@@ -749,7 +749,8 @@ internal sealed partial class Endpoints
             var reported = cfg.Jobs
                 .Where(j => j.Enabled && j.Type == JobType.Files && j.Schedule.Kind != ScheduleKind.Manual)
                 .Select(j => orch.State.Get(j.Id)).ToList();
-            var report = reported.Where(s => s.LastStatus != null).Select(s => s.LastStatus).ToList();
+            // An acknowledged failure no longer turns the icon red (JobRunner clears it at the next run).
+            var report = reported.Where(s => s.LastStatus != null && !s.Acknowledged).Select(s => s.LastStatus).ToList();
             if (report.Any(s => s == RunStatus.Error))
             {
                 mode = "error";

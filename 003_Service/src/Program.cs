@@ -354,6 +354,15 @@ public partial class Program
         job.Archive.Enabled = m.ArchiveMode;
         if (m.JobName.Length > 0) job.Name = m.JobName;
         if (m.Machine.Length > 0) job.Name += " (von " + m.Machine + (target.Kind == TargetKind.DalnozoStorage ? ", TalriZa Speicher)" : ")");
+        // The manifest is stored readable, so one stored item of an encrypted backup (its .biuenc
+        // file, or the newest archive) is read with the password: a wrong one fails here.
+        var probe = m.Files.Where(f => !f.Value.Deleted).OrderByDescending(f => f.Value.Stamp, StringComparer.Ordinal).Select(f => f.Key).FirstOrDefault();
+        if (probe != null && (m.Archives.Any(a => a.Encrypted) || EncryptedStorage.Applies(job)))
+        {
+            var tmp = Path.Combine(AppPaths.TempDir, "import-" + Guid.NewGuid().ToString("N")[..8]);
+            try { restore.RestoreFile(job, probe, null, tmp, true, _ => { }, CancellationToken.None); }
+            finally { try { File.Delete(tmp); } catch { } }
+        }
         return job;
     }
 
@@ -370,8 +379,9 @@ public partial class Program
         if (src.Item2 == null)
             throw new BackupException("ORT", "Der ursprüngliche Ordner ist nicht mehr bekannt.", "Bitte „Anderer Ordner\" wählen.", null);
         // Strips the leading source name and its slash from the key. For example, key
-        // "Docs/a/b.txt" with source "Docs" gives "a/b.txt" under that source's path.
-        return RestoreService.SafeJoin(src.Item2, dto.Key[(srcName.Length + 1)..]);
+        // "Docs/a/b.txt" with source "Docs" gives "a/b.txt" under that source's path; the key
+        // "Docs" alone is the source's own folder.
+        return RestoreService.SafeJoin(src.Item2, dto.Key[Math.Min(srcName.Length + 1, dto.Key.Length)..]);
     }
 }
 

@@ -53,16 +53,17 @@ public class ImageTests(ServiceFixture f)
     }
 
     [Fact]
-    public async Task ImageJobBacksUpTheDiskPlainAndEncrypted()
+    public async Task ImageJobBacksUpTheDiskPlainEncryptedAndZipped()
     {
         var disk = StandInDisk("platte-image.img");
         int number = await DiskNumber("platte-image.img");
-        foreach (var pw in new[] { null, "Geheim-123" })
+        // Gepackt mit der voreingestellten Prüfung („Image prüfen“)
+        foreach (var (pw, zip) in new (string?, bool)[] { (null, false), ("Geheim-123", false), (null, true) })
         {
-            var job = ServiceTests.LocalJob("Systemplatte" + (pw == null ? "" : " verschlüsselt"), "", ServiceFixture.Temp("Ziel"));
+            var job = ServiceTests.LocalJob("Systemplatte" + (pw == null ? "" : " verschlüsselt") + (zip ? " gepackt" : ""), "", ServiceFixture.Temp("Ziel"));
             job["type"] = "DiskImage";
             job["sources"] = new JsonArray();
-            job["image"] = new JsonObject { ["diskNumber"] = number };
+            job["image"] = new JsonObject { ["diskNumber"] = number, ["zip"] = zip };
             if (pw != null)
             {
                 job["archive"] = new JsonObject { ["encrypt"] = true };
@@ -74,7 +75,7 @@ public class ImageTests(ServiceFixture f)
 
             var image = (await f.Get($"/api/images/{id}")).AsArray().Single()!;
             var path = (string)image["file"]!;
-            Assert.Equal(pw != null, path.EndsWith(".vhdx.biuenc"));
+            Assert.EndsWith(".vhdx" + (zip ? ".zip" : "") + (pw != null ? ".biuenc" : ""), path);
             var info = await f.Get("/api/image/info?path=" + Uri.EscapeDataString(path));
             Assert.Equal(disk.Length, (long)info["info"]!["diskSize"]!);
             Assert.Equal(pw != null, (bool)info["encrypted"]!);

@@ -131,6 +131,59 @@ public class JobTests(ServiceFixture f)
         var dest = Temp("Zurueck");
         await WaitTask(await f.Ok($"/api/restore/{id}/tree", new { key = "Quelle", stamp = "", mode = "folder", folder = dest }));
         SameTree(src, Path.Combine(dest, "Quelle"));
+
+        // Übernehmen liest die Sicherung mit dem Passwort: ein falsches oder fehlendes fügt nichts hinzu
+        async Task<int> Jobs() => (await f.Get("/api/status"))["jobs"]!.AsArray().Count;
+        int before = await Jobs();
+        foreach (var pw in new[] { "FALSCH", "" })
+        {
+            var (st, err) = await f.Post("/api/import", new { target = new { kind = "Local", path = target }, folder = "Verschluesselt", password = pw });
+            Assert.Equal(400, st);
+            Assert.Contains("Passwort", (string?)err?["error"]);
+        }
+        Assert.Equal(before, await Jobs());
+        await f.Ok("/api/import", new { target = new { kind = "Local", path = target }, folder = "Verschluesselt", password = "Kennwort-123" });
+        Assert.Equal(before + 1, await Jobs());
+    }
+
+    [Fact]
+    public async Task WholeSourceFolderRestoresToItsOriginalPlace()
+    {
+        var files = Enumerable.Range(0, 3000).Select(i => ($"Unter/{i % 10}/d{i}.txt", "Inhalt " + i)).Append(("a.txt", "eins")).ToArray();
+        var src = Source(files);
+        var id = await f.SaveJob(LocalJob("Original", src, Temp("Ziel")));
+        Assert.Equal("Success", (string?)(await f.RunAndWait(id))["status"]);
+        Directory.Delete(Path.Combine(src, "Unter"), true);
+        File.WriteAllText(Path.Combine(src, "a.txt"), "geändert");
+
+        // Die Aufgabe zählt die Dateien ab 0, nie „-1 von …“
+        var started = await f.Ok($"/api/restore/{id}/tree", new { key = "Quelle", stamp = "", mode = "overwrite" });
+        bool counted = false;
+        for (int i = 0; i < 3000; i++)
+        {
+            var t = await f.Get($"/api/task/{started["taskId"]}");
+            var detail = (string?)t["detail"] ?? "";
+            Assert.False(detail.StartsWith('-'), detail);
+            counted |= detail.EndsWith(" Dateien");
+            if ((bool)t["done"]!) { Assert.True((bool)t["ok"]!, t.ToJsonString()); break; }
+            await Task.Delay(20);
+        }
+        Assert.True(counted);
+        SameTree(Source(files), src);
+    }
+
+    async Task<JsonNode> Check(string id, bool full)
+    {
+        await f.Ok($"/api/consistency/{id}", new { enabled = true, interval = "weekly", full });
+        await f.Ok($"/api/consistency/{id}/run");
+        JsonNode? check = null;
+        for (int i = 0; i < 150 && check?["status"]?.GetValue<string>() is null or ""; i++)
+        {
+            await Task.Delay(200);
+            var c = await f.Get("/api/consistency");
+            if (c["current"] == null) check = c["jobs"]!.AsArray().First(j => (string?)j!["id"] == id);
+        }
+        return check!;
     }
 
     [Fact]
@@ -140,19 +193,37 @@ public class JobTests(ServiceFixture f)
         var id = await f.SaveJob(LocalJob("Pruefung", Source(("a.txt", "richtig")), target));
         await f.RunAndWait(id);
         Assert.Equal(400, (await f.Post($"/api/consistency/{id}", new { enabled = true, interval = "stündlich", full = true })).status);
-        await f.Ok($"/api/consistency/{id}", new { enabled = true, interval = "weekly", full = true });
         File.WriteAllText(Path.Combine(target, "Pruefung", "Live", "Quelle", "a.txt"), "falsch!");
-
-        await f.Ok($"/api/consistency/{id}/run");
-        JsonNode? check = null;
-        for (int i = 0; i < 150 && check?["status"]?.GetValue<string>() is null or ""; i++)
-        {
-            await Task.Delay(200);
-            var c = await f.Get("/api/consistency");
-            if (c["current"] == null) check = c["jobs"]!.AsArray().First(j => (string?)j!["id"] == id);
-        }
-        Assert.Equal("error", (string?)check!["status"]);
+        var check = await Check(id, full: true);
+        Assert.Equal("error", (string?)check["status"]);
         Assert.Contains("a.txt", check["problems"]!.ToJsonString());
+    }
+
+    [Fact]
+    public async Task QuickCheckReadsChangeArchivesAndFullCopiesAreFound()
+    {
+        // Archiv-Betrieb: die Schnellprüfung liest die Archive der laufenden Kette, auch die Änderungsarchive
+        var src = Source(("a.txt", "eins"));
+        var target = Temp("Ziel");
+        var job = LocalJob("Kette", src, target);
+        job["archive"] = new JsonObject { ["enabled"] = true };
+        var id = await f.SaveJob(job);
+        await f.RunAndWait(id);
+        File.WriteAllText(Path.Combine(src, "a.txt"), "zwei, geändert");
+        await f.RunAndWait(id);
+        var change = Assert.Single(Directory.GetFiles(target, "Aenderung_*", SearchOption.AllDirectories));
+        using (var fs = File.OpenWrite(change)) { fs.Seek(-64, SeekOrigin.End); fs.Write(new byte[64]); }
+        var check = await Check(id, full: false);
+        Assert.Equal("error", (string?)check["status"]);
+        Assert.Contains(Path.GetFileNameWithoutExtension(change), check["problems"]!.ToJsonString());
+
+        // „Jedes Mal komplett“: ein heiles Ziel hat keinen Befund
+        var every = LocalJob("Jedesmal", Source(("b.txt", "x"), ("Unter/c.txt", "y")), Temp("Ziel"));
+        every["mode"] = "FullEachTime";
+        var everyId = await f.SaveJob(every);
+        await f.RunAndWait(everyId);
+        check = await Check(everyId, full: true);
+        Assert.Equal("ok", (string?)check["status"]);
     }
 
     [Fact]

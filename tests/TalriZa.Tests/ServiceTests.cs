@@ -52,7 +52,7 @@ public class ServiceTests(ServiceFixture f)
     }
 
     [Fact]
-    public async Task ScanHonoursExcludesHiddenFilesSizeLimitAndSingleFileSources()
+    public async Task ScanHonoursExcludesHiddenFilesDecoysSizeLimitAndSingleFileSources()
     {
         var src = Source(("a.txt", "a"), ("x.tmp", "t"), (".versteckt", "h"), ("Cache/c.txt", "c"), ("gross.bin", new string('g', 2_000_000)));
         var single = Path.Combine(Source(("Einzeln.cfg", "e")), "Einzeln.cfg");
@@ -62,8 +62,43 @@ public class ServiceTests(ServiceFixture f)
         job["excludes"] = new JsonArray("*.tmp", "Cache");
         job["maxFileSizeGB"] = 0.001;
         Assert.Equal("Success", (string?)(await f.RunAndWait(await f.SaveJob(job)))["status"]);
-        var keys = Manifest.LoadFrom(new LocalStorage(Path.Combine(target, "Auswahl"), "x"))!.Files.Keys.Where(k => !k.Contains("~dalnozo"));
+        var keys = Manifest.LoadFrom(new LocalStorage(Path.Combine(target, "Auswahl"), "x"))!.Files.Keys;
         Assert.Equal(new[] { "Einzeln.cfg/Einzeln.cfg", "Quelle/a.txt" }, keys.Order());
+        // Die Schutzdateien liegen in der Quelle, aber nicht in der Sicherung
+        Assert.NotEmpty(Directory.GetFiles(src, Honeypots.NamePattern));
+        Assert.Empty(Directory.GetFiles(target, Honeypots.NamePattern, SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public async Task AcknowledgedFailureNoLongerTurnsTheTrayRed()
+    {
+        var blocked = Path.Combine(ServiceFixture.Temp("Ziel"), "datei");
+        File.WriteAllText(blocked, "kein Ordner");
+        var job = LocalJob("Fehlschlag", Source(("a.txt", "x")), blocked);
+        job["schedule"] = new JsonObject { ["kind"] = "OnUsbConnect" };
+        Assert.Equal("Error", (string?)(await f.RunAndWait(await f.SaveJob(job)))["status"]);
+        Assert.Equal("error", (string?)(await f.Get("/api/tray/poll"))["level"]);
+        await f.Ok("/api/tray/ack");
+        Assert.NotEqual("error", (string?)(await f.Get("/api/tray/poll"))["level"]);
+    }
+
+    [Fact]
+    public async Task DecoyChangedInTheSourceOfANewJobRaisesTheAlarm()
+    {
+        var src = Source(("a.txt", "x"));
+        var id = await f.SaveJob(LocalJob("Wache", src, ServiceFixture.Temp("Ziel")));
+        try
+        {
+            File.WriteAllText(Directory.GetFiles(src, Honeypots.NamePattern)[0], "verschlüsselt");
+            string? level = null;
+            for (int i = 0; i < 50 && level != "alarm"; i++) { await Task.Delay(200); level = (string?)(await f.Get("/api/tray/poll"))["level"]; }
+            Assert.Equal("alarm", level);
+        }
+        finally
+        {
+            await f.Ok("/api/ransomware/release", new { jobId = id });
+            await f.Http.DeleteAsync($"/api/jobs/{id}");
+        }
     }
 
     [Fact]

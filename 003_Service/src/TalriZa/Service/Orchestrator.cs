@@ -99,6 +99,7 @@ public sealed class Orchestrator
         Runner.Finished += OnFinished;
         Updater = new Updater(TrayConfig) { KeyGenBlock = KeyUpgradeNote };
         Config.Changed += SyncDesktopShortcutsSoon;
+        Config.Changed += RebuildWatchers;
         FillMissingHistory();
         SyncDesktopShortcutsNow();
     }
