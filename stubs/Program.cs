@@ -45,7 +45,7 @@ app.MapPost("/waechter/api.php", async (HttpRequest req) =>
     switch (evt)
     {
         case "mail":
-            var to = rec.Keys.Where(k => k.Length > 0).ToArray();
+            var to = rec.Where(x => x.Key.Length > 0 && x.Value).Select(x => x.Key).ToArray();   // nur bestätigte Empfänger
             ans["sent"] = to.Length; ans["to"] = new JsonArray(to.Select(t => (JsonNode?)t).ToArray());
             break;
         case "mail_code": mailCodes[pc + "|" + S(b["email"])] = Code(); rec.TryAdd(S(b["email"]), false); break;

@@ -34,6 +34,7 @@ internal sealed partial class Endpoints
     {
         var r = await orch.Watchdog.AccountLoginAsync(dto.Username ?? "", dto.Password ?? "");
         if (!r.Ok) return Results.BadRequest(new { error = r.Error, network = r.NetworkProblem });
+        orch.Config.Update(c => c.Settings.Watchdog.Accounts = orch.Watchdog.Accounts);
         return Results.Text(r.Body?.ToJsonString() ?? "{}", "application/json");
     }
 

@@ -99,6 +99,11 @@ public class ServerTests(ServiceFixture f)
         var pc = await PcId();
         var login = await f.Ok("/api/web/login", new { username = user, password = "pw-123456" });
         Assert.Contains(login["pcs"]!.AsArray(), p => (string?)p!["pcId"] == pc);
+        // Ein Konto, das ein anderer PC angelegt hat: die Anmeldung hier behält es in den Einstellungen.
+        var other = "otto" + Guid.NewGuid().ToString("N")[..6];
+        await f.StubHttp.PostAsJsonAsync("/waechter/api.php", new { pcId = "anderer-pc", @event = "account", account = new { mode = "create", username = other, password = "pw-123456", email = "" } });
+        await f.Ok("/api/web/login", new { username = other, password = "pw-123456" });
+        Assert.Contains((await f.Get("/api/config"))["settings"]!["watchdog"]!["accounts"]!.AsArray(), a => (string?)a == other);
         var restored = await f.Ok("/api/web/restore", new { username = user, password = "pw-123456", sourcePc = pc, replace = false });
         Assert.True(restored["jobs"]!.GetValue<int>() > 0);
         Assert.Contains((await f.Get("/api/config"))["jobs"]!.AsArray(), j => (string?)j!["name"] == "Konto");

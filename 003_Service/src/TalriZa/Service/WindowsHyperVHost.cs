@@ -55,13 +55,14 @@ public sealed class WindowsHyperVHost : IHyperVHost
 
     public string ImportVm(string folder, HyperVManifest manifest, string newName, Action<string> log, CancellationToken ct)
     {
-        string Find(string file) => Directory.EnumerateFiles(folder, file, SearchOption.AllDirectories).FirstOrDefault()
-            ?? throw new BackupException("HYPERV", $"Die Platte „{file}“ fehlt in {folder}.", "Die Wiederherstellung vollständig durchlaufen lassen und erneut versuchen.");
+        // Jede Platte liegt im Ordner ihres Quellennamens, Eltern in „<Quelle> Eltern <k>“ (wie HyperVRestore sie zurückschreibt)
+        string Find(string source, string file) => Path.Combine(folder, source, file) is var p && File.Exists(p) ? p
+            : throw new BackupException("HYPERV", $"Die Platte „{file}“ fehlt in {Path.Combine(folder, source)}.", "Die Wiederherstellung vollständig durchlaufen lassen und erneut versuchen.");
         var s = new StringBuilder($"$vm = New-VM -Name {PsString(newName)} -Generation {manifest.Generation} -MemoryStartupBytes {(manifest.MemoryStartup > 0 ? manifest.MemoryStartup : 2L << 30)} -NoVHD -Path {PsString(folder)}\n");
         s.Append($"Set-VMProcessor -VM $vm -Count {Math.Max(1, manifest.Cpus)}\n");
         foreach (var d in manifest.Disks)
         {
-            var chain = new[] { d.File }.Concat(d.Parents).Select(Find).ToList();
+            var chain = d.Parents.Select((f, k) => Find($"{d.Source} Eltern {k + 1}", f)).Prepend(Find(d.Source, d.File)).ToList();
             // Differenz-Platten auf die zurückgeschriebenen Eltern zeigen lassen
             for (int i = 0; i + 1 < chain.Count; i++) s.Append($"Set-VHD -Path {PsString(chain[i])} -ParentPath {PsString(chain[i + 1])}\n");
             if (d.ControllerType == "SCSI") s.Append($"while (@(Get-VMScsiController -VM $vm).Count -le {d.ControllerNumber}) {{ Add-VMScsiController -VM $vm }}\n");
