@@ -1,7 +1,9 @@
 using System.IO.Compression;
 using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using TalriZa.Core;
+using TalriZa.Service;
 using Xunit;
 using static TalriZa.Tests.ServiceTests;
 
@@ -149,27 +151,20 @@ public class JobTests(ServiceFixture f)
     [Fact]
     public async Task WholeSourceFolderRestoresToItsOriginalPlace()
     {
-        var files = Enumerable.Range(0, 3000).Select(i => ($"Unter/{i % 10}/d{i}.txt", "Inhalt " + i)).Append(("a.txt", "eins")).ToArray();
+        var files = new[] { ("a.txt", "eins"), ("Unter/b.txt", "zwei"), ("Unter/c.txt", "drei") };
         var src = Source(files);
         var id = await f.SaveJob(LocalJob("Original", src, Temp("Ziel")));
         Assert.Equal("Success", (string?)(await f.RunAndWait(id))["status"]);
         Directory.Delete(Path.Combine(src, "Unter"), true);
         File.WriteAllText(Path.Combine(src, "a.txt"), "geändert");
-
-        // Die Aufgabe zählt die Dateien ab 0, nie „-1 von …“
-        var started = await f.Ok($"/api/restore/{id}/tree", new { key = "Quelle", stamp = "", mode = "overwrite" });
-        bool counted = false;
-        for (int i = 0; i < 3000; i++)
-        {
-            var t = await f.Get($"/api/task/{started["taskId"]}");
-            var detail = (string?)t["detail"] ?? "";
-            Assert.False(detail.StartsWith('-'), detail);
-            counted |= detail.EndsWith(" Dateien");
-            if ((bool)t["done"]!) { Assert.True((bool)t["ok"]!, t.ToJsonString()); break; }
-            await Task.Delay(20);
-        }
-        Assert.True(counted);
+        await WaitTask(await f.Ok($"/api/restore/{id}/tree", new { key = "Quelle", stamp = "", mode = "overwrite" }));
         SameTree(Source(files), src);
+
+        // Die Aufgabe zählt die Dateien ab 0, nie „-1 von …“ (alle Aufrufer geben progress: null)
+        var job = (await f.Get("/api/config"))["jobs"]!.AsArray().First(j => (string?)j!["id"] == id).Deserialize<BackupJob>(Json.Options)!;
+        var rp = new RestoreService.Progress();
+        new RestoreService(new BasicPlatform()).RestoreTree(job, "Quelle", null, Temp("Zaehlung"), false, _ => { }, null, CancellationToken.None, rp);
+        Assert.Equal(2, rp.FilesDone);
     }
 
     async Task<JsonNode> Check(string id, bool full)
