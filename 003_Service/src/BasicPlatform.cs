@@ -151,15 +151,23 @@ public sealed class BasicPlatform : IPlatform
 
     // Rechnerweit wie HKLM unter Windows, nicht im (verschiebbaren) Datenordner; ohne Schreibrecht
     // dort (Start ohne root) im Anwendungsdaten-Ordner des Benutzers.
+    private const string MachineMarkers = "/var/lib/dalnozo-backup";
     private static readonly Lazy<string> MarkerDir = new(() =>
     {
-        const string machine = "/var/lib/dalnozo-backup";
+        const string machine = MachineMarkers;
         try { Directory.CreateDirectory(machine); File.Create(Path.Combine(machine, ".probe"), 1, FileOptions.DeleteOnClose).Dispose(); return machine; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "dalnozo-backup"); }
     });
-    private static string MarkerFile(string name) => Path.Combine(MarkerDir.Value, "merker-" + name + ".txt");
-    public string? ReadMarker(string name) => File.Exists(MarkerFile(name)) ? File.ReadAllText(MarkerFile(name)) : null;
+    private static string MarkerFile(string name, string? dir = null) => Path.Combine(dir ?? MarkerDir.Value, "merker-" + name + ".txt");
+
+    /// <summary>Schreibt der Dienst in den Ordner des Benutzers, zählen die lesbaren Merker des Rechners mit („|"-getrennt).</summary>
+    public string? ReadMarker(string name)
+    {
+        var found = new[] { MarkerFile(name), MarkerFile(name, MachineMarkers) }.Distinct().Where(File.Exists)
+            .Select(f => { try { return File.ReadAllText(f); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return ""; } }).ToList();
+        return found.Count == 0 ? null : string.Join("|", found);
+    }
 
     public void WriteMarker(string name, string value)
     {

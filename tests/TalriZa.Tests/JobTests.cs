@@ -144,6 +144,7 @@ public class JobTests(ServiceFixture f)
             Assert.Contains("Passwort", (string?)err?["error"]);
         }
         Assert.Equal(before, await Jobs());
+        Assert.Empty(Directory.GetFiles(Path.Combine(f.Data, "temp"), "import-*"));
         await f.Ok("/api/import", new { target = new { kind = "Local", path = target }, folder = "Verschluesselt", password = "Kennwort-123" });
         Assert.Equal(before + 1, await Jobs());
     }

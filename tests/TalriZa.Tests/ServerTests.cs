@@ -48,7 +48,8 @@ public class ServerTests(ServiceFixture f)
         (string, string)[] files = [("a.txt", "Hallo SFTP"), ("Unter/b.txt", "Speicher")];
         var src = ServiceTests.Source(files);
         var job = ServiceTests.LocalJob("Speicher", src, "");
-        job["target"] = new JsonObject { ["kind"] = "DalnozoStorage", ["storageId"] = alloc, ["subFolder"] = "t-" + Guid.NewGuid().ToString("N")[..8] };
+        var pc = "t-" + Guid.NewGuid().ToString("N")[..8];
+        job["target"] = new JsonObject { ["kind"] = "DalnozoStorage", ["storageId"] = alloc, ["subFolder"] = pc };
         job["secrets"] = new JsonObject { ["archivePassword"] = "geheim-123" };
         var id = await f.SaveJob(job);
         Assert.Contains("bezahlt", (string?)(await f.RunAndWait(id))["reason"]);
@@ -60,6 +61,10 @@ public class ServerTests(ServiceFixture f)
         var run = await f.RunAndWait(id);
         Assert.Equal("Success", (string?)run["status"]);
         await RestoreAndCompare(id, src, files);
+        // Übernehmen mit falschem Passwort: abgelehnt, und von der Probe bleibt nichts liegen
+        var (st, _) = await f.Post("/api/dalnozo-storage/adopt", new { allocId = alloc, pcFolder = pc, jobFolder = "Speicher", password = "FALSCH" });
+        Assert.Equal(400, st);
+        Assert.Empty(Directory.GetFiles(Path.Combine(f.Data, "temp"), "import-*"));
     }
 
     [Fact]

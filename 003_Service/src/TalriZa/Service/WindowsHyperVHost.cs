@@ -55,9 +55,11 @@ public sealed class WindowsHyperVHost : IHyperVHost
 
     public string ImportVm(string folder, HyperVManifest manifest, string newName, Action<string> log, CancellationToken ct)
     {
-        // Jede Platte liegt im Ordner ihres Quellennamens, Eltern in „<Quelle> Eltern <k>“ (wie HyperVRestore sie zurückschreibt)
+        // Jede Platte liegt im Ordner ihres Quellennamens, Eltern in „<Quelle> Eltern <k>“ (wie HyperVRestore sie zurückschreibt);
+        // ein gemeinsamer Elternteil liegt nur unter einer Platte und wird im ganzen Ordner gesucht
         string Find(string source, string file) => Path.Combine(folder, source, file) is var p && File.Exists(p) ? p
-            : throw new BackupException("HYPERV", $"Die Platte „{file}“ fehlt in {Path.Combine(folder, source)}.", "Die Wiederherstellung vollständig durchlaufen lassen und erneut versuchen.");
+            : Directory.EnumerateFiles(folder, file, SearchOption.AllDirectories).FirstOrDefault()
+            ?? throw new BackupException("HYPERV", $"Die Platte „{file}“ fehlt in {folder}.", "Die Wiederherstellung vollständig durchlaufen lassen und erneut versuchen.");
         var s = new StringBuilder($"$vm = New-VM -Name {PsString(newName)} -Generation {manifest.Generation} -MemoryStartupBytes {(manifest.MemoryStartup > 0 ? manifest.MemoryStartup : 2L << 30)} -NoVHD -Path {PsString(folder)}\n");
         s.Append($"Set-VMProcessor -VM $vm -Count {Math.Max(1, manifest.Cpus)}\n");
         foreach (var d in manifest.Disks)
