@@ -1126,11 +1126,13 @@ public sealed class BackupEngine
             if (OperatingSystem.IsWindows()) { psi.ArgumentList.Add("/c"); psi.ArgumentList.Add(cmd); }
             else { psi.ArgumentList.Add("-c"); psi.ArgumentList.Add(cmd); }
             using var p = Process.Start(psi)!;
-            // Output is read to the end before waiting. That avoids a deadlock on full pipes, but
-            // it also means the wait only begins after the process has closed its output.
-            string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            // Both streams are read at the same time while waiting, so neither pipe fills up and
+            // the time limit counts from the start.
+            var stdout = p.StandardOutput.ReadToEndAsync();
+            var stderr = p.StandardError.ReadToEndAsync();
             // The time limit is 30 minutes; on timeout the whole process tree is killed.
             if (!p.WaitForExit(1800_000)) { p.Kill(true); warnings.Add($"Befehl {when} hat zu lange gedauert und wurde beendet."); return; }
+            string output = stdout.Result + stderr.Result;
             log($"Befehl {when} beendet (Code {p.ExitCode}). {output.Trim()}");
             if (p.ExitCode != 0) warnings.Add($"Befehl {when} meldete Fehlercode {p.ExitCode}.");
         }

@@ -11,6 +11,8 @@ public sealed class ConcatReadStream : Stream
 
     public override int Read(byte[] buffer, int offset, int count)
     {
+        // A read of zero bytes asks for nothing and must not count a source as exhausted.
+        if (count == 0) return 0;
         while (true)
         {
             // Each factory runs only when its turn comes, so only one source is open at a time.

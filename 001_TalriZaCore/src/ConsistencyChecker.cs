@@ -151,7 +151,7 @@ public static class ConsistencyChecker
     private static ConsistencyResult Archives(Manifest m, IStorage storage, string? password, bool full,
         string cursor, Progress? progress, CancellationToken ct)
     {
-        var r = new ConsistencyResult { Kind = "archives" };
+        var r = new ConsistencyResult { Kind = "archives", Cursor = cursor };
         var list = m.Archives.OrderBy(a => a.Name, StringComparer.Ordinal).ToList();
         r.Total = list.Count;
         // ohne Vollständigkeitsprüfung nur die Archive ab dem letzten Vollarchiv (zeitlich)
@@ -162,8 +162,8 @@ public static class ConsistencyChecker
         foreach (var a in list)
         {
             if (cursor.Length > 0 && string.CompareOrdinal(a.Name, cursor) <= 0) { r.Checked++; continue; }
-            // Cancellation here returns the cursor of the last finished archive, which is where a
-            // resume should start.
+            // Cancellation here returns the cursor of the last finished archive (or the incoming
+            // one), which is where a resume should start.
             if (ct.IsCancellationRequested) return r;
 
             progress?.Invoke($"Archiv {r.Checked + 1} von {r.Total} wird geprüft", r.Checked, r.Total);
@@ -241,7 +241,7 @@ public static class ConsistencyChecker
     private static ConsistencyResult Images(IStorage storage, string? password, bool full,
         string cursor, Progress? progress, CancellationToken ct)
     {
-        var r = new ConsistencyResult { Kind = "images" };
+        var r = new ConsistencyResult { Kind = "images", Cursor = cursor };
         // Only names JobRunner treats as images count; companion files in the same folder are left
         // out.
         var imgs = storage.ListFiles("Images")

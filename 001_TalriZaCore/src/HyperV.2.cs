@@ -77,91 +77,97 @@ public static class HyperV
         job.Sources = new();
         job.SourceLabels = new();
         var checkpointed = new List<string>();
-        for (int i = 0; i < job.HyperV.VmIds.Count; i++)
+        // A later step that fails (a manifest, the next checkpoint) must not leave the
+        // checkpoints made so far in Hyper-V.
+        try
         {
-            var id = job.HyperV.VmIds[i];
-            // Matching by ID first and then by name keeps a VM whose ID changed after it was
-            // re-imported under the same name.
-            var vm = all.FirstOrDefault(v => v.Id.Equals(id, StringComparison.OrdinalIgnoreCase))
-                     ?? all.FirstOrDefault(v => i < job.HyperV.VmNames.Count
-                         && v.Name.Equals(job.HyperV.VmNames[i], StringComparison.OrdinalIgnoreCase));
-            if (vm is null)
+            for (int i = 0; i < job.HyperV.VmIds.Count; i++)
             {
-                warn($"Die virtuelle Maschine „{(i < job.HyperV.VmNames.Count ? job.HyperV.VmNames[i] : id)}“ wurde nicht gefunden (gelöscht oder umbenannt?) – übersprungen.");
-                continue;
-            }
-            if (vm.Checkpoints > 0)
-                warn($"„{vm.Name}“ hat {vm.Checkpoints} eigene Prüfpunkt(e). Gesichert werden alle Prüfpunkt-Dateien; zum Wiederherstellen als neue VM bitte die Prüfpunkte vorher in Hyper-V zusammenführen (löschen).");
-            bool consistent = false;
-            // A stopped VM is consistent on disk; a running VM without the option, or with a
-            // failed checkpoint, is only crash-consistent.
-            if (vm.Running && job.HyperV.Consistent)
-            {
-                var res = Host.CreateCheckpoint(vm.Id);
-                if (res == "PRODUKTION")
+                var id = job.HyperV.VmIds[i];
+                // Matching by ID first and then by name keeps a VM whose ID changed after it was
+                // re-imported under the same name.
+                var vm = all.FirstOrDefault(v => v.Id.Equals(id, StringComparison.OrdinalIgnoreCase))
+                         ?? all.FirstOrDefault(v => i < job.HyperV.VmNames.Count
+                             && v.Name.Equals(job.HyperV.VmNames[i], StringComparison.OrdinalIgnoreCase));
+                if (vm is null)
+                {
+                    warn($"Die virtuelle Maschine „{(i < job.HyperV.VmNames.Count ? job.HyperV.VmNames[i] : id)}“ wurde nicht gefunden (gelöscht oder umbenannt?) – übersprungen.");
+                    continue;
+                }
+                if (vm.Checkpoints > 0)
+                    warn($"„{vm.Name}“ hat {vm.Checkpoints} eigene Prüfpunkt(e). Gesichert werden alle Prüfpunkt-Dateien; zum Wiederherstellen als neue VM bitte die Prüfpunkte vorher in Hyper-V zusammenführen (löschen).");
+                bool consistent = false;
+                // A stopped VM is consistent on disk; a running VM without the option, or with a
+                // failed checkpoint, is only crash-consistent.
+                if (vm.Running && job.HyperV.Consistent)
+                {
+                    var res = Host.CreateCheckpoint(vm.Id);
+                    if (res == "PRODUKTION")
+                    {
+                        consistent = true;
+                        // Only VMs with a checkpoint created here are returned, so FinishRun removes
+                        // no checkpoints it did not make.
+                        checkpointed.Add(vm.Id);
+                        log($"„{vm.Name}“: Produktions-Prüfpunkt erstellt – Windows in der VM hat alles sauber weggeschrieben.");
+                    }
+                    else
+                    {
+                        warn($"„{vm.Name}“: Kein Produktions-Prüfpunkt möglich ({res}). Gesichert wird trotzdem – aber nur „absturzsicher“, als wäre der VM der Strom weggenommen worden. Abhilfe: in der VM die Hyper-V-Integrationsdienste („Sicherung“) einschalten.");
+                    }
+                }
+                else if (!vm.Running)
                 {
                     consistent = true;
-                    // Only VMs with a checkpoint created here are returned, so FinishRun removes
-                    // no checkpoints it did not make.
-                    checkpointed.Add(vm.Id);
-                    log($"„{vm.Name}“: Produktions-Prüfpunkt erstellt – Windows in der VM hat alles sauber weggeschrieben.");
+                    log($"„{vm.Name}“ ist ausgeschaltet – wird direkt gesichert.");
                 }
-                else
+                // Beschreibungs-Datei
+                var manifest = new HyperVManifest
                 {
-                    warn($"„{vm.Name}“: Kein Produktions-Prüfpunkt möglich ({res}). Gesichert wird trotzdem – aber nur „absturzsicher“, als wäre der VM der Strom weggenommen worden. Abhilfe: in der VM die Hyper-V-Integrationsdienste („Sicherung“) einschalten.");
+                    Name = vm.Name, Id = vm.Id, Generation = vm.Generation, MemoryStartup = vm.MemoryStartup,
+                    Cpus = vm.Cpus, Version = vm.Version, Switch = vm.Switch,
+                    // Gerät, auf dem diese VM läuft
+                    Machine = platform.MachineName, Consistent = consistent,
+                };
+                int n = 0;
+                foreach (var d in vm.Disks)
+                {
+                    n++;
+                    var label = DiskLabel(vm.Name, n);
+                    // Without a known chain, the disk path alone is backed up as a base disk.
+                    var chain = d.Chain.Count > 0 ? d.Chain : new List<string> { d.Path };
+                    for (int k = 0; k < chain.Count; k++)
+                    {
+                        // The disk itself gets the plain label; parents are numbered upward from 1,
+                        // matching the order of Parents in the manifest.
+                        var l = k == 0 ? label : $"{label} Eltern {k}";
+                        job.Sources.Add(chain[k]);
+                        job.SourceLabels[chain[k]] = l;
+                    }
+                    manifest.Disks.Add(new HyperVManifest.ManifestDisk
+                    {
+                        ControllerType = d.ControllerType, ControllerNumber = d.ControllerNumber,
+                        ControllerLocation = d.ControllerLocation, Source = Safe(label),
+                        File = Path.GetFileName(chain[0]),
+                        Parents = chain.Skip(1).Select(Path.GetFileName).Select(x => x!).ToList(),
+                    });
                 }
-            }
-            else if (!vm.Running)
-            {
-                consistent = true;
-                log($"„{vm.Name}“ ist ausgeschaltet – wird direkt gesichert.");
-            }
-            // Beschreibungs-Datei
-            var manifest = new HyperVManifest
-            {
-                Name = vm.Name, Id = vm.Id, Generation = vm.Generation, MemoryStartup = vm.MemoryStartup,
-                Cpus = vm.Cpus, Version = vm.Version, Switch = vm.Switch,
-                // Gerät, auf dem diese VM läuft
-                Machine = platform.MachineName, Consistent = consistent,
-            };
-            int n = 0;
-            foreach (var d in vm.Disks)
-            {
-                n++;
-                var label = DiskLabel(vm.Name, n);
-                // Without a known chain, the disk path alone is backed up as a base disk.
-                var chain = d.Chain.Count > 0 ? d.Chain : new List<string> { d.Path };
-                for (int k = 0; k < chain.Count; k++)
+                // Konfigurationsdateien (kein Festplatten-Bild)
+                foreach (var cfg in vm.ConfigFiles)
                 {
-                    // The disk itself gets the plain label; parents are numbered upward from 1,
-                    // matching the order of Parents in the manifest.
-                    var l = k == 0 ? label : $"{label} Eltern {k}";
-                    job.Sources.Add(chain[k]);
-                    job.SourceLabels[chain[k]] = l;
+                    job.Sources.Add(cfg);
+                    job.SourceLabels[cfg] = ConfigLabel(vm.Name, Path.GetExtension(cfg));
                 }
-                manifest.Disks.Add(new HyperVManifest.ManifestDisk
-                {
-                    ControllerType = d.ControllerType, ControllerNumber = d.ControllerNumber,
-                    ControllerLocation = d.ControllerLocation, Source = Safe(label),
-                    File = Path.GetFileName(chain[0]),
-                    Parents = chain.Skip(1).Select(Path.GetFileName).Select(x => x!).ToList(),
-                });
+                var manifestDir = Path.Combine(stage, TargetResolver.Safe(vm.Name));
+                Directory.CreateDirectory(manifestDir);
+                Json.WriteAtomic(Path.Combine(manifestDir, InfoFile), manifest);
+                // The stage directory is added as its own source so the description ends up in the
+                // backup next to the disks.
+                job.Sources.Add(manifestDir);
+                job.SourceLabels[manifestDir] = InfoLabel(vm.Name);
+                log($"„{vm.Name}“: {vm.Disks.Count} Platte(n), {Format.Bytes(vm.SizeBytes)}.");
             }
-            // Konfigurationsdateien (kein Festplatten-Bild)
-            foreach (var cfg in vm.ConfigFiles)
-            {
-                job.Sources.Add(cfg);
-                job.SourceLabels[cfg] = ConfigLabel(vm.Name, Path.GetExtension(cfg));
-            }
-            var manifestDir = Path.Combine(stage, TargetResolver.Safe(vm.Name));
-            Directory.CreateDirectory(manifestDir);
-            Json.WriteAtomic(Path.Combine(manifestDir, InfoFile), manifest);
-            // The stage directory is added as its own source so the description ends up in the
-            // backup next to the disks.
-            job.Sources.Add(manifestDir);
-            job.SourceLabels[manifestDir] = InfoLabel(vm.Name);
-            log($"„{vm.Name}“: {vm.Disks.Count} Platte(n), {Format.Bytes(vm.SizeBytes)}.");
         }
+        catch { FinishRun(checkpointed, log); throw; }
         // Empty only if no selected VM was found, since every VM found adds at least its manifest
         // folder.
         if (job.Sources.Count == 0)

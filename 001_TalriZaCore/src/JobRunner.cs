@@ -53,8 +53,8 @@ public sealed class JobRunner
         // Nach einer Freigabe läuft dieser eine Lauf ohne Ransomware-Prüfung
         if (_state.Get(job.Id).SkipDetectionOnce)
         {
-            // This writes into the shared settings object from the config store, so detection
-            // stays off for whatever else reads those settings afterwards, not only for this run.
+            // cfg is this run's own copy (ConfigStore.Current hands out a deep copy), so detection
+            // stays off for this run only.
             settings.Ransomware.DetectionEnabled = false;
             // The flag is cleared before the run starts, so a run that fails or is cancelled still
             // uses up the one-time release.
@@ -83,8 +83,7 @@ public sealed class JobRunner
         // failed run.
         if (job.HyperV.Enabled && job.Type == JobType.Files)
         {
-            // This also writes into the shared settings object, so it outlasts this run in the
-            // same way.
+            // Also on this run's own copy of the settings only.
             settings.Ransomware.DetectionEnabled = false; // Sicherungs-Dateien sehen ungewohnt aus
             try
             {
@@ -95,11 +94,18 @@ public sealed class JobRunner
         }
 
         // BeforeFiles is skipped once Hyper-V preparation has failed, because the run will stop
-        // anyway. Its own errors are only logged, but cancellation is passed on.
+        // anyway. Its own errors are only logged; a cancellation releases the snapshots made so
+        // far and ends the run below like a preparation error, so it is still recorded.
         if (BeforeFiles != null && job.Type == JobType.Files && hyperVError == null)
         {
             try { await BeforeFiles(job, l => rec.Lines.Add($"{DateTime.Now:HH:mm:ss} {l}"), w => { hvWarnings.Add(w); rec.Lines.Add($"{DateTime.Now:HH:mm:ss} WARNUNG {w}"); }, ct); }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (OperationCanceledException ex)
+            {
+                if (hyperVSnapshots != null) HyperV.FinishRun(hyperVSnapshots, l => rec.Lines.Add($"{DateTime.Now:HH:mm:ss} {l}"));
+                hyperVSnapshots = null;
+                hyperVError = ex;
+            }
+            catch (Exception ex)
             { rec.Lines.Add($"{DateTime.Now:HH:mm:ss} Vorbereitung: {ex.Message}"); }
         }
 

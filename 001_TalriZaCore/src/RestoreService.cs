@@ -306,6 +306,8 @@ public sealed class RestoreService(IPlatform platform)
             var extS = Path.GetExtension(destination);
             var when = v != null ? v.Stamp : e.Stamp.Length > 0 ? e.Stamp : DateTime.Now.ToString("yyyy-MM-dd_HHmmss");
             destination = Path.Combine(dir, $"{nameS} (Stand {when}){extS}");
+            // Derselbe Stand schon einmal hierher geholt: freien Namen mit Zähler wählen.
+            for (int i = 2; File.Exists(destination); i++) destination = Path.Combine(dir, $"{nameS} (Stand {when}) ({i}){extS}");
         }
         Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
         var mtime = v?.MtimeUtc ?? e.MtimeUtc;
@@ -356,12 +358,17 @@ public sealed class RestoreService(IPlatform platform)
     {
         // Writing to a side file first means an aborted copy never replaces a good existing file
         // at the destination.
+        // A copy that fails or is cancelled leaves no side file behind.
         var tmp = destination + ".dalnozo-restore";
-        using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write))
-            write(fs);
-        if (File.Exists(destination))
-            File.SetAttributes(destination, FileAttributes.Normal); // z.B. Schreibschutz aus alter Fassung
-        File.Move(tmp, destination, overwrite);
+        try
+        {
+            using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write))
+                write(fs);
+            if (File.Exists(destination))
+                File.SetAttributes(destination, FileAttributes.Normal); // z.B. Schreibschutz aus alter Fassung
+            File.Move(tmp, destination, overwrite);
+        }
+        catch { try { File.Delete(tmp); } catch { } throw; }
     }
 
     /// <summary>Lädt ein Tagesarchiv (ggf. mehrteilig und entschlüsselt) auf eine lokale Temp-Kopie – pro Vorgang höchstens einmal.</summary>

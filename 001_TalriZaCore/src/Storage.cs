@@ -252,6 +252,8 @@ public sealed class FtpStorage : IStorage, IDisposable
             return (unixParts[^1], line[0] == 'd');
         }
         var parts = line.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
+        // A Unix listing may begin with a summary line ("total 12"); it names no entry.
+        if (parts is ["total", var blocks] && long.TryParse(blocks, out _)) return ("", false);
         // DOS shape splits into date, time, size-or-<DIR> and name; the name keeps its spaces.
         if (parts.Length == 4) return (parts[3], parts[2].Equals("<DIR>", StringComparison.OrdinalIgnoreCase));
         // A line matching neither shape is taken whole as a file name.
@@ -303,7 +305,7 @@ public static class DiskSpace
                 // "free for user" honours the user's quota.
                 return GetDiskFreeSpaceExW(dir.EndsWith('\\') ? dir : dir + "\\", out var free, out _, out _) ? (long)free : null;
             }
-            var root = Path.GetPathRoot(full);
+            var root = MountRoot(full);
             return string.IsNullOrEmpty(root) ? null : new DriveInfo(root).AvailableFreeSpace;
         }
         catch { return null; }
@@ -325,13 +327,17 @@ public static class DiskSpace
                 return GetDiskFreeSpaceExW(dir.EndsWith('\\') ? dir : dir + "\\", out var avail, out var total, out _) && total > 0
                     ? ((long)total, (long)avail) : null;
             }
-            var root = Path.GetPathRoot(full);
+            var root = MountRoot(full);
             if (string.IsNullOrEmpty(root)) return null;
             var di = new DriveInfo(root);
             return di.TotalSize > 0 ? (di.TotalSize, di.AvailableFreeSpace) : null;
         }
         catch { return null; }
     }
+
+    /// <summary>Outside Windows: the mount point that holds the path (the longest one that is a prefix of it).</summary>
+    static string? MountRoot(string full) => DriveInfo.GetDrives().Select(d => d.Name)
+        .Where(n => full == n || full.StartsWith(n.TrimEnd('/') + "/", StringComparison.Ordinal)).MaxBy(n => n.Length);
 
     public static string Label(string path)
     {

@@ -46,157 +46,163 @@ public sealed class VhdxReader : IDisposable
         _fs = ImageFile.OpenLogical(path, password, out _owner);
         Zipped = _owner != null;
 
-        // The first eight bytes must spell the ASCII signature before any header, region table or
-        // metadata is trusted.
-        byte[] h = Read(0, 8);
-        if (System.Text.Encoding.ASCII.GetString(h) != "vhdxfile")
-            throw new BackupException("VHDX-FORMAT", "Die Datei ist kein VHDX-Festplatten-Image.",
-                "Eine .vhdx-Datei von DALNOZO-Backup auswählen.");
-
-        // Kopf: zwei Exemplare (64 KB und 128 KB), nimm das gültige mit der höheren SequenceNumber.
-        // Ist ein Exemplar beschädigt, das andere nehmen, statt das Image abzulehnen.
-        byte[]? bestHeader = null; ulong bestSeq = 0;
-        // The two header copies sit at 64 KB and 128 KB; either may be torn, so each is checked on
-        // its own and the higher sequence number wins.
-        foreach (long offset in new long[] { 65536, 131072 })
+        // Everything after opening runs under one guard, so a file that is rejected or damaged
+        // leaves no stream open.
+        try
         {
-            byte[] hb = Read(offset, 4096);
-            if (System.Text.Encoding.ASCII.GetString(hb, 0, 4) != "head") continue;
-            uint crc = BinaryPrimitives.ReadUInt32LittleEndian(hb.AsSpan(4));
-            // The checksum is computed with its own four bytes zeroed, so a copy is cleared there
-            // rather than hashing the buffer as read.
-            byte[] tmp = (byte[])hb.Clone();
-            Array.Clear(tmp, 4, 4);
-            if (Crc32C.Compute(tmp) != crc) continue;
-            ulong seq = BinaryPrimitives.ReadUInt64LittleEndian(hb.AsSpan(8));
-            // A copy that fails the signature or checksum is skipped, so one damaged header still
-            // leaves the image readable.
-            if (bestHeader == null || seq > bestSeq) { bestHeader = hb; bestSeq = seq; }
-        }
-        if (bestHeader == null)
-            throw new BackupException("VHDX-DEFEKT", "Der Kopf der VHDX-Datei ist beschädigt.",
-                "Eine andere Image-Datei verwenden.");
+            // The first eight bytes must spell the ASCII signature before any header, region table or
+            // metadata is trusted.
+            byte[] h = Read(0, 8);
+            if (System.Text.Encoding.ASCII.GetString(h) != "vhdxfile")
+                throw new BackupException("VHDX-FORMAT", "Die Datei ist kein VHDX-Festplatten-Image.",
+                    "Eine .vhdx-Datei von DALNOZO-Backup auswählen.");
 
-        // This GUID identifies the image state; a differencing child stores it and it is compared
-        // against the parent below.
-        DataWriteGuid = new Guid(bestHeader.AsSpan(32, 16));
-        // LogGuid == 0 (alle Bytes) nötig für ein konsistentes Image
-        if (!bestHeader.AsSpan(48, 16).ToArray().All(b => b == 0))
-            throw new BackupException("VHDX-LOG", "Das Image wurde zuletzt nicht sauber geschlossen (z. B. aus einer laufenden virtuellen Maschine).",
-                "Die virtuelle Maschine ordentlich herunterfahren oder eine unveränderte Kopie des Images verwenden.");
-
-        // Region-Tabelle an 192 KB, Backup bei 256 KB
-        byte[] rt = Read(3 * 64 * 1024, 64 * 1024);
-        // If the primary region table at 192 KB lacks its signature, the copy at 256 KB is read
-        // instead without further checks.
-        if (System.Text.Encoding.ASCII.GetString(rt, 0, 4) != "regi")
-            rt = Read(4 * 64 * 1024, 64 * 1024);
-        uint cntRaw = BinaryPrimitives.ReadUInt32LittleEndian(rt.AsSpan(8));
-        // Each entry is 32 bytes after a 16-byte header, so the count may not exceed what fits in
-        // 64 KB, which keeps the loop inside the buffer.
-        Check(cntRaw <= (uint)((rt.Length - 16) / 32));
-        int cnt = (int)cntRaw;
-        long fileLen = _fs.Length;
-        long batOff = 0, metaOff = 0; int batLen = 0, metaLen = 0;
-        for (int i = 0; i < cnt; i++)
-        {
-            int o = 16 + i * 32;
-            var guid = new Guid(rt.AsSpan(o, 16));
-            ulong offRaw = BinaryPrimitives.ReadUInt64LittleEndian(rt.AsSpan(o + 16));
-            uint len = BinaryPrimitives.ReadUInt32LittleEndian(rt.AsSpan(o + 24));
-            // Only the BAT and metadata regions are bounds-checked; the subtraction form avoids
-            // overflow when offset plus length would exceed ulong.
-            if (guid == MetaGuidBat || guid == MetaGuidMetadata)
-                Check(len <= int.MaxValue && offRaw <= (ulong)fileLen && len <= (ulong)fileLen - offRaw);
-            long off = (long)offRaw;
-            if (guid == MetaGuidBat) { batOff = off; batLen = (int)len; }
-            if (guid == MetaGuidMetadata) { metaOff = off; metaLen = (int)len; }
-        }
-
-        // The metadata header alone is 32 bytes, so anything shorter, including a missing metadata
-        // region, is rejected.
-        Check(metaLen >= 32);
-        byte[] md = Read(metaOff, metaLen);
-        int entries = BinaryPrimitives.ReadUInt16LittleEndian(md.AsSpan(10));
-        Check(32L + entries * 32L <= md.Length);
-        long diskSize = 0; int blockSize = 0, sectorSize = 512; bool diff = false;
-        int locOff = -1, locLen = 0;
-        for (int i = 0; i < entries; i++)
-        {
-            int o = 32 + i * 32;
-            var guid = new Guid(md.AsSpan(o, 16));
-            // Item offsets are relative to the metadata region start and go through MetaItem so a
-            // reading slice cannot run past the buffer.
-            uint off = BinaryPrimitives.ReadUInt32LittleEndian(md.AsSpan(o + 16));
-            if (guid == MetaGuidFileParam)
+            // Kopf: zwei Exemplare (64 KB und 128 KB), nimm das gültige mit der höheren SequenceNumber.
+            // Ist ein Exemplar beschädigt, das andere nehmen, statt das Image abzulehnen.
+            byte[]? bestHeader = null; ulong bestSeq = 0;
+            // The two header copies sit at 64 KB and 128 KB; either may be torn, so each is checked on
+            // its own and the higher sequence number wins.
+            foreach (long offset in new long[] { 65536, 131072 })
             {
-                int p = MetaItem(md, off, 8);
-                blockSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(md.AsSpan(p));
-                // Bit 1 of the file-parameter flags marks a differencing image.
-                diff = (BinaryPrimitives.ReadUInt32LittleEndian(md.AsSpan(p + 4)) & 2) != 0;
+                byte[] hb = Read(offset, 4096);
+                if (System.Text.Encoding.ASCII.GetString(hb, 0, 4) != "head") continue;
+                uint crc = BinaryPrimitives.ReadUInt32LittleEndian(hb.AsSpan(4));
+                // The checksum is computed with its own four bytes zeroed, so a copy is cleared there
+                // rather than hashing the buffer as read.
+                byte[] tmp = (byte[])hb.Clone();
+                Array.Clear(tmp, 4, 4);
+                if (Crc32C.Compute(tmp) != crc) continue;
+                ulong seq = BinaryPrimitives.ReadUInt64LittleEndian(hb.AsSpan(8));
+                // A copy that fails the signature or checksum is skipped, so one damaged header still
+                // leaves the image readable.
+                if (bestHeader == null || seq > bestSeq) { bestHeader = hb; bestSeq = seq; }
             }
-            if (guid == MetaGuidDiskSize) diskSize = (long)BinaryPrimitives.ReadUInt64LittleEndian(md.AsSpan(MetaItem(md, off, 8)));
-            if (guid == MetaGuidLogicalSector) sectorSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(md.AsSpan(MetaItem(md, off, 4)));
-            // For the locator the entry's own length field is used, since its size varies, unlike
-            // the fixed-size items above.
-            if (guid == VhdxWriter.ParentLocatorGuid)
+            if (bestHeader == null)
+                throw new BackupException("VHDX-DEFEKT", "Der Kopf der VHDX-Datei ist beschädigt.",
+                    "Eine andere Image-Datei verwenden.");
+
+            // This GUID identifies the image state; a differencing child stores it and it is compared
+            // against the parent below.
+            DataWriteGuid = new Guid(bestHeader.AsSpan(32, 16));
+            // LogGuid == 0 (alle Bytes) nötig für ein konsistentes Image
+            if (!bestHeader.AsSpan(48, 16).ToArray().All(b => b == 0))
+                throw new BackupException("VHDX-LOG", "Das Image wurde zuletzt nicht sauber geschlossen (z. B. aus einer laufenden virtuellen Maschine).",
+                    "Die virtuelle Maschine ordentlich herunterfahren oder eine unveränderte Kopie des Images verwenden.");
+
+            // Region-Tabelle an 192 KB, Backup bei 256 KB
+            byte[] rt = Read(3 * 64 * 1024, 64 * 1024);
+            // If the primary region table at 192 KB lacks its signature, the copy at 256 KB is read
+            // instead without further checks.
+            if (System.Text.Encoding.ASCII.GetString(rt, 0, 4) != "regi")
+                rt = Read(4 * 64 * 1024, 64 * 1024);
+            uint cntRaw = BinaryPrimitives.ReadUInt32LittleEndian(rt.AsSpan(8));
+            // Each entry is 32 bytes after a 16-byte header, so the count may not exceed what fits in
+            // 64 KB, which keeps the loop inside the buffer.
+            Check(cntRaw <= (uint)((rt.Length - 16) / 32));
+            int cnt = (int)cntRaw;
+            long fileLen = _fs.Length;
+            long batOff = 0, metaOff = 0; int batLen = 0, metaLen = 0;
+            for (int i = 0; i < cnt; i++)
             {
-                uint l = BinaryPrimitives.ReadUInt32LittleEndian(md.AsSpan(o + 20));
-                locOff = MetaItem(md, off, l); locLen = (int)l;
+                int o = 16 + i * 32;
+                var guid = new Guid(rt.AsSpan(o, 16));
+                ulong offRaw = BinaryPrimitives.ReadUInt64LittleEndian(rt.AsSpan(o + 16));
+                uint len = BinaryPrimitives.ReadUInt32LittleEndian(rt.AsSpan(o + 24));
+                // Only the BAT and metadata regions are bounds-checked; the subtraction form avoids
+                // overflow when offset plus length would exceed ulong.
+                if (guid == MetaGuidBat || guid == MetaGuidMetadata)
+                    Check(len <= int.MaxValue && offRaw <= (ulong)fileLen && len <= (ulong)fileLen - offRaw);
+                long off = (long)offRaw;
+                if (guid == MetaGuidBat) { batOff = off; batLen = (int)len; }
+                if (guid == MetaGuidMetadata) { metaOff = off; metaLen = (int)len; }
             }
-        }
 
-        // The upper bound on diskSize keeps the round-up in the block count below from
-        // overflowing.
-        Check(blockSize > 0 && sectorSize > 0 && diskSize >= 0 && diskSize <= long.MaxValue - blockSize);
-        // One BAT chunk spans 2^23 sectors; for example 512-byte sectors and 32 MB blocks give
-        // 8388608 * 512 / 33554432 = 128 data blocks per chunk.
-        ulong ratio = 8388608UL * (ulong)sectorSize / (ulong)blockSize;
-        Check(ratio > 0);
-        long blockCount = (diskSize + blockSize - 1) / blockSize;
-        long lastBlock = blockCount - 1;
-        // Every data block index plus the bitmap entries interleaved before it must lie inside the
-        // BAT, so later lookups need no bounds check.
-        Check(blockCount == 0 || batLen / 8 > lastBlock + lastBlock / (long)ratio);
-
-        DiskSize = diskSize; BlockSize = blockSize; LogicalSectorSize = sectorSize;
-        if (diff)
-        {
-            IsDifferencing = true;
-            // ReadLocator is called even when openParent is false, so a differencing image without
-            // a usable locator always fails to open.
-            ParentLink = ReadLocator(md, locOff, locLen);
-            if (openParent)
+            // The metadata header alone is 32 bytes, so anything shorter, including a missing metadata
+            // region, is rejected.
+            Check(metaLen >= 32);
+            byte[] md = Read(metaOff, metaLen);
+            int entries = BinaryPrimitives.ReadUInt16LittleEndian(md.AsSpan(10));
+            Check(32L + entries * 32L <= md.Length);
+            long diskSize = 0; int blockSize = 0, sectorSize = 512; bool diff = false;
+            int locOff = -1, locLen = 0;
+            for (int i = 0; i < entries; i++)
             {
-                try
+                int o = 32 + i * 32;
+                var guid = new Guid(md.AsSpan(o, 16));
+                // Item offsets are relative to the metadata region start and go through MetaItem so a
+                // reading slice cannot run past the buffer.
+                uint off = BinaryPrimitives.ReadUInt32LittleEndian(md.AsSpan(o + 16));
+                if (guid == MetaGuidFileParam)
                 {
-                    ParentPath = FindParent(path, ParentLink.RelativeName);
-                    // The parent is opened with openParent false, so at most one level is
-                    // followed, and a differencing parent is rejected just below.
-                    _parent = new VhdxReader(ParentPath, password, openParent: false);
-                    if (_parent.IsDifferencing)
-                        throw new BackupException("VHDX-ELTERN", "Die Komplett-Sicherung zu diesem Änderungs-Image ist selbst ein Änderungs-Image.",
-                            "Ein anderes Image wählen.");
-                    if (_parent.DataWriteGuid != ParentLink.ParentDataWriteGuid)
-                        throw new BackupException("VHDX-ELTERN", $"Die Komplett-Sicherung „{Path.GetFileName(ParentPath)}“ passt nicht zu diesem Änderungs-Image (sie wurde ersetzt oder verändert).",
-                            "Ein anderes Image wählen – oder die passende Komplett-Sicherung in denselben Ordner legen.");
-                    // Block indices are shared with the parent, so size, block size and sector
-                    // size must all match exactly.
-                    if (_parent.DiskSize != diskSize || _parent.BlockSize != blockSize || _parent.LogicalSectorSize != sectorSize)
-                        throw new BackupException("VHDX-ELTERN", "Die Komplett-Sicherung hat eine andere Plattengröße als das Änderungs-Image.",
-                            "Ein anderes Image wählen.");
+                    int p = MetaItem(md, off, 8);
+                    blockSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(md.AsSpan(p));
+                    // Bit 1 of the file-parameter flags marks a differencing image.
+                    diff = (BinaryPrimitives.ReadUInt32LittleEndian(md.AsSpan(p + 4)) & 2) != 0;
                 }
-                catch { _parent?.Dispose(); _fs.Dispose(); _owner?.Dispose(); throw; }
+                if (guid == MetaGuidDiskSize) diskSize = (long)BinaryPrimitives.ReadUInt64LittleEndian(md.AsSpan(MetaItem(md, off, 8)));
+                if (guid == MetaGuidLogicalSector) sectorSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(md.AsSpan(MetaItem(md, off, 4)));
+                // For the locator the entry's own length field is used, since its size varies, unlike
+                // the fixed-size items above.
+                if (guid == VhdxWriter.ParentLocatorGuid)
+                {
+                    uint l = BinaryPrimitives.ReadUInt32LittleEndian(md.AsSpan(o + 20));
+                    locOff = MetaItem(md, off, l); locLen = (int)l;
+                }
             }
-        }
-        BlockCount = blockCount;
-        _chunkRatio = (long)ratio;
 
-        // The whole BAT is kept in memory; batLen was capped at int.MaxValue and the file length
-        // earlier.
-        byte[] bat = Read(batOff, batLen);
-        _bat = new ulong[batLen / 8];
-        for (int i = 0; i < _bat.Length; i++) _bat[i] = BinaryPrimitives.ReadUInt64LittleEndian(bat.AsSpan(i * 8));
+            // The upper bound on diskSize keeps the round-up in the block count below from
+            // overflowing.
+            Check(blockSize > 0 && sectorSize > 0 && diskSize >= 0 && diskSize <= long.MaxValue - blockSize);
+            // One BAT chunk spans 2^23 sectors; for example 512-byte sectors and 32 MB blocks give
+            // 8388608 * 512 / 33554432 = 128 data blocks per chunk.
+            ulong ratio = 8388608UL * (ulong)sectorSize / (ulong)blockSize;
+            Check(ratio > 0);
+            long blockCount = (diskSize + blockSize - 1) / blockSize;
+            long lastBlock = blockCount - 1;
+            // Every data block index plus the bitmap entries interleaved before it must lie inside the
+            // BAT, so later lookups need no bounds check.
+            Check(blockCount == 0 || batLen / 8 > lastBlock + lastBlock / (long)ratio);
+
+            DiskSize = diskSize; BlockSize = blockSize; LogicalSectorSize = sectorSize;
+            if (diff)
+            {
+                IsDifferencing = true;
+                // ReadLocator is called even when openParent is false, so a differencing image without
+                // a usable locator always fails to open.
+                ParentLink = ReadLocator(md, locOff, locLen);
+                if (openParent)
+                {
+                    try
+                    {
+                        ParentPath = FindParent(path, ParentLink.RelativeName);
+                        // The parent is opened with openParent false, so at most one level is
+                        // followed, and a differencing parent is rejected just below.
+                        _parent = new VhdxReader(ParentPath, password, openParent: false);
+                        if (_parent.IsDifferencing)
+                            throw new BackupException("VHDX-ELTERN", "Die Komplett-Sicherung zu diesem Änderungs-Image ist selbst ein Änderungs-Image.",
+                                "Ein anderes Image wählen.");
+                        if (_parent.DataWriteGuid != ParentLink.ParentDataWriteGuid)
+                            throw new BackupException("VHDX-ELTERN", $"Die Komplett-Sicherung „{Path.GetFileName(ParentPath)}“ passt nicht zu diesem Änderungs-Image (sie wurde ersetzt oder verändert).",
+                                "Ein anderes Image wählen – oder die passende Komplett-Sicherung in denselben Ordner legen.");
+                        // Block indices are shared with the parent, so size, block size and sector
+                        // size must all match exactly.
+                        if (_parent.DiskSize != diskSize || _parent.BlockSize != blockSize || _parent.LogicalSectorSize != sectorSize)
+                            throw new BackupException("VHDX-ELTERN", "Die Komplett-Sicherung hat eine andere Plattengröße als das Änderungs-Image.",
+                                "Ein anderes Image wählen.");
+                    }
+                    catch { _parent?.Dispose(); _fs.Dispose(); _owner?.Dispose(); throw; }
+                }
+            }
+            BlockCount = blockCount;
+            _chunkRatio = (long)ratio;
+
+            // The whole BAT is kept in memory; batLen was capped at int.MaxValue and the file length
+            // earlier.
+            byte[] bat = Read(batOff, batLen);
+            _bat = new ulong[batLen / 8];
+            for (int i = 0; i < _bat.Length; i++) _bat[i] = BinaryPrimitives.ReadUInt64LittleEndian(bat.AsSpan(i * 8));
+        }
+        catch { _fs.Dispose(); _owner?.Dispose(); throw; }
     }
 
     static BackupException Defect() => new("VHDX-DEFEKT", "Die Verwaltungsdaten der VHDX-Datei sind beschädigt.",
@@ -312,6 +318,23 @@ public sealed class VhdxReader : IDisposable
         // Bits 20 and up hold the file offset in megabytes; the low state bits are dropped by the
         // shift.
         long fileOffset = (long)(entry >>> 20) * (1L << 20);
+        if ((entry & 7) == 7 && _parent != null)
+        {
+            // Teilweise vorhanden: nur die Sektoren, deren Bit im Sektor-Bitfeld des Abschnitts
+            // gesetzt ist, stehen hier; alle anderen kommen aus der Komplett-Sicherung.
+            _parent.ReadBlock(block, buffer);
+            ulong bitmap = _bat[(block / _chunkRatio) * (_chunkRatio + 1) + _chunkRatio];
+            long perBlock = BlockSize / LogicalSectorSize, first = (block % _chunkRatio) * perBlock;
+            byte[] bits = Read((long)(bitmap >>> 20) * (1L << 20) + first / 8, (int)((perBlock + 7) / 8));
+            for (int i = 0; i * LogicalSectorSize < buffer.Length; i++)
+                if ((bits[i / 8] & (1 << (i % 8))) != 0)
+                {
+                    var sector = buffer.Slice(i * LogicalSectorSize, Math.Min(LogicalSectorSize, buffer.Length - i * LogicalSectorSize));
+                    _fs.Position = fileOffset + (long)i * LogicalSectorSize;
+                    _fs.ReadExactly(sector);
+                }
+            return true;
+        }
         _fs.Position = fileOffset;
         // The buffer length sets how much is read, so callers size it, e.g. with BlockLength.
         _fs.ReadExactly(buffer);

@@ -74,6 +74,9 @@ public static class VmExport
     //  Hyper-V-Skript (PowerShell) – legt die VM auf einem Windows-Rechner an
     // ------------------------------------------------------------------
 
+    /// <summary>Inhalt eines '…'-Textes in PowerShell: jedes Zeichen, das PowerShell als einfaches Anführungszeichen liest (auch ‘ ’ ‚ ‛), wird verdoppelt.</summary>
+    static string PsQuote(string s) => System.Text.RegularExpressions.Regex.Replace(s, "['\u2018\u2019\u201A\u201B]", "$0$0");
+
     /// <summary>
     /// PowerShell-Skript, das mit <c>New-VM</c> eine startfähige VM anlegt und das VHDX darin
     /// befestigt. Die VHDX wird über <c>$PSScriptRoot</c> gefunden, damit der Ordner
@@ -91,8 +94,8 @@ $ErrorActionPreference = 'Stop'
 if (-not ([Security.Principal.WindowsPrincipal][Security.Principal.WindowsIdentity]::GetCurrent()).IsInRole([Security.Principal.WindowsBuiltInRole]::Administrator)) {
   Write-Host 'Bitte als Administrator ausführen: PowerShell mit Rechtsklick „Als Administrator ausführen“ öffnen und dieses Skript starten.' -ForegroundColor Yellow; Read-Host 'Enter zum Beenden'; exit 1
 }
-$name = '{{vmName.Replace("'", "''")}}'
-$vhdx = Join-Path $PSScriptRoot '{{vhdxFile.Replace("'", "''")}}'
+$name = '{{PsQuote(vmName)}}'
+$vhdx = Join-Path $PSScriptRoot '{{PsQuote(vhdxFile)}}'
 if (-not (Get-Command New-VM -ErrorAction SilentlyContinue)) { Write-Host 'Hyper-V ist auf diesem PC nicht installiert.' -ForegroundColor Red; Read-Host 'Enter zum Beenden'; exit 1 }
 if (Get-VM -Name $name -ErrorAction SilentlyContinue) { $name = $name + ' (' + (Get-Date -Format 'yyyy-MM-dd HH-mm') + ')' }
 $vm = New-VM -Name $name -Generation {{generation}} -MemoryStartupBytes {{(long)memoryMb * 1024 * 1024}} -VHDPath $vhdx -Path $PSScriptRoot

@@ -454,15 +454,17 @@ public sealed partial class WatchdogClient
         // the server error.
         if (r.NetworkProblem)
         {
-            await AddToOutboxAsync(mail);
-            return (false, "Server nicht erreichbar – die E-Mail wird automatisch nachgeschickt.");
+            if (await AddToOutboxAsync(mail))
+                return (false, "Server nicht erreichbar – die E-Mail wird automatisch nachgeschickt.");
+            return (false, "Server nicht erreichbar – die E-Mail konnte auch nicht zum Nachschicken gespeichert werden.");
         }
         return (false, "E-Mail konnte nicht gesendet werden: " + r.Error);
     }
 
     // --------------------------------------------------------- Postausgang
 
-    private async Task AddToOutboxAsync(Dictionary<string, object?> mail)
+    /// <returns>false, wenn der Postausgang nicht geschrieben werden konnte.</returns>
+    private async Task<bool> AddToOutboxAsync(Dictionary<string, object?> mail)
     {
         await _outboxLock.WaitAsync();
         try
@@ -472,8 +474,9 @@ public sealed partial class WatchdogClient
             // The file is pruned on every add: entries older than three days are removed, then
             // only the newest 50 are kept. Example: with 50 queued, adding one drops the oldest.
             Json.WriteAtomic(OutboxFile, list.Where(x => x.Utc > DateTime.UtcNow.AddDays(-3)).TakeLast(50).ToList());
+            return true;
         }
-        catch { }
+        catch { return false; }
         finally { _outboxLock.Release(); }
     }
 

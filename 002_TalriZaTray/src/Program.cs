@@ -329,7 +329,8 @@ internal static class Program
                 Balloon("Passwort nötig", "Bitte im Programmfenster anmelden und dort starten.", "warn");
                 OpenUi();
             }
-            else Balloon("Backups gestartet", "Alle Datei-Backups wurden gestartet.", "info");
+            else if (resp.IsSuccessStatusCode) Balloon("Backups gestartet", "Alle Datei-Backups wurden gestartet.", "info");
+            else Balloon("Backups nicht gestartet", "Der Dienst hat den Start abgelehnt (" + (int)resp.StatusCode + ").", "error");
         }
         catch { Balloon("Dienst nicht erreichbar", "Der DALNOZO-Backup-Dienst läuft nicht.", "error"); }
     }
@@ -426,7 +427,7 @@ internal static class Program
             uID = 1,
             uFlags = NIF_MESSAGE | NIF_ICON | NIF_TIP,
             uCallbackMessage = WM_TRAY,
-            hIcon = Icons[level],
+            hIcon = Icons.TryGetValue(level, out var icon) ? icon : Icons["ok"],
             szTip = Trim(tip, 127),
         };
         // _visible records whether NIM_ADD succeeded. If it failed, the next Update calls AddIcon

@@ -87,7 +87,17 @@ public class ImageTests(ServiceFixture f)
             for (long b = 0; b < r.BlockCount; b++) r.ReadBlock(b, back.AsSpan((int)(b * r.BlockSize), r.BlockLength(b)));
             Assert.True(disk.AsSpan().SequenceEqual(back));
             if (pw != null) Assert.Throws<BackupException>(() => new VhdxReader(path, "falsch"));
+            // Eine fortgesetzte Prüfung, die vor ihrem ersten Image abgebrochen wird, behält ihre Stelle
+            var cursor = Path.GetFileName(path)[..^1];
+            var stopped = ConsistencyChecker.Run(new BackupJob { Type = JobType.DiskImage }, new LocalStorage(Path.GetDirectoryName(Path.GetDirectoryName(path))!, "x"), pw, false, cursor, null, new CancellationToken(true));
+            Assert.Equal(cursor, stopped.Cursor);
         }
+
+        // Keine VHDX-Datei: abgelehnt, ohne dass die Datei offen bleibt
+        var fake = Path.Combine(ServiceFixture.Temp("Kein"), "kein.vhdx");
+        File.WriteAllText(fake, "kein Festplatten-Image");
+        Assert.Throws<BackupException>(() => new VhdxReader(fake));
+        Assert.DoesNotContain(Directory.GetFiles("/proc/self/fd"), fd => { try { return new FileInfo(fd).LinkTarget == fake; } catch { return false; } });
 
         // Zurückschreiben auf eine Platte geht hier nicht – mit dem Grund auf Deutsch
         var (st, err) = await f.Post("/api/disk/restore", new { image = "x.vhdx", disk = number, confirm = "" });

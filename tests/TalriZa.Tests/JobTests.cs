@@ -212,6 +212,11 @@ public class JobTests(ServiceFixture f)
         var check = await Check(id, full: false);
         Assert.Equal("error", (string?)check["status"]);
         Assert.Contains(Path.GetFileNameWithoutExtension(change), check["problems"]!.ToJsonString());
+        // Eine fortgesetzte Prüfung, die vor ihrem ersten Archiv abgebrochen wird, behält ihre Stelle
+        var storage = new LocalStorage(Path.Combine(target, "Kette"), "x");
+        var first = Manifest.LoadFrom(storage)!.Archives.Select(a => a.Name).Order(StringComparer.Ordinal).First();
+        var stopped = ConsistencyChecker.Run(new BackupJob(), storage, null, false, first, null, new CancellationToken(true));
+        Assert.Equal(first, stopped.Cursor);
 
         // „Jedes Mal komplett“: ein heiles Ziel hat keinen Befund
         var every = LocalJob("Jedesmal", Source(("b.txt", "x"), ("Unter/c.txt", "y")), Temp("Ziel"));
@@ -220,6 +225,26 @@ public class JobTests(ServiceFixture f)
         await f.RunAndWait(everyId);
         check = await Check(everyId, full: true);
         Assert.Equal("ok", (string?)check["status"]);
+    }
+
+    [Fact]
+    public async Task CommandBeforeBackupWithMuchErrorOutputDoesNotHoldUpTheRun()
+    {
+        var id = await f.SaveJob(LocalJob("Mit Befehl", Source(("a.txt", "x")), Temp("Ziel")));
+        var settings = JsonNode.Parse((await f.Get("/api/config"))["settings"]!.ToJsonString())!.AsObject();
+        settings["preBackupCommand"] = "head -c 200000 /dev/zero | tr '\\0' x >&2; echo fertig";
+        await f.Ok("/api/settings", settings);
+        try
+        {
+            var run = await f.RunAndWait(id);
+            Assert.Equal("Success", (string?)run["status"]);
+            Assert.Contains(run["lines"]!.AsArray(), l => ((string?)l)!.Contains("Befehl vor dem Backup beendet (Code 0). fertig"));
+        }
+        finally
+        {
+            settings["preBackupCommand"] = "";
+            await f.Ok("/api/settings", settings);
+        }
     }
 
     [Fact]

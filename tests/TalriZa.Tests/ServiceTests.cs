@@ -49,6 +49,16 @@ public class ServiceTests(ServiceFixture f)
         Assert.Contains("Unter", browse.ToJsonString());
         var poll = await f.Get("/api/tray/poll?idle=0");
         foreach (var k in new[] { "level", "text", "notes", "actions" }) Assert.NotNull(poll[k]);
+
+        // Ein Ziel auf einem eigenen Datenträger (hier tmpfs): Größe und freier Platz sind die dieses Datenträgers
+        var shm = Path.Combine("/dev/shm", "talriza-" + Guid.NewGuid().ToString("N")[..8]);
+        try
+        {
+            var onShm = await f.SaveJob(LocalJob("Eigener Datenträger", src, shm));
+            Assert.Equal("Success", (string?)(await f.RunAndWait(onShm))["status"]);
+            Assert.Equal(new DriveInfo("/dev/shm").TotalSize, new StateStore().Get(onShm).CapacityHistory[^1].Total);
+        }
+        finally { Directory.Delete(shm, true); }
     }
 
     [Fact]

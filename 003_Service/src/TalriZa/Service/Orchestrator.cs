@@ -39,6 +39,7 @@ public sealed class Orchestrator
     private readonly List<FileSystemWatcher> _watchers = new();
     private readonly HashSet<string> _usbPresent = new();
     private DateTime _lastHeartbeat = DateTime.MinValue, _lastHoneypotAlarm = DateTime.MinValue, _lastCleanup = DateTime.MinValue;
+    private readonly object _honeypotLock = new();
     // Konsistenz-Prüfung (eine zur Zeit, nur im Leerlauf, wird bei Backup-Start abgebrochen)
     private volatile CheckRun? _check;
     private readonly ConcurrentDictionary<string, DateTime> _checkRetryAfter = new();
@@ -679,7 +680,7 @@ public sealed class Orchestrator
             }
         }
         // Hintergrund-Aufgaben (Wiederherstellung, Export) – neben den Backup-Zeilen, als eigene Fortschrittsmeldungen.
-        foreach (var t in _tasks.Values.Where(t => t.Popup && !t.Hidden && (!t.Done || DateTime.UtcNow - t.DoneUtc < TimeSpan.FromHours(1))).OrderBy(t => t.Id).TakeLast(2))
+        foreach (var t in _tasks.Values.Where(t => t.Popup && !t.Hidden && (!t.Done || DateTime.UtcNow - t.DoneUtc < TimeSpan.FromHours(1))).OrderBy(t => t.CreatedUtc).TakeLast(2))
         {
             if (t.Done)
                 list.Add(new { key = "t" + t.Id, name = t.Title, kind = t.Ok ? "ok" : t.Cancelled ? "warn" : "err", percent = 100, text = (t.Ok ? "✓ " : t.Cancelled ? "" : "✗ ") + t.Message });
@@ -1685,9 +1686,13 @@ public sealed class Orchestrator
             var tampered = Honeypots.Check(new[] { folder });
             // No alarm if all bait files are intact again.
             if (tampered.Count == 0) return;             // wieder da → kein Alarm
-            // At most one alarm every 30 minutes, across all folders.
-            if (DateTime.UtcNow - _lastHoneypotAlarm < TimeSpan.FromMinutes(30)) return;
-            _lastHoneypotAlarm = DateTime.UtcNow;
+            // At most one alarm every 30 minutes, across all folders; the lock lets only one of
+            // several events that arrive together through.
+            lock (_honeypotLock)
+            {
+                if (DateTime.UtcNow - _lastHoneypotAlarm < TimeSpan.FromMinutes(30)) return;
+                _lastHoneypotAlarm = DateTime.UtcNow;
+            }
             var text = $"Eine Schutzdatei in {folder} wurde verändert oder gelöscht: {string.Join(", ", tampered.Select(Path.GetFileName))}. " +
                        "Das ist ein typisches Zeichen für Ransomware. Backups dieses Ordners werden gestoppt, bis du die Lage geprüft hast.";
             Alarm = new AlarmInfo(DateTime.UtcNow, "Schutzdatei verändert", text, null);
@@ -1778,6 +1783,7 @@ public sealed class Orchestrator
     public sealed class TaskState
     {
         internal bool Hidden;
+        internal readonly DateTime CreatedUtc = DateTime.UtcNow;
         public string Id { get; set; } = "";
         public string Title { get; set; } = "";
         public string Phase { get; set; } = "";

@@ -119,7 +119,8 @@ public sealed class Updater
       LastError = e.Reason;
       throw;
     }
-    catch (Exception e)
+    // A cancellation by the caller stays a cancellation; a timeout still counts as unreachable.
+    catch (Exception e) when (!ct.IsCancellationRequested)
     {
       LastError = "Der Server ist nicht erreichbar: " + e.Message;
       throw new BackupException("UPDATE", LastError,

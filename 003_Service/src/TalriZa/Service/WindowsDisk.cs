@@ -180,16 +180,17 @@ public static class WindowsDisk
                     int o = 48 + i * 144;
                     long off = BitConverter.ToInt64(lay, o + 8), len = BitConverter.ToInt64(lay, o + 16);
                     int pno = (int)BitConverter.ToUInt32(lay, o + 24);
-                    // On MBR, partition number 0 marks empty slots and logical container entries,
-                    // which are skipped together with entries of zero length.
-                    if (len <= 0 || (pno == 0 && style == 0)) continue;
+                    // On MBR, partition number 0 marks empty slots and extended container entries;
+                    // empty slots are skipped together with entries of zero length.
+                    if (len <= 0 || (pno == 0 && style == 0 && lay[o + 32] is not (0x05 or 0x0F))) continue;
                     string type = BitConverter.ToUInt32(lay, o) == 1 ? GuidType(new Guid(lay.AsSpan(o + 32, 16))) : ((byte)lay[o + 32]) switch
                     {
                         0x07 => "IFS", 0x27 => "Recovery", 0xEF => "System", 0x0B or 0x0C => "FAT32", 0x05 or 0x0F => "Extended",
                         _ => $"0x{lay[o + 32]:X2}",
                     };
-                    // Erweiterter Container selbst ist keine Datenpartition
-                    if (type == "Extended") continue;
+                    // Erweiterter Container selbst ist keine Datenpartition: nur sein erster Sektor mit
+                    // der Kette der logischen Laufwerke wird mitgenommen
+                    if (type == "Extended") { d.Partitions.Add(new PartitionInfo { Offset = off, Size = d.SectorSize, Type = type }); continue; }
                     var pi = new PartitionInfo { Number = pno, Offset = off, Size = len, Type = type };
                     if (letters.TryGetValue((n, off), out var lf)) { pi.Letter = lf.letter; pi.FileSystem = lf.fs; pi.Label = lf.label; }
                     d.Partitions.Add(pi);
