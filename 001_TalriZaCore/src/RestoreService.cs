@@ -357,8 +357,7 @@ public sealed class RestoreService(IPlatform platform)
     private static void WriteSafe(string destination, bool overwrite, Action<Stream> write)
     {
         // Writing to a side file first means an aborted copy never replaces a good existing file
-        // at the destination.
-        // A copy that fails or is cancelled leaves no side file behind.
+        // at the destination; a copy that fails or is cancelled removes the side file again.
         var tmp = destination + ".dalnozo-restore";
         try
         {

@@ -361,7 +361,7 @@ public partial class Program
         {
             var tmp = Path.Combine(AppPaths.TempDir, "import-" + Guid.NewGuid().ToString("N")[..8]);
             try { restore.RestoreFile(job, probe, null, tmp, true, _ => { }, CancellationToken.None); }
-            finally { foreach (var t in new[] { tmp, tmp + ".dalnozo-restore" }) try { File.Delete(t); } catch { } }
+            finally { try { File.Delete(tmp); } catch { } }
         }
         return job;
     }
