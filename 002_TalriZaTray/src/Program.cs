@@ -234,7 +234,7 @@ internal static class Program
     {
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:47811/api/ui/navigate");
+            using var req = new HttpRequestMessage(HttpMethod.Post, Url + "/api/ui/navigate");
             req.Content = JsonContent.Create(new { route });
             req.Headers.Add("X-DALNOZO-Token", Token());
             Http.Send(req);
@@ -316,7 +316,7 @@ internal static class Program
         catch { }
     }
 
-    private static void PostJson(string path)
+    private static void PostRunAll(string path)
     {
         try
         {
@@ -356,7 +356,7 @@ internal static class Program
         switch (cmd)
         {
             case 1: OpenUi(); break;
-            case 2: PostJson("/api/tray/run-all"); break;
+            case 2: PostRunAll("/api/tray/run-all"); break;
             case 3: OpenAt("protokoll"); break;
             case 4: OpenAt("wiederherstellen"); break;
             case 5: PostQuiet("/api/tray/ack"); Poll(); break;
@@ -436,7 +436,7 @@ internal static class Program
         // Version 4 für Rückmeldungen (Doppelklick, Kontextmenü)
         _nid.uTimeoutOrVersion = 4;
         Shell_NotifyIconW(NIM_SETVERSION, ref _nid);
-        // _level is only stored after the icon exists. ShowMenu and the TaskbarCreated handler
+        // _level is stored after the NIM_ADD attempt. ShowMenu and the TaskbarCreated handler
         // read it.
         _level = level;
     }
@@ -478,8 +478,8 @@ internal static class Program
     // One animation step, driven by the spin timer (every 140 ms).
     private static void NextFrame()
     {
-        // After RemoveIcon, the timer may still fire once. Without a visible icon, NIM_MODIFY
-        // would have nothing to update.
+        // After RemoveIcon, the timer keeps firing until the next Update stops it. Without a
+        // visible icon, NIM_MODIFY would have nothing to update.
         if (!_visible || RunFrames.Count == 0) return;
         _frame = (_frame + 1) % RunFrames.Count;
         _nid.uFlags = NIF_ICON;
@@ -572,12 +572,12 @@ internal static class Program
             // Countdown im Fenster; Klick auf "Abbrechen" bricht das Herunterfahren ab.
             if (root.TryGetProperty("power", out var pw) && pw.ValueKind == JsonValueKind.Object)
             {
-                string wid = pw.GetProperty("id").GetString() ?? "";
+                string powerId = pw.GetProperty("id").GetString() ?? "";
                 // The id is shown only once. Later polls with the same id leave the open countdown
                 // alone. The popup closes when "power" disappears from the reply.
-                if (wid.Length > 0 && wid != _powerShown)
+                if (powerId.Length > 0 && powerId != _powerShown)
                 {
-                    _powerShown = wid;
+                    _powerShown = powerId;
                     string pLabel = pw.GetProperty("label").GetString() ?? "heruntergefahren";
                     var deadline = DateTime.UtcNow.AddSeconds(pw.GetProperty("seconds").GetInt32());
                     UpdatePopup.ShowGeneric("power",
@@ -656,10 +656,10 @@ internal static class Program
                     using var doc = JsonDocument.Parse(arg);
                     var jo = doc.RootElement;
                     string id = jo.GetProperty("id").GetString() ?? "";
-                    string wuser = jo.TryGetProperty("user", out var wu) ? wu.GetString() ?? "" : "";
+                    string requestedUser = jo.TryGetProperty("user", out var userEl) ? userEl.GetString() ?? "" : "";
                     // The transfer can run up to 60 seconds. On the message thread it would stop
                     // the icon, the timers and the menu for that long.
-                    _ = Task.Run(() => TransferResult(id, wuser)); // eigener Thread: blockiert nicht die Nachrichtenschleife
+                    _ = Task.Run(() => RunTransferAndReport(id, requestedUser)); // eigener Thread: blockiert nicht die Nachrichtenschleife
                     break;
                 }
             }
@@ -668,7 +668,7 @@ internal static class Program
     }
 
     // DALNOZO-Transfer.exe im eigenen Kontext starten und den Rückgabewert an den Dienst melden.
-    private static void TransferResult(string id, string user)
+    private static void RunTransferAndReport(string id, string user)
     {
         int code;
         try
@@ -705,7 +705,7 @@ internal static class Program
         // unless the service itself cannot be reached.
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:47811/api/tray/transfer-result");
+            using var req = new HttpRequestMessage(HttpMethod.Post, Url + "/api/tray/transfer-result");
             req.Content = JsonContent.Create(new { id, code });
             req.Headers.Add("X-DALNOZO-Token", Token());
             using var _ = Http.Send(req);
@@ -717,7 +717,7 @@ internal static class Program
     {
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:47811/api/tray/start");
+            using var req = new HttpRequestMessage(HttpMethod.Post, Url + "/api/tray/start");
             req.Content = JsonContent.Create(new { jobId });
             req.Headers.Add("X-DALNOZO-Token", Token());
             // This one-shot desktop start has its own client with a 15-second limit instead of the
@@ -770,7 +770,7 @@ internal static class Program
         LaunchWindow($"{Url}/?t={Token()}#/{route}", 1320, 920);
     }
 
-    private static void OpenWizard() => LaunchWindow($"http://127.0.0.1:47811/?t={Token()}#/einrichten", 1000, 800);
+    private static void OpenWizard() => LaunchWindow($"{Url}/?t={Token()}#/einrichten", 1000, 800);
 
     private static void LaunchWindow(string url, int w, int h)
     {
@@ -781,7 +781,7 @@ internal static class Program
             try
             {
                 string profileDir = Path.Combine(local, "DALNOZO-Backup", profile);
-                PrepareEdgeProfile(profileDir);   // Passwort-Manager, Autofill und Übersetzen aus
+                PrepareBrowserProfile(profileDir);   // Passwort-Manager, Autofill und Übersetzen aus
                 // The first browser that starts wins. On a start error, the next one is tried.
                 // Each browser keeps its own profile folder.
                 Process.Start(new ProcessStartInfo(exe,
@@ -817,7 +817,7 @@ internal static class Program
 
     // Browserprofil vorbereiten: Passwort-Manager, Autofill und Übersetzen aus,
     // keine Willkommensseite.
-    static void PrepareEdgeProfile(string profile)
+    static void PrepareBrowserProfile(string profile)
     {
         try
         {
@@ -920,7 +920,7 @@ internal static class Program
                 ["Videos"] = F(Environment.SpecialFolder.MyVideos),
                 ["Downloads"] = prof.Length > 0 ? Path.Combine(prof, "Downloads") : "",
             };
-            using var req = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:47811/api/tray/user");
+            using var req = new HttpRequestMessage(HttpMethod.Post, Url + "/api/tray/user");
             req.Content = JsonContent.Create(new { user = Environment.UserName, home = prof, folders, transfer = TransferInfo() });
             req.Headers.Add("X-DALNOZO-Token", Token());
             using var _ = Http.Send(req);

@@ -10,7 +10,7 @@ internal static class TaskbarId
 {
     private static readonly object Gate = new();
     private static DateTime _until;
-    private static IntPtr _done;
+    private static IntPtr _taggedWindow;
     private static volatile bool _watching;
 
     // Nach dem Browserstart 20 s lang auf das Fenster achten. Der eigene (Vordergrund-)Thread hält
@@ -22,17 +22,17 @@ internal static class TaskbarId
         _watching = true;
         new Thread(() =>
         {
-            while (DateTime.UtcNow < _until && !Step()) Thread.Sleep(250);
+            while (DateTime.UtcNow < _until && !TryTagWindow()) Thread.Sleep(250);
             _watching = false;
         }).Start();
     }
 
     public static void Kick()
     {
-        if (DateTime.UtcNow < _until) Step();
+        if (DateTime.UtcNow < _until) TryTagWindow();
     }
 
-    private static bool Step()
+    private static bool TryTagWindow()
     {
         lock (Gate)
         {
@@ -40,7 +40,7 @@ internal static class TaskbarId
             {
                 IntPtr h = FindWindowW("Chrome_WidgetWin_1", "DALNOZO-Backup");
                 if (h == IntPtr.Zero || !IsWindowVisible(h)) return false;
-                if (h == _done) return true;
+                if (h == _taggedWindow) return true;
                 var iid = typeof(IPropertyStore).GUID;
                 if (SHGetPropertyStoreForWindow(h, ref iid, out var store) != 0) return false;
                 Set(store, 2, $"\"{Environment.ProcessPath}\" --oeffnen");          // RelaunchCommand
@@ -48,7 +48,7 @@ internal static class TaskbarId
                 Set(store, 4, "DALNOZO-Backup");                                     // RelaunchDisplayNameResource
                 Set(store, 5, "TalriZa.DALNOZO-Backup");                             // ID
                 store.Commit();
-                _done = h;
+                _taggedWindow = h;
                 return true;
             }
             catch { return false; }

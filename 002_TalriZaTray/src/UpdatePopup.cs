@@ -7,7 +7,7 @@ internal static class UpdatePopup
     private static string? _kind;
     private static string _text = "";
     private static Func<string>? _live;
-    private static Action? _timeout;
+    private static Action? _onTimeout;
     private static DateTime _closeAt;
 
     public static bool IsOpen => P.IsOpen;
@@ -22,7 +22,7 @@ internal static class UpdatePopup
     public static void ShowGeneric(string kind, string title, string text, string button1, string button2,
         Action? onButton1, Action? onButton2, Action? onClose, uint autoCloseMs, Func<string>? liveLine, Action? onTimeout)
     {
-        _kind = kind; _text = text; _live = liveLine; _timeout = onTimeout;
+        _kind = kind; _text = text; _live = liveLine; _onTimeout = onTimeout;
         _closeAt = autoCloseMs > 0 ? DateTime.UtcNow.AddMilliseconds(autoCloseMs) : DateTime.MaxValue;
         P.Title = title;
         P.Theme = ProgressPopup.Theme;
@@ -46,7 +46,7 @@ internal static class UpdatePopup
 
     private static void Tick()
     {
-        if (DateTime.UtcNow >= _closeAt) { Close(); _timeout?.Invoke(); }
+        if (DateTime.UtcNow >= _closeAt) { Close(); _onTimeout?.Invoke(); }
         else if (_live != null) Render();
     }
 
