@@ -37,18 +37,18 @@ internal sealed partial class Endpoints
             await ctx.Response.WriteAsJsonAsync(new { error = "Kein Zugriff. Bitte DALNOZO-Backup über das Desktop-Symbol öffnen." });
             return;
         }
-        var isRead = !HttpMethods.IsGet(ctx.Request.Method)
+        var isChange = !HttpMethods.IsGet(ctx.Request.Method)
                      && !path.StartsWith("/api/auth/")      // Anmelden/Passwort
                      && !path.StartsWith("/api/tray/")      // Tray-Aufgaben
                      && !path.StartsWith("/api/ui/")        // Einstellungen der Oberfläche
                      && path != "/api/update/check"          // liest nur
                      && path != "/api/power/cancel";         // sonst kann ein Nutzer den Neustart nicht mehr abwehren
-        var open = isRead || path == "/api/fs" || (path == "/api/auth/password" && !HttpMethods.IsGet(ctx.Request.Method));
-        if (open)
+        var restricted = isChange || path == "/api/fs" || (path == "/api/auth/password" && !HttpMethods.IsGet(ctx.Request.Method));
+        if (restricted)
         {
-            var runAllow = Regex.IsMatch(path, @"^/api/jobs/[^/]+/(run|cancel)$");
-            var adminPw = orch.Config.Current.Settings.AdminPasswordHash;
-            if (!runAllow && adminPw.Length == 0)
+            var isRunOrCancel = Regex.IsMatch(path, @"^/api/jobs/[^/]+/(run|cancel)$");
+            var adminPwHash = orch.Config.Current.Settings.AdminPasswordHash;
+            if (!isRunOrCancel && adminPwHash.Length == 0)
             {
                 // Kein Programm-Passwort gesetzt: Änderungen nur für Administratoren dieses PCs
                 var caller = platform.Caller(ctx.Connection.RemotePort, Port);
@@ -67,7 +67,7 @@ internal sealed partial class Endpoints
                     return;
                 }
             }
-            if (open && path != "/api/auth/password" && adminPw.Length > 0)
+            if (restricted && path != "/api/auth/password" && adminPwHash.Length > 0)
             {
                 // Programm-Passwort gesetzt: Änderungen brauchen eine gültige Sitzung
                 var session = ctx.Request.Headers["X-DALNOZO-Session"].ToString();
@@ -113,8 +113,8 @@ internal sealed partial class Endpoints
 
     internal IResult Login(LoginDto dto)
     {
-        var pw = orch.Config.Current.Settings.AdminPasswordHash;
-        if (!PasswordHash.Verify(dto.Password ?? "", pw))
+        var storedHash = orch.Config.Current.Settings.AdminPasswordHash;
+        if (!PasswordHash.Verify(dto.Password ?? "", storedHash))
         {
             System.Threading.Thread.Sleep(800);   // Bremse gegen Raten
             return Results.Json(new { error = "Das Passwort ist falsch." }, statusCode: 403);
@@ -185,7 +185,7 @@ internal sealed partial class Endpoints
             };
         }).ToList();
         var nextJob = jobs.Where(j => j.nextRun.HasValue).OrderBy(j => j.nextRun).FirstOrDefault();
-        var failures = history.FirstOrDefault(r => r.Status == RunStatus.Error || r.Status == RunStatus.Alarm);
+        var lastFailure = history.FirstOrDefault(r => r.Status == RunStatus.Error || r.Status == RunStatus.Alarm);
         // Welche Vorsorge- und Prüfeinstellungen stehen an? Nur der Anzeigecount; die Einstellungsseite
         // kennt die Einzelheiten
         var r = cfg.Settings.Ransomware;
@@ -198,9 +198,9 @@ internal sealed partial class Endpoints
             nextRun = nextJob is null ? null : new { name = nextJob.name, nextRun = nextJob.nextRun },
             counts = new { success = history.Count(r => r.Status == RunStatus.Success), warning = history.Count(r => r.Status == RunStatus.Warning),
                 failed = history.Count(r => r.Status == RunStatus.Error || r.Status == RunStatus.Alarm), bytes = history.Sum(r => r.BytesCopied) },
-            lastError = failures == null || jobs.Any(j => j.id == failures.JobId && j.lastStatus == RunStatus.Success) || orch.State.Get(failures.JobId).Acknowledged || orch.IsRunning(failures.JobId) || orch.IsQueued(failures.JobId) ? null
-                : new { id = failures.Id, jobId = failures.JobId, job = failures.JobName, time = failures.StartUtc,
-                    reason = failures.Reason, fix = failures.Fix, status = failures.Status, mail = failures.MailInfo },
+            lastError = lastFailure == null || jobs.Any(j => j.id == lastFailure.JobId && j.lastStatus == RunStatus.Success) || orch.State.Get(lastFailure.JobId).Acknowledged || orch.IsRunning(lastFailure.JobId) || orch.IsQueued(lastFailure.JobId) ? null
+                : new { id = lastFailure.Id, jobId = lastFailure.JobId, job = lastFailure.JobName, time = lastFailure.StartUtc,
+                    reason = lastFailure.Reason, fix = lastFailure.Fix, status = lastFailure.Status, mail = lastFailure.MailInfo },
             alarm = orch.Alarm,
             license = LicenseJson(orch),
             ransomware = new { on = ransomware.Count(x => x), total = ransomware.Length },
@@ -746,26 +746,26 @@ internal sealed partial class Endpoints
         }
         else
         {
-            var reported = cfg.Jobs
+            var states = cfg.Jobs
                 .Where(j => j.Enabled && j.Type == JobType.Files && j.Schedule.Kind != ScheduleKind.Manual)
                 .Select(j => orch.State.Get(j.Id)).ToList();
             // An acknowledged failure no longer turns the icon red (JobRunner clears it at the next run).
-            var report = reported.Where(s => s.LastStatus != null && !s.Acknowledged).Select(s => s.LastStatus).ToList();
-            if (report.Any(s => s == RunStatus.Error))
+            var openStatuses = states.Where(s => s.LastStatus != null && !s.Acknowledged).Select(s => s.LastStatus).ToList();
+            if (openStatuses.Any(s => s == RunStatus.Error))
             {
                 mode = "error";
                 summary = "Ein Backup ist fehlgeschlagen – Rechtsklick › „Fehlermeldung bestätigen“";
             }
-            else if (report.Any(s => s == RunStatus.Warning))
+            else if (openStatuses.Any(s => s == RunStatus.Warning))
             {
                 mode = "warn";
                 summary = "Backup mit Warnungen";
             }
             else if (cfg.Jobs.Count == 0) { mode = "warn"; summary = "Noch kein Backup eingerichtet"; }
         }
-        var um = orch.UpdateTask;
+        var updateTask = orch.UpdateTask;
         object updateInfo = (orch.Updater.UpdateAvailable && orch.Updater.KeyBlockReason.Length == 0
-            && um?.Done != false)
+            && updateTask?.Done != false)
             ? new { version = orch.Updater.Latest!.Version, notes = orch.Updater.Latest.Notes } : null;
         // WatchList schreibt kind/text, der Tray liest state/line
         var watch = orch.WatchList().Select(w => JsonSerializer.SerializeToNode(w)!)

@@ -58,7 +58,7 @@ public sealed class Orchestrator
     private string _updateNotified = "";
     private string _nightChecked = "";
     private DateTime _nextAutoInstallUtc;
-    private int _checking;
+    private int _updateCheckRunning;
     private bool _wokeSession;
     private string _pendingPower = "";
     private DateTime? _powerDeadlineUtc;
@@ -561,18 +561,18 @@ public sealed class Orchestrator
                     {
                         // The first present disk is taken as the wrong disk. If it changes, the 60
                         // s countdown restarts.
-                        var right = present[0];
+                        var wrongDisk = present[0];
                         // A wrong disk that is present again clears any running unplug timer.
                         w.GoneSinceUtc = null;
-                        if (w.WrongId != right)
+                        if (w.WrongId != wrongDisk)
                         {
-                            w.WrongId = right; w.WrongSinceUtc = DateTime.UtcNow;
-                            Note(w, $"Falsche Platte {Quote(DiskName(job, right))} eingesteckt (dran ist {Quote(DiskName(job, w.ExpectedId))}) – Hinweis mit {WrongDiskSeconds}-Sekunden-Countdown angezeigt.");
+                            w.WrongId = wrongDisk; w.WrongSinceUtc = DateTime.UtcNow;
+                            Note(w, $"Falsche Platte {Quote(DiskName(job, wrongDisk))} eingesteckt (dran ist {Quote(DiskName(job, w.ExpectedId))}) – Hinweis mit {WrongDiskSeconds}-Sekunden-Countdown angezeigt.");
                         }
                         else if (DateTime.UtcNow - w.WrongSinceUtc!.Value >= TimeSpan.FromSeconds(WrongDiskSeconds))
                         {
-                            Note(w, $"Nicht getauscht – es wird auf {Quote(DiskName(job, right))} gesichert.");
-                            _waitingDisk.Remove(jobId); decided.Add((jobId, w, right, false));            // Countdown abgelaufen → Backup auf die falsche Platte
+                            Note(w, $"Nicht getauscht – es wird auf {Quote(DiskName(job, wrongDisk))} gesichert.");
+                            _waitingDisk.Remove(jobId); decided.Add((jobId, w, wrongDisk, false));            // Countdown abgelaufen → Backup auf die falsche Platte
                             continue;
                         }
                     }
@@ -1082,8 +1082,7 @@ public sealed class Orchestrator
         if (!_running.IsEmpty || !_queue.IsEmpty) throw new BackupException("UPDATE-BESCHAEFTIGT", "Gerade läuft ein Backup. Das Update wird installiert, sobald es fertig ist – bitte danach erneut klicken.");
         UpdateTask = StartTask("Update", async (t, ct) =>
         {
-            var msg = await Updater.InstallAsync((p, phase) => { t.Percent = p; t.Phase = phase; }, ct);
-            return msg;
+            return await Updater.InstallAsync((p, phase) => { t.Percent = p; t.Phase = phase; }, ct);
         }, popup: false);
         return UpdateTask;
     }
@@ -1099,14 +1098,14 @@ public sealed class Orchestrator
     }
 
     /// <summary>Nächster geplanter Start eines aktiven Backups (täglich/wöchentlich/monatlich/stündlich).</summary>
-    private DateTime? NextPlannedJob(DateTime now)
+    private DateTime? NextPlannedStart(DateTime now)
     {
         DateTime? next = null;
         foreach (var j in Config.Current.Jobs.Where(j => j.Enabled && j.Schedule.Kind is ScheduleKind.Daily or ScheduleKind.Weekly or ScheduleKind.Monthly or ScheduleKind.Hourly))
             try
             {
-                var nowSlot = Schedule.NextSlotAfter(j.Schedule, now);
-                if (nowSlot != null && (next == null || nowSlot < next)) next = nowSlot;
+                var slot = Schedule.NextSlotAfter(j.Schedule, now);
+                if (slot != null && (next == null || slot < next)) next = slot;
             }
             catch { }
         return next;
@@ -1121,7 +1120,7 @@ public sealed class Orchestrator
         if (auto && UpdatePolicy.IsNight(now) && _nightChecked != now.ToString("yyyy-MM-dd")) { _nightChecked = now.ToString("yyyy-MM-dd"); _nextUpdateCheckUtc = DateTime.UtcNow; }   // einmal pro Nacht nachsehen
         // Automatische Installation – höchstens alle 30 Minuten ein Versuch
         if (UpdateTask is not { Done: false } && DateTime.UtcNow >= _nextAutoInstallUtc && Updater.KeyBlockReason.Length == 0)
-            if (UpdatePolicy.WhyNot(auto, now, Updater.UpdateAvailable, BusyForUpdate(), NextPlannedJob(now), UnusedMinutes) is { Length: 0 })
+            if (UpdatePolicy.WhyNot(auto, now, Updater.UpdateAvailable, BusyForUpdate(), NextPlannedStart(now), UnusedMinutes) is { Length: 0 })
             {
                 _nextAutoInstallUtc = DateTime.UtcNow.AddMinutes(30);
                 Console.WriteLine($"Update {Updater.Latest!.Version} wird automatisch installiert ({(UpdatePolicy.IsNight(now) ? "nachts" : "PC nicht benutzt")}, nichts läuft).");
@@ -1129,10 +1128,10 @@ public sealed class Orchestrator
                 return;
             }
         // Prüfen: alle 6 Stunden plus zufälliger Versatz, damit nicht alle PCs gleichzeitig fragen
-        if (DateTime.UtcNow < _nextUpdateCheckUtc || Interlocked.CompareExchange(ref _checking, 1, 0) != 0) return;
+        if (DateTime.UtcNow < _nextUpdateCheckUtc || Interlocked.CompareExchange(ref _updateCheckRunning, 1, 0) != 0) return;
         // The next check is 6 hours away plus a random 0 to 59 minutes.
         _nextUpdateCheckUtc = DateTime.UtcNow.AddHours(6).AddMinutes(Random.Shared.Next(0, 60));
-        _ = Task.Run(async () => { try { await Updater.CheckAsync(); if (Updater.UpdateAvailable && Updater.KeyBlockReason.Length == 0) _updateNotified = Updater.Latest!.Version; } catch { } finally { Interlocked.Exchange(ref _checking, 0); } });
+        _ = Task.Run(async () => { try { await Updater.CheckAsync(); if (Updater.UpdateAvailable && Updater.KeyBlockReason.Length == 0) _updateNotified = Updater.Latest!.Version; } catch { } finally { Interlocked.Exchange(ref _updateCheckRunning, 0); } });
     }
 
     /// <summary>Zeitpunkt des letzten Aufwachens bzw. Systemstarts.</summary>
@@ -1199,11 +1198,11 @@ public sealed class Orchestrator
         var f = Platform.SetWakeTimer(wake?.AddMinutes(-1).ToUniversalTime());      // eine Minute vor dem Termin wecken
         if (f.Length > 0) Console.Error.WriteLine(f);
         // Kurz vor und nach einem solchen Termin den PC wach halten
-        var activeW = cfg.Jobs.Any(j => j.Enabled && j.Schedule.WakeToRun && Schedule.NextSlotAfter(j.Schedule, now.AddSeconds(-30)) is { } k && (k - now).TotalMinutes >= -1 && (k - now).TotalMinutes <= 3);
+        var inWakeWindow = cfg.Jobs.Any(j => j.Enabled && j.Schedule.WakeToRun && Schedule.NextSlotAfter(j.Schedule, now.AddSeconds(-30)) is { } k && (k - now).TotalMinutes >= -1 && (k - now).TotalMinutes <= 3);
         // The hold is released only when no backup is running either. A job started in the window
         // therefore keeps the PC awake until that backup has taken it over.
-        if (activeW && _awakeHold == null) _awakeHold = Platform.PreventSleep();
-        else if (!activeW && _awakeHold != null && _running.IsEmpty) { _awakeHold.Dispose(); _awakeHold = null; }
+        if (inWakeWindow && _awakeHold == null) _awakeHold = Platform.PreventSleep();
+        else if (!inWakeWindow && _awakeHold != null && _running.IsEmpty) { _awakeHold.Dispose(); _awakeHold = null; }
         // Energie-Aktion nach dem Backup: erst wenn nichts mehr läuft, nach einem Countdown
         if (_pendingPower.Length == 0) { if (_running.IsEmpty && _queue.IsEmpty) _wokeSession = false; return; }
         // Any running or queued backup resets the countdown. The power action waits until
@@ -1471,8 +1470,8 @@ public sealed class Orchestrator
                 var t = System.Text.Json.JsonSerializer.Deserialize<TargetConfig>(System.Text.Json.JsonSerializer.Serialize(job.Target, Json.Options), Json.Options)!;   // Kopie der Zieleinstellungen
                 t.EjectAfterBackup = false;                                                        // nach der Prüfung nicht auswerfen
                 using var storage = new TargetResolver(Platform).Open(t, job.FolderName, _ => { }, true);
-                var dec = job.Archive.Encrypt ? Platform.UnprotectSecret(job.Archive.PasswordProtected) : null;
-                var r = ConsistencyChecker.Run(job, storage, dec, job.Consistency.Full, st.CheckCursor,
+                var password = job.Archive.Encrypt ? Platform.UnprotectSecret(job.Archive.PasswordProtected) : null;
+                var r = ConsistencyChecker.Run(job, storage, password, job.Consistency.Full, st.CheckCursor,
                     (ph, d, tot) => { run.Phase = ph; run.Done = d; run.Total = tot; }, run.Cts.Token);
                 _checkRetryAfter.TryRemove(job.Id, out _);
                 // Any result without an exception lifts the retry wait.
@@ -1663,7 +1662,7 @@ public sealed class Orchestrator
                     Honeypots.Ensure(new[] { f }, _ => { });
                     // Only files starting with "~dalnozo-" directly in the folder are watched,
                     // not subfolders.
-                    var w = new FileSystemWatcher(f, "~dalnozo-*") { IncludeSubdirectories = false, NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.Attributes };
+                    var w = new FileSystemWatcher(f, Honeypots.NamePattern) { IncludeSubdirectories = false, NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.Attributes };
                     w.Changed += (_, e) => HoneypotTouched(e.FullPath);
                     w.Deleted += (_, e) => HoneypotTouched(e.FullPath);
                     // For a rename the old path counts, because that is where the bait file was.

@@ -21,8 +21,8 @@ internal record RestoreDto(string Key, string Stamp, string Mode, string Folder)
 /// </summary>
 internal record VmExportDto(int Disk, string Folder, string Name, bool CreateInHyperV, int MemoryMb, int Cpus);
 /// <summary>
-/// Folders maps one string to another, and because it is a Dictionary, JSON holding a repeated key
-/// may fail to deserialize instead of keeping one entry.
+/// Folders maps one string to another; because it is a Dictionary, JSON holding a repeated key
+/// keeps the last value.
 /// </summary>
 internal record TrayUserDto(string User, string Home, Dictionary<string, string> Folders, DalnozoTransferInstall? Transfer);
 internal record TransferResultDto(string Id, int Code);
@@ -30,7 +30,7 @@ internal record WebRestoreDto(string Username, string Password, string SourcePc,
 
 namespace TalriZa.Service
 {
-  // ignore these warnings about null values
+  // ignore these warnings about null values, old web requests and platform checks
 #pragma warning disable CS8603, CS8602, CS8600, SYSLIB0014, CA1416
 
   /// @brief      Background service with HTTP API

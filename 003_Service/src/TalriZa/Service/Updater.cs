@@ -284,8 +284,8 @@ public sealed class Updater
     {
       if (!File.Exists(MarkerFile)) return null;
       var m = Json.Read<Marker>(MarkerFile);
-      // The marker and leftover installers are removed before the result is judged, so a marker
-      // that cannot be read is still cleared and is not reported again on the next start.
+      // The marker and leftover installers are removed before the result is judged, so an empty
+      // marker is still cleared and is not reported again on the next start.
       File.Delete(MarkerFile);
       foreach (var f in Directory.GetFiles(Path.GetDirectoryName(MarkerFile)!, "*.exe"))
         try { File.Delete(f); } catch { }

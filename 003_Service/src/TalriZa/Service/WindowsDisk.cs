@@ -66,11 +66,11 @@ public static class WindowsDisk
         {
             var buf = new byte[size];
             // Only the bytes the driver actually returned are handed back, not the whole buffer.
-            if (DeviceIoControl(h, code, input!, input?.Length ?? 0, buf, buf.Length, out var r, nint.Zero)) return buf[..r].ToArray();
+            if (DeviceIoControl(h, code, input, input?.Length ?? 0, buf, buf.Length, out var r, nint.Zero)) return buf[..r];
             var e = Marshal.GetLastWin32Error();
             // Any error other than "buffer too small" or "more data" ends the attempt; the caller
             // treats null as "no answer".
-            if (e != 122 && e != 234) return null;   // ERROR_INSUFFICIENT_BUFFER / ERROR_MORE_DATA
+            if (e != 122 && e != ERROR_MORE_DATA) return null;   // ERROR_INSUFFICIENT_BUFFER / ERROR_MORE_DATA
         }
         return null;
     }
@@ -116,11 +116,11 @@ public static class WindowsDisk
             // volumes are skipped.
             if (BitConverter.ToUInt32(ext, 0) != 1) continue;
             // erster Extent: Plattennummer (Offset 8), Startversatz (Offset 16)
-            var lvw = new System.Text.StringBuilder(261); var fvw = new System.Text.StringBuilder(261);
-            GetVolumeInformationW(root, lvw, lvw.Capacity, out _, out _, out _, fvw, fvw.Capacity);
+            var labelBuf = new System.Text.StringBuilder(261); var fsBuf = new System.Text.StringBuilder(261);
+            GetVolumeInformationW(root, labelBuf, labelBuf.Capacity, out _, out _, out _, fsBuf, fsBuf.Capacity);
             // The key is the disk number plus the start offset, which the partition loop later
             // looks up to attach the letter, file system and label.
-            letters[((int)BitConverter.ToUInt32(ext, 8), BitConverter.ToInt64(ext, 16))] = (L.ToString(), fvw.ToString(), lvw.ToString());
+            letters[((int)BitConverter.ToUInt32(ext, 8), BitConverter.ToInt64(ext, 16))] = (L.ToString(), fsBuf.ToString(), labelBuf.ToString());
         }
 
         var winDrive = char.ToUpperInvariant(Environment.GetFolderPath(Environment.SpecialFolder.Windows).FirstOrDefault('C')).ToString();
@@ -183,7 +183,7 @@ public static class WindowsDisk
                     // On MBR, partition number 0 marks empty slots and extended container entries;
                     // empty slots are skipped together with entries of zero length.
                     if (len <= 0 || (pno == 0 && style == 0 && lay[o + 32] is not (0x05 or 0x0F))) continue;
-                    string type = BitConverter.ToUInt32(lay, o) == 1 ? GuidType(new Guid(lay.AsSpan(o + 32, 16))) : ((byte)lay[o + 32]) switch
+                    string type = BitConverter.ToUInt32(lay, o) == 1 ? GuidType(new Guid(lay.AsSpan(o + 32, 16))) : lay[o + 32] switch
                     {
                         0x07 => "IFS", 0x27 => "Recovery", 0xEF => "System", 0x0B or 0x0C => "FAT32", 0x05 or 0x0F => "Extended",
                         _ => $"0x{lay[o + 32]:X2}",
@@ -461,13 +461,13 @@ public static class WindowsDisk
     /// </summary>
     public static async Task<string> StartInHyperVAsync(string vhdxPath, string vmName, Action<string> log, CancellationToken ct, string? password = null)
     {
-        var (haveHV, _) = PowerShell("if (Get-Command New-VM -ErrorAction SilentlyContinue) { 'ja' } else { exit 3 }", 60);
-        if (haveHV != 0) throw new BackupException("HYPERV", "Hyper-V ist auf diesem PC nicht installiert.",
+        var (checkCode, _) = PowerShell("if (Get-Command New-VM -ErrorAction SilentlyContinue) { 'ja' } else { exit 3 }", 60);
+        if (checkCode != 0) throw new BackupException("HYPERV", "Hyper-V ist auf diesem PC nicht installiert.",
             "Hyper-V in den Windows-Features einschalten (Windows Pro) – oder VirtualBox verwenden: neue VM mit „EFI aktivieren“ anlegen und die .vhdx-Datei als Festplatte auswählen.");
 
         // Strips the .biuenc and then the .zip suffix, so the copy name is built from the plain
         // image name.
-        var baseName = Path.GetFileName(vhdxPath); if (baseName.EndsWith(".biuenc", StringComparison.OrdinalIgnoreCase)) baseName = baseName[..^".biuenc".Length]; if (baseName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)) baseName = baseName[..^4];
+        var baseName = Path.GetFileName(vhdxPath); if (baseName.EndsWith(ImageCrypto.Extension, StringComparison.OrdinalIgnoreCase)) baseName = baseName[..^ImageCrypto.Extension.Length]; if (baseName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)) baseName = baseName[..^4];
         // The copy is placed next to the image, and FileMode.Create overwrites an earlier copy
         // with the same name.
         var copy = Path.Combine(Path.GetDirectoryName(vhdxPath)!, Path.GetFileNameWithoutExtension(baseName) + "-VM.vhdx");
