@@ -55,15 +55,15 @@ public static class ArchiveChain
         if (names.Count == 0) return;
         var drop = new HashSet<string>(names, StringComparer.OrdinalIgnoreCase);
         m.Archives.RemoveAll(a => drop.Contains(a.Name));
-        foreach (var notRef in m.Files.Keys.ToList())
+        foreach (var key in m.Files.Keys.ToList())
         {
-            var e = m.Files[notRef];
+            var e = m.Files[key];
             // Versions stored in dropped archives go; an entry kept only through a deleted state
             // goes when no versions remain.
             e.Versions.RemoveAll(v => v.Archive is not null && drop.Contains(v.Archive));
             if (e.Archive is not null && drop.Contains(e.Archive))
             {
-                if (e.Deleted && e.Versions.Count == 0) m.Files.Remove(notRef);
+                if (e.Deleted && e.Versions.Count == 0) m.Files.Remove(key);
                 else e.Archive = null;
             }
         }

@@ -126,17 +126,17 @@ public static class ArchiveCrypto
             if (macEnd <= 0) { carry = data; continue; }
             // Only whole 16-byte blocks are passed on; the leftover plus the held-back MAC tail is
             // carried into the next round.
-            var finalLen = macEnd - (macEnd % 16);
-            if (finalLen > 0)
+            var blockLen = macEnd - (macEnd % 16);
+            if (blockLen > 0)
             {
-                hmac.TransformBlock(data, 0, finalLen, null, 0);
+                hmac.TransformBlock(data, 0, blockLen, null, 0);
                 // This plaintext is written before the MAC is checked, so on a wrong password or a
                 // changed file the output already holds unverified data and must be discarded by
                 // the caller.
-                var produced = transform.TransformBlock(data, 0, finalLen, outBlock, 0);
+                var produced = transform.TransformBlock(data, 0, blockLen, outBlock, 0);
                 output.Write(outBlock, 0, produced);
             }
-            carry = data[finalLen..];
+            carry = data[blockLen..];
         }
 
         // Fewer than 32 bytes left means even the MAC is cut off, typically because a part file is
@@ -144,16 +144,16 @@ public static class ArchiveCrypto
         if (carry.Length < 32)
             throw new BackupException("ARCHIV-DEFEKT", "Das Archiv ist unvollständig.", "Prüfen, ob alle Teile (.001, .002 …) vorhanden sind.");
 
-        var ct4 = carry[..^32];
+        var lastCipher = carry[..^32];
         var storedMac = carry[^32..];
 
         // HMAC prüfen — konstantzeitiger Vergleich
-        hmac.TransformFinalBlock(ct4, 0, ct4.Length);
+        hmac.TransformFinalBlock(lastCipher, 0, lastCipher.Length);
         if (!CryptographicOperations.FixedTimeEquals(hmac.Hash!, storedMac))
             throw new BackupException("PASSWORT", "Das Passwort ist falsch oder das Archiv wurde verändert.", "Richtiges Passwort eingeben. Bei Verdacht auf Manipulation andere Sicherung verwenden.");
 
         // Danach entschlüsseln + Klartext schreiben
-        var final = transform.TransformFinalBlock(ct4, 0, ct4.Length);
+        var final = transform.TransformFinalBlock(lastCipher, 0, lastCipher.Length);
         output.Write(final, 0, final.Length);
     }
 

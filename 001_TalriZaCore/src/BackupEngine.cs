@@ -9,8 +9,8 @@ namespace TalriZa.Core;
 /// Führt eine Sicherung durch. Zwei Verfahren:
 ///
 ///  (A) ARCHIV-Betrieb – ZIP-Dateien:
-///       Komplett_&lt;Datum&gt;[.biuenc].zip    alle Dateien zu diesem Zeitpunkt, für sich allein vollständig
-///       Aenderung_&lt;Datum&gt;[.biuenc].zip   NUR die Änderungen seit dem vorherigen Lauf
+///       Komplett_&lt;Datum&gt;.zip[.biuenc]    alle Dateien zu diesem Zeitpunkt, für sich allein vollständig
+///       Aenderung_&lt;Datum&gt;.zip[.biuenc]   NUR die Änderungen seit dem vorherigen Lauf
 ///      Neu/geändert gepackt; gelöschte notiert. Bei Splitting `.zip.001`, `.zip.002` …
 ///      Passwort → verschlüsselt.
 ///
@@ -176,7 +176,7 @@ public sealed class BackupEngine
                 if (root != null && !root.StartsWith(@"\\") && !target.FileExists("_biubackup/gesperrt.txt"))
                 {
                     _platform.HardenTargetFolder(root, Log);
-                    try { using var stam = new MemoryStream(System.Text.Encoding.UTF8.GetBytes("Schreibschutz für normale Benutzer gesetzt.")); target.Upload(stam, "_biubackup/gesperrt.txt", null, ct); } catch { }
+                    try { using var marker = new MemoryStream(System.Text.Encoding.UTF8.GetBytes("Schreibschutz für normale Benutzer gesetzt.")); target.Upload(marker, "_biubackup/gesperrt.txt", null, ct); } catch { }
                 }
             }
 
@@ -184,7 +184,7 @@ public sealed class BackupEngine
             // instead of an aborted run.
             var manifest = SafeLoadManifest(target, Log) ?? new Manifest();
             // Wechsel der Sicherungsart (ZIP ↔ Einzeldateien): es wird neu komplett gesichert.
-            bool cleanZipStruct = false;
+            bool removeOldArchives = false;
             // Switching between ZIP and single files invalidates every manifest entry, because
             // entries of one layout point to storage paths of the other. An empty manifest forces
             // a full backup. Run stamps are kept unless old ZIP archives are about to be cleaned
@@ -194,8 +194,8 @@ public sealed class BackupEngine
                 Log("Sicherungsart wurde geändert (ZIP an/aus) – es wird neu komplett gesichert.");
                 // Old archives are removed later only for this target kind, and only when no file
                 // was skipped, so a complete new set exists before the old one goes away.
-                cleanZipStruct = manifest.ArchiveMode && job.Target.Kind == TargetKind.DalnozoStorage;
-                manifest = new Manifest { Runs = cleanZipStruct ? new() : manifest.Runs };
+                removeOldArchives = manifest.ArchiveMode && job.Target.Kind == TargetKind.DalnozoStorage;
+                manifest = new Manifest { Runs = removeOldArchives ? new() : manifest.Runs };
             }
             manifest.JobId = job.Id;
             manifest.JobName = job.Name;
@@ -308,7 +308,7 @@ public sealed class BackupEngine
 
             // Nach dem Wechsel von ZIP auf Einzeldateien die alten Archive am Speicher-Ziel
             // entfernen – nur wenn keine Datei übersprungen wurde.
-            if (cleanZipStruct && rec.FilesSkipped == 0)
+            if (removeOldArchives && rec.FilesSkipped == 0)
             {
                 Busy("Abschluss: alte ZIP-Archive werden entfernt");
                 try { rawTarget.DeleteDirectory("Archive"); Log("Alte ZIP-Archive entfernt – ab jetzt liegt jede Datei einzeln verschlüsselt im Speicher."); }
@@ -583,18 +583,18 @@ public sealed class BackupEngine
         }
 
         // Gelöschte Dateien: mit Versionen nach Versionen\ verschieben, sonst am Ziel löschen.
-        foreach (var rel0 in deleted)
+        foreach (var key in deleted)
         {
             ct.ThrowIfCancellationRequested();
-            string rel = RelPath.Combine("Live", rel0);
+            string rel = RelPath.Combine("Live", key);
             // Every key in "deleted" comes from a live manifest entry, so the lookup finds an
             // entry.
-            var entry = FindEntry(manifest, rel0)!;
+            var entry = FindEntry(manifest, key)!;
             try
             {
                 if (keepVersions && job.KeepDeleted)
                 {
-                    string target = RelPath.Combine("Versionen", stamp, rel0);
+                    string target = RelPath.Combine("Versionen", stamp, key);
                     // A deleted file that is already missing at the target still gets its version
                     // entry; its data is then not in Versionen.
                     if (storage.FileExists(rel)) { storage.Move(rel, target); local?.SetReadOnly(target); }
@@ -605,14 +605,14 @@ public sealed class BackupEngine
                 else
                 {
                     storage.Delete(rel);
-                    RemoveEntry(manifest, rel0);
+                    RemoveEntry(manifest, key);
                 }
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 // A failed move of a deleted file only warns, and the manifest entry stays live,
                 // so the deletion is retried on the next run.
-                warnings.Add($"Gelöschte Datei konnte nicht verschoben werden: {rel0} ({ex.Message})");
+                warnings.Add($"Gelöschte Datei konnte nicht verschoben werden: {key} ({ex.Message})");
             }
         }
     }
@@ -780,7 +780,7 @@ public sealed class BackupEngine
         try
         {
             using (var zip = new ZipArchive(
-                       job.Archive.Encrypt ? ArchiveCrypto.CreateEncryptor(split, password) : (Stream)split,
+                       job.Archive.Encrypt ? ArchiveCrypto.CreateEncryptor(split, password) : split,
                        ZipArchiveMode.Create, leaveOpen: false))
             {
                 foreach (var f in toArchive)
@@ -809,12 +809,12 @@ public sealed class BackupEngine
                 }
 
                 // Protokoll im Archiv
-                using (var fs = new StreamWriter(zip.CreateEntry("_biubackup/inhalt.txt").Open()))
+                using (var writer = new StreamWriter(zip.CreateEntry("_biubackup/inhalt.txt").Open()))
                 {
-                    fs.WriteLine("DALNOZO-Backup Archiv " + name);
-                    fs.WriteLine($"Auftrag: {job.Name}  PC: {_platform.MachineName}  Stand: {stamp}  {(full ? "KOMPLETT" : "NUR ÄNDERUNGEN")}");
-                    fs.WriteLine(); fs.WriteLine("Seit dem letzten Lauf gelöscht:");
-                    foreach (var d in deleted) fs.WriteLine("  " + d);
+                    writer.WriteLine("DALNOZO-Backup Archiv " + name);
+                    writer.WriteLine($"Auftrag: {job.Name}  PC: {_platform.MachineName}  Stand: {stamp}  {(full ? "KOMPLETT" : "NUR ÄNDERUNGEN")}");
+                    writer.WriteLine(); writer.WriteLine("Seit dem letzten Lauf gelöscht:");
+                    foreach (var d in deleted) writer.WriteLine("  " + d);
                 }
             }
         }

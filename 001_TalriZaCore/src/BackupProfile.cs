@@ -29,7 +29,7 @@ public enum JobType
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum ChangeDetection { DateAndSize, Checksum }
 
-/// <summary>Kompression der Datenblöcke einer bildlichen Sicherung.</summary>
+/// <summary>Kompression der ZIP-Archive (Datei- und Image-Sicherung).</summary>
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum CompressionKind { None, Fast, Normal, Maximum }
 

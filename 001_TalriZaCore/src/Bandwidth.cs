@@ -61,7 +61,7 @@ public static class Bandwidth
     ///
     /// Die Leerlauf-Erkennung gehört auf den jeweiligen Rechner: der Dienst sitzt in Session 0 und weiß nichts
     /// von der Anmeldung am Bildschirm. Sie wird darum mit dem Auftrag hereingegeben und im Dienst nach einem
-    /// an der Konsole angemeldeten Nutzer neu bewertet (ServiceRunner.PushConfig).</summary>
+    /// an der Konsole angemeldeten Nutzer neu bewertet (Orchestrator.UserActive).</summary>
     public static int Limit(AppSettings s, int jobLimit, DateTime now, bool userActive)
     {
         // A job limit of zero or below means unlimited. A rule then replaces that unlimited value

@@ -17,7 +17,7 @@ public static class BrowserData
 
     /// <summary>Chromium-basierte Browser: Pfad relativ zu %LOCALAPPDATA%/%APPDATA%, je
     /// Benutzerdatenordner laufen die Profilunterordner (Default, Profile 1 …) mit.</summary>
-    private static readonly (string Label, string Dir, bool Roaming, bool ProfilesAreDirs)[] Chromium =
+    private static readonly (string Label, string Dir, bool Roaming, bool SingleProfile)[] Chromium =
     [
         ("Chrome", @"Google\Chrome\User Data", false, false),
         ("Edge", @"Microsoft\Edge\User Data", false, false),
@@ -65,7 +65,7 @@ public static class BrowserData
                 continue;
             var localApp = Path.Combine(userDir, "AppData", "Local");
             var roamApp = Path.Combine(userDir, "AppData", "Roaming");
-            foreach (var (label, dir, roaming, profilesAreDirs) in Chromium)
+            foreach (var (label, dir, roaming, singleProfile) in Chromium)
             {
                 // Splits the stored backslash path so Path.Combine builds it from separate
                 // segments.
@@ -75,7 +75,7 @@ public static class BrowserData
                 var names = ChromiumProfileNames(localState);
                 // Opera keeps its single profile directly in the user data folder, without Default
                 // or Profile subfolders.
-                if (profilesAreDirs)
+                if (singleProfile)
                 {
                     if (File.Exists(Path.Combine(baseDir, "Preferences")) || File.Exists(Path.Combine(baseDir, "Bookmarks")))
                         result.Add(new BrowserProfile(baseDir, label, "chromium", user, "Standard", baseDir,
@@ -242,10 +242,10 @@ public static class BrowserData
     private static Bookmark ChromiumNode(JsonObject n)
     {
         var b = new Bookmark { Title = n["name"]?.GetValue<string>() ?? "" };
-        // Chromium stores microseconds since 1601-01-01 UTC; one microsecond is 10 ticks, so
-        // 1,000,000 becomes 10,000,000 ticks (one second).
-        if (n["date_added"]?.GetValue<string>() is { } da && long.TryParse(da, out var ticks) && ticks > 0)
-            try { b.Added = new DateTime(1601, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddTicks(ticks * 10); } catch { }
+        // Chromium stores microseconds since 1601-01-01 UTC; one microsecond is 10 micros, so
+        // 1,000,000 becomes 10,000,000 micros (one second).
+        if (n["date_added"]?.GetValue<string>() is { } da && long.TryParse(da, out var micros) && micros > 0)
+            try { b.Added = new DateTime(1601, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddTicks(micros * 10); } catch { }
         if (n["type"]?.GetValue<string>() == "url")
             b.Url = n["url"]?.GetValue<string>() ?? "";
         else if (n["children"] is JsonArray arr)
@@ -374,7 +374,7 @@ public static class BrowserData
     /// The ampersand is replaced first, so the entities added afterwards are not escaped a second
     /// time.
     /// </summary>
-    private static string Enc(string? v) => (v ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
+    private static string HtmlEscape(string? v) => (v ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
 
     /// Netscape-Lesezeichenformat (in jedem Browser importierbar).
     public static string ToHtml(Bookmark root, string title)
@@ -389,19 +389,19 @@ public static class BrowserData
                 var addDate = c.Added is { } a ? $" ADD_DATE=\"{new DateTimeOffset(a).ToUnixTimeSeconds()}\"" : "";
                 if (c.IsFolder)
                 {
-                    sb.Append(ind).Append("<DT><H3").Append(addDate).Append('>').Append(Enc(c.Title)).Append("</H3>\n")
+                    sb.Append(ind).Append("<DT><H3").Append(addDate).Append('>').Append(HtmlEscape(c.Title)).Append("</H3>\n")
                       .Append(ind).Append("<DL><p>\n");
                     Walk(c, depth + 1);
                     sb.Append(ind).Append("</DL><p>\n");
                 }
                 else
-                    sb.Append(ind).Append("<DT><A HREF=\"").Append(Enc(c.Url)).Append('"').Append(addDate).Append('>').Append(Enc(c.Title)).Append("</A>\n");
+                    sb.Append(ind).Append("<DT><A HREF=\"").Append(HtmlEscape(c.Url)).Append('"').Append(addDate).Append('>').Append(HtmlEscape(c.Title)).Append("</A>\n");
             }
         }
         // The doctype line marks the file as Netscape bookmark format for browser importers.
         sb.Append("<!DOCTYPE NETSCAPE-Bookmark-file-1>\n<!-- Erstellt von DALNOZO-Backup. Import: im Browser unter Lesezeichen > Importieren > HTML-Datei. -->\n");
         sb.Append("<META HTTP-EQUIV=\"Content-Type\" CONTENT=\"text/html; charset=UTF-8\">\n<TITLE>Bookmarks</TITLE>\n");
-        sb.Append("<H1>").Append(Enc(title)).Append("</H1>\n<DL><p>\n");
+        sb.Append("<H1>").Append(HtmlEscape(title)).Append("</H1>\n<DL><p>\n");
         Walk(root, 1);
         sb.Append("</DL><p>\n");
         return sb.ToString();

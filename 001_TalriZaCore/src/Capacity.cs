@@ -83,12 +83,12 @@ public static class Capacity
             var ys = pts.Select(p => (double)(p.Total - p.Free)).ToArray();   // belegter Platz
 
             // Steigung per linearer Regression (kleinste Quadrate).
-            var sx  = xs.Average();  var sy = ys.Average();
+            var meanX  = xs.Average();  var meanY = ys.Average();
             var den = 0.0;  var num = 0.0;
             for (var i = 0; i < xs.Length; i++)
             {
-                den += (xs[i] - sx) * (xs[i] - sx);
-                num += (xs[i] - sx) * (ys[i] - sy);
+                den += (xs[i] - meanX) * (xs[i] - meanX);
+                num += (xs[i] - meanX) * (ys[i] - meanY);
             }
 
             // den is 0 only when all x values are equal. The slope is then left at 0 instead of
@@ -109,7 +109,7 @@ public static class Capacity
 
         }
 
-        // Example: total 1000, free 35 gives 96.5, which rounds to 97 %. The clamp keeps the value
+        // Example: total 1000, free 35 gives 96.5, which rounds to 96 % (half to even). The clamp keeps the value
         // within 0..100.
         var used = (int)Math.Round((last.Total - last.Free) * 100.0 / last.Total);
         used = Math.Clamp(used, 0, 100);
@@ -122,7 +122,7 @@ public static class Capacity
         var when = daysLeft is { } d ? WhenText(d) : "";
 
         var belegt = $"{used} % belegt" + (when.Length > 0 ? " · voll in " + when : "");
-        var across = level == "ok"
+        var text = level == "ok"
             ? $"{targetName}: {belegt}."
             : online
                 ? $"{targetName} ist zu {used} % belegt" + (when.Length > 0 ? " und voraussichtlich in " + when + " voll" : "") +
@@ -130,7 +130,7 @@ public static class Capacity
                 : $"{targetName} ist zu {used} % belegt" + (when.Length > 0 ? " und voraussichtlich in " + when + " voll" : "") +
                   ". Bitte Platz schaffen (größere Platte, weniger Versionen aufbewahren) – sonst schlagen die Backups bald fehl.";
 
-        return new CapacityForecast(last.Total, last.Free, used, daysLeft, bytesPerDay, level, across, belegt);
+        return new CapacityForecast(last.Total, last.Free, used, daysLeft, bytesPerDay, level, text, belegt);
     }
 
     /// <summary>Formuliert eine für den Nutzer verständliche Prognose aus einem Job — null, wenn noch kein Verlauf vorliegt.</summary>

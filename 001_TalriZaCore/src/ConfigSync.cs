@@ -70,10 +70,10 @@ public static class ConfigSync
             if (job.Imported) continue;
             // The hasPassword flags are the ones ForServer wrote; the archive flag only counts
             // when this job actually encrypts its archive.
-            bool TargetHasPw() => jn["target"]?["hasPassword"]?.GetValue<bool>() == true
+            bool HasAnyPassword() => jn["target"]?["hasPassword"]?.GetValue<bool>() == true
                 || (jn["archive"]?["hasPassword"]?.GetValue<bool>() == true && job.Archive.Encrypt)
                 || (jn["hasSourcePassword"]?.GetValue<bool>() ?? false);
-            if (TargetHasPw())
+            if (HasAnyPassword())
             {
                 needPassword.Add(job.Name);
                 // A job whose password was stripped cannot run here until a new one is entered, so

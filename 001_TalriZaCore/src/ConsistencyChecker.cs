@@ -272,7 +272,7 @@ public static class ConsistencyChecker
                 if (len <= 0) r.Problems.Add("Image ist leer: " + name);
                 // A hash comparison needs a local path, a non-ZIP image and a known SHA-256;
                 // otherwise only size and the companion file are checked.
-                if (storage.LocalRoot is not null && !name.Contains(".zip", StringComparison.OrdinalIgnoreCase) && info?.Sha256 is { Length: > 0 } want)
+                if (storage.LocalRoot is not null && !name.Contains(".zip", StringComparison.OrdinalIgnoreCase) && info?.Sha256 is { Length: > 0 })
                 {
                     if (full || name == newest)
                     {

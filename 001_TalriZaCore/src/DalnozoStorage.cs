@@ -14,7 +14,7 @@ namespace TalriZa.Core;
 /// Die Zugangsdaten liegen ausschließlich beim Server und der Tarif liegt dort fest – der Nutzer bearbeitet
 /// hier weder eine noch das andere – und aus diesem Client heraus müssen sie trotzdem gelesen werden: hier per HTTPS mit der
 /// Kennung und dem Schlüssel dieses PCs
-/// (action=creds), aufs Nötigste geschrieben, im Wiederherstellungs-Verschlüsselung (<see cref="IPlatform.ProtectSecret"/>).
+/// (action=creds), aufs Nötigste geschrieben, geschützt mit <see cref="IPlatform.ProtectSecret"/>.
 /// </summary>
 public static class DalnozoStorage
 {
@@ -44,7 +44,7 @@ public static class DalnozoStorage
     }
 
     /// <summary>Luft über dem Tarif. 1,1 geraten, nicht begründet: dem Server den Zähler schreiben kostet Bandbreite.</summary>
-    public const double Over = 1.1;
+    public const double DefaultOverFactor = 1.1;
 
     /// <summary>
     /// A single shared HttpClient with a 30-second timeout covers every call. A timeout surfaces as
@@ -53,7 +53,7 @@ public static class DalnozoStorage
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
     /// <summary>Was einer Bridge neben dem Platz mitgegeben wird. Der Zugang liegt <i>nicht</i> hier – der kommt
-    /// verschlüsselt aus dem Schlüsselbund, siehe <see cref="IRepository.Access"/>.</summary>
+    /// verschlüsselt aus dem Schlüsselbund, siehe <see cref="GetAccess"/>.</summary>
     public sealed record Access(string Host, int Port, string User, string Password, long LimitBytes, long UsedBytes,
                                 string Label, double OverFactor, string Status = "active", string Expires = "");
 
@@ -111,7 +111,7 @@ public static class DalnozoStorage
     }
 
     // Was sich gemerkt wird: ohne Menschenkontakt vor jedem Sichern, ohne Vertrauen in Zugangsdateien – Name und Sperre
-    // liegen symmetrisch verschlüsselt im Nutzerprofil (Schlüssel von der Wiederherstellgung), jede andere Kopie gehört
+    // liegen mit IPlatform.ProtectSecret geschützt im Datenordner (AppPaths.DataRoot), jede andere Kopie gehört
     // an den Server.
     private static string CacheFile => Path.Combine(AppPaths.DataRoot, "speicher.json");
     private static Dictionary<int, CacheEntry> LoadCache()
@@ -135,7 +135,7 @@ public static class DalnozoStorage
             var access = new Access(a["host"].GetValue<string>(), a["port"].GetValue<int>(),
                 a["user"].GetValue<string>(), a["pass"].GetValue<string>(),
                 a["limitBytes"].GetValue<long>(), a["usedBytes"].GetValue<long>(),
-                a["label"]?.GetValue<string>() ?? "TalriZa Speicher", Over,
+                a["label"]?.GetValue<string>() ?? "TalriZa Speicher", DefaultOverFactor,
                 a["status"]?.GetValue<string>() ?? "active", a["expires"]?.GetValue<string>() ?? "");
             var c = LoadCache();
             var prev = c.GetValueOrDefault(allocId);
@@ -156,7 +156,7 @@ public static class DalnozoStorage
             log?.Invoke("Server nicht erreichbar – letzter bekannter Zugang wird benutzt (ohne Prüfung des Füllstands).");
             // The limit and usage are 0 because they are unknown. Label and status fall back to
             // the defaults.
-            return new Access(c.Host, c.Port, p.UnprotectSecret(c.UserP), p.UnprotectSecret(c.PassP), 0, 0, "TalriZa Speicher", Over);
+            return new Access(c.Host, c.Port, p.UnprotectSecret(c.UserP), p.UnprotectSecret(c.PassP), 0, 0, "TalriZa Speicher", DefaultOverFactor);
         }
     }
 

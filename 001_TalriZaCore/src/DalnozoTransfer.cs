@@ -91,7 +91,7 @@ public static class DalnozoTransfer
     // Installs whose folder a plain job of this type backs up through its sources.
     public static List<DalnozoTransferInstall> CoveredBy(BackupJob job, IEnumerable<DalnozoTransferInstall> installs)
     {
-        // Only a plain BareMetal job with neither Browser nor Hyper-V enabled counts; any other
+        // Only a plain Files job with neither Browser nor Hyper-V enabled counts; any other
         // job covers nothing.
         if (job.Type != JobType.Files || job.Browser.Enabled || job.HyperV.Enabled)
             return new List<DalnozoTransferInstall>();

@@ -42,7 +42,7 @@ public static class DesktopIcons
                     // 255 UTF-8 bytes.
                     string key = System.Text.Encoding.UTF8.GetString(br.ReadBytes(br.ReadByte()));
                     // Each glyph stores one alpha byte per pixel for every entry of Sizes in
-                    // order, e.g. 16·16 + 32·32 + 48·48 + 256·256 = 70,144 bytes, so reordering
+                    // order, e.g. 16·16 + 32·32 + 48·48 + 256·256 = 69,120 bytes, so reordering
                     // Sizes breaks every existing mask file.
                     masks[key] = Sizes.Select(s => br.ReadBytes(s * s)).ToArray();
                 }
@@ -124,7 +124,7 @@ public static class DesktopIcons
                     }
                 // Coverage is the share of the 16 sub-samples inside the shape, e.g. 12 of 16
                 // gives 0.75 and an alpha of 191.
-                double degree = cov / (double)(ss * ss);
+                double coverage = cov / (double)(ss * ss);
                 double shape = mask[py * size + px] / 255.0;
                 // Die Maske hellt die Job-Farbe zu Weiß auf.
                 int o = (py * size + px) * 4;
@@ -134,7 +134,7 @@ public static class DesktopIcons
                 rgba[o + 1] = (byte)Math.Round(g + (255 - g) * shape);
                 rgba[o + 2] = (byte)Math.Round(b + (255 - b) * shape);
                 // Deckkraft als Abdeckung – sanfte Kante, keine Säge.
-                rgba[o + 3] = (byte)Math.Round(255 * degree);
+                rgba[o + 3] = (byte)Math.Round(255 * coverage);
             }
         return rgba;
     }

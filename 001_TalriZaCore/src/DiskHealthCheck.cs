@@ -135,16 +135,16 @@ public static class DiskHealthCheck
     /// und USB-Platten, die gerade nicht da sind, bleiben bis 60 Tage vermerkt.</summary>
     public static List<DiskHealthEntry> Merge(List<DiskHealthEntry> old, List<DiskHealthEntry> now, DateTime nowUtc)
     {
-        var keyed = new List<DiskHealthEntry>(now);
+        var merged = new List<DiskHealthEntry>(now);
         foreach (var o in old)
-            if (!keyed.Any(n => n.Key == o.Key) && (o.IsBackup || o.Kind.Contains("USB")) && (nowUtc - o.SeenUtc).TotalDays <= 60)
+            if (!merged.Any(n => n.Key == o.Key) && (o.IsBackup || o.Kind.Contains("USB")) && (nowUtc - o.SeenUtc).TotalDays <= 60)
             {
                 // This changes the old entry itself rather than a copy.
                 o.Present = false;
-                keyed.Add(o);
+                merged.Add(o);
             }
         // Sort order is system disks first, then backup disks, then by name.
-        return keyed.OrderByDescending(x => x.IsSystem).ThenByDescending(x => x.IsBackup).ThenBy(x => x.Name).ToList();
+        return merged.OrderByDescending(x => x.IsSystem).ThenByDescending(x => x.IsBackup).ThenBy(x => x.Name).ToList();
     }
 
     /// <summary>Benachrichtigt wird eine neue oder verschlechterte Platte – nicht jeden Tag erneut

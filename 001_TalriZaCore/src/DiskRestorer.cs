@@ -1,7 +1,7 @@
 namespace TalriZa.Core;
 
 /// <summary>
-/// Spielt ein .biudisk zurueck auf eine Ziel-Platte.
+/// Spielt ein VHDX-Abbild zurueck auf eine Ziel-Platte.
 /// </summary>
 public static class DiskRestorer
 {
@@ -58,7 +58,7 @@ public static class DiskRestorer
                 break;
             // Blocks with state 0 hold no data and are skipped, so the target keeps its previous
             // content there.
-            if (img.State(b) == 0)
+            if (img.State(b) == VhdxBlockState.NotPresent)
                 continue; // unbelegt
             img.ReadBlock(b, buf);
 

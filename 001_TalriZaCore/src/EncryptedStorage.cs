@@ -6,7 +6,7 @@ namespace TalriZa.Core;
 
 /// <summary>
 /// Storage-Huelle, die alle Nutzdateien eines TalriZa-Speichers einzeln mit AES-256
-/// verschluesselt (OpenSSL-kompatibles aes-256-cbc-Format wie beim Komplett-Archiv).
+/// verschluesselt (BIUENC01-Format mit AES-256-CBC und HMAC wie beim Komplett-Archiv).
 /// Die Steuerdateien unter _biubackup/ und LIESMICH.txt bleiben lesbar.
 /// Dateien werden als &lt;datei&gt;.biuenc gespeichert.
 /// </summary>
@@ -35,8 +35,8 @@ public sealed class EncryptedStorage : IStorage
         && !job.Archive.Enabled && !(job.Browser?.Enabled ?? false);
 
     /// <summary>
-    /// When create is false, a missing or unreadable key file is no error here; a read failure is
-    /// only rethrown when create is false.
+    /// When create is false, a missing key file is no error here, but a read failure is rethrown;
+    /// when create is true, both lead to a new key file.
     /// </summary>
     public static EncryptedStorage Wrap(IStorage inner, string password, bool create)
     {
@@ -74,7 +74,7 @@ public sealed class EncryptedStorage : IStorage
                 {
                     ["info"] = "DALNOZO-Backup: jede Datei einzeln mit AES-256 verschlüsselt (.biuenc). Ohne Passwort nicht lesbar.",
                     ["salt"] = Convert.ToHexString(salt),
-                    ["iterations"] = 200000.ToString(),
+                    ["iterations"] = ArchiveCrypto.Iterations.ToString(),
                 });
                 using var ms = new MemoryStream(data);
                 inner.Upload(ms, KeyFile, null, CancellationToken.None);
@@ -195,7 +195,7 @@ public sealed class EncryptedStorage : IStorage
         var raw = _inner.OpenRead(Map(rel));
         var server = new AnonymousPipeServerStream(PipeDirection.Out);
         var client = new AnonymousPipeClientStream(PipeDirection.In, server.ClientSafePipeHandle);
-        var consume = Task.Run(() =>
+        var producer = Task.Run(() =>
         {
             // Closing the server after decryption gives the reader EOF. A failure shows up when
             // the producer task is awaited at EOF.
@@ -208,7 +208,7 @@ public sealed class EncryptedStorage : IStorage
                 try { server.Dispose(); } catch (Exception) { }
             }
         });
-        return new CheckedReadStream(client, consume);
+        return new CheckedReadStream(client, producer);
     }
 
     // Stellt sicher, dass ein Lesefehler im Decrypt-Task auch für den Aufrufer auftritt.

@@ -39,22 +39,22 @@ public static class UsbRotation
         // A configured value of 0 becomes 1 day, and 365 becomes 90.
         int days = Math.Clamp(t.UsbRotateDays, 1, 90);
         // Als Nächste ist die nicht eingesteckte Platte mit der ältesten Benutzung dran.
-        var last = disks.Where(d => !d.Current).OrderBy(d => d.LastUtc ?? DateTime.MinValue).First();
+        var next = disks.Where(d => !d.Current).OrderBy(d => d.LastUtc ?? DateTime.MinValue).First();
         var cur = disks.FirstOrDefault(d => d.Current);          // die zuletzt benutzte
         // Without any recorded use (cur == null) no swap is ever due.
-        bool due = cur != null && (last.LastUtc is { } l
+        bool due = cur != null && (next.LastUtc is { } l
             ? (now - l).TotalDays >= days
             : (now - (FirstUse(s, cur.Id) ?? now)).TotalDays >= days); // noch nie benutzt: ab Beginn der aktuellen Platte zählen
         string text = due
-            ? (last.LastUtc is { } lu
-                ? $"Bitte Backup-Platte tauschen: „{last.Name}“ war zuletzt am {lu.ToLocalTime():dd.MM.} dran " +
-                  $"(vor {Math.Floor((now - lu).TotalDays)} Tagen). Jetzt „{cur!.Name}“ abziehen, außer Haus bringen und „{last.Name}“ anstecken."
-                : $"Bitte Backup-Platte tauschen: „{last.Name}“ wurde noch nie benutzt. Seit {Math.Floor((now - (FirstUse(s, cur!.Id) ?? now)).TotalDays)} Tagen ist immer „{cur!.Name}“ dran.")
+            ? (next.LastUtc is { } lu
+                ? $"Bitte Backup-Platte tauschen: „{next.Name}“ war zuletzt am {lu.ToLocalTime():dd.MM.} dran " +
+                  $"(vor {Math.Floor((now - lu).TotalDays)} Tagen). Jetzt „{cur!.Name}“ abziehen, außer Haus bringen und „{next.Name}“ anstecken."
+                : $"Bitte Backup-Platte tauschen: „{next.Name}“ wurde noch nie benutzt. Seit {Math.Floor((now - (FirstUse(s, cur!.Id) ?? now)).TotalDays)} Tagen ist immer „{cur!.Name}“ dran.")
             : "";
-        return new Info(true, due, text, disks, cur?.Name ?? "", last.Name);
+        return new Info(true, due, text, disks, cur?.Name ?? "", next.Name);
     }
 
-    private static DateTime? FirstUse(JobState s, string id) => s.UsbDiskFirstUtc.TryGetValue(id, out var f) ? (DateTime?)f : null;
+    private static DateTime? FirstUse(JobState s, string id) => s.UsbDiskFirstUtc.TryGetValue(id, out var f) ? f : null;
 
     public static void Record(JobState s, string id, DateTime utc)
     {

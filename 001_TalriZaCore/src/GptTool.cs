@@ -96,7 +96,7 @@ public static class GptTool
         long tableSectors = tableBytes / ss;
         // The backup entry array sits directly before the backup header on the last LBA, so the
         // last usable LBA is one below it.
-        long newEntryLba = lastLba - tableSectors - 1;
+        long lastUsableLba = lastLba - tableSectors - 1;
 
         // Die Partitionen muessen auf der kleineren Platte noch Platz haben.
         for (int i = 0; i < count; i++)
@@ -106,7 +106,7 @@ public static class GptTool
                 continue; // leerer Eintrag
             // Offset 40 holds the entry's last LBA, and it must not reach into the area now taken
             // by the backup array.
-            if ((long)BinaryPrimitives.ReadUInt64LittleEndian(entry[40..]) > newEntryLba)
+            if ((long)BinaryPrimitives.ReadUInt64LittleEndian(entry[40..]) > lastUsableLba)
                 throw new BackupException("ZU-KLEIN",
                     "Die Ziel-Festplatte ist zu klein für die Partitionen im Image.",
                     "Eine größere Festplatte verwenden.");
@@ -114,7 +114,7 @@ public static class GptTool
 
         // Offset 32 is the backup header LBA (primary view) and offset 48 is the last usable LBA.
         BinaryPrimitives.WriteUInt64LittleEndian(primary.AsSpan(32), (ulong)lastLba);
-        BinaryPrimitives.WriteUInt64LittleEndian(primary.AsSpan(48), (ulong)newEntryLba);
+        BinaryPrimitives.WriteUInt64LittleEndian(primary.AsSpan(48), (ulong)lastUsableLba);
         BinaryPrimitives.WriteUInt32LittleEndian(primary.AsSpan(88),
             Crc32(entries.AsSpan(0, count * size)));
         SetHeaderCrc(primary, hsize);

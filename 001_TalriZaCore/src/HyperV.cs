@@ -276,10 +276,10 @@ public static class ImageCrypto
                     System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(
                         counters.AsSpan(b * 16 + 8), blockNo + b);
                 }
-                var stream = _aes.EncryptEcb(counters, System.Security.Cryptography.PaddingMode.None);
+                var keystream = _aes.EncryptEcb(counters, System.Security.Cryptography.PaddingMode.None);
                 var span = data.Slice(done, chunk);
                 for (int i = 0; i < chunk; i++)
-                    span[i] ^= stream[blockOffset + i];
+                    span[i] ^= keystream[blockOffset + i];
                 done += chunk;
             }
         }

@@ -35,7 +35,7 @@ public sealed class JobRunner
 
     /// <summary>Merkt sich den letzten Image-Stand pro Job, damit nach dem Lauf der Speicherstand bekannt ist.</summary>
     private readonly ConcurrentDictionary<string, List<DiskImageInfo>> _lastImages = new();
-    private readonly ConcurrentDictionary<string, List<string>> _lastImagesFor = new();
+    private readonly ConcurrentDictionary<string, List<string>> _lastImageStamps = new();
 
     public JobRunner(ConfigStore config, StateStore state, RunLog log, IPlatform platform, WatchdogClient watchdog)
     {
@@ -75,12 +75,12 @@ public sealed class JobRunner
             BrowserData.PrepareRun(job, settings, l => rec.Lines.Add($"{DateTime.Now:HH:mm:ss} {l}"));
 
         // Hyper-V-Maschinen für den Lauf vorbereiten
-        var hvWarnings = new List<string>();
+        var prepWarnings = new List<string>();
         List<string>? hyperVSnapshots = null;
-        Exception? hyperVError = null;
-        // Hyper-V preparation errors are kept here rather than thrown, so Started still fires and
-        // the run is recorded; the error is thrown again inside the try below and becomes a normal
-        // failed run.
+        Exception? prepError = null;
+        // Preparation errors (Hyper-V, a cancel in BeforeFiles) are kept here rather than thrown,
+        // so Started still fires and the run is recorded; the error is thrown again inside the try
+        // below and becomes a normal failed run.
         if (job.HyperV.Enabled && job.Type == JobType.Files)
         {
             // Also on this run's own copy of the settings only.
@@ -88,22 +88,22 @@ public sealed class JobRunner
             try
             {
                 hyperVSnapshots = HyperV.PrepareRun(job, _platform,
-                    l => rec.Lines.Add($"{DateTime.Now:HH:mm:ss} {l}"), w => { hvWarnings.Add(w); rec.Lines.Add($"{DateTime.Now:HH:mm:ss} WARNUNG {w}"); });
+                    l => rec.Lines.Add($"{DateTime.Now:HH:mm:ss} {l}"), w => { prepWarnings.Add(w); rec.Lines.Add($"{DateTime.Now:HH:mm:ss} WARNUNG {w}"); });
             }
-            catch (Exception ex) { hyperVError = ex; }
+            catch (Exception ex) { prepError = ex; }
         }
 
         // BeforeFiles is skipped once Hyper-V preparation has failed, because the run will stop
         // anyway. Its own errors are only logged; a cancellation releases the snapshots made so
         // far and ends the run below like a preparation error, so it is still recorded.
-        if (BeforeFiles != null && job.Type == JobType.Files && hyperVError == null)
+        if (BeforeFiles != null && job.Type == JobType.Files && prepError == null)
         {
-            try { await BeforeFiles(job, l => rec.Lines.Add($"{DateTime.Now:HH:mm:ss} {l}"), w => { hvWarnings.Add(w); rec.Lines.Add($"{DateTime.Now:HH:mm:ss} WARNUNG {w}"); }, ct); }
+            try { await BeforeFiles(job, l => rec.Lines.Add($"{DateTime.Now:HH:mm:ss} {l}"), w => { prepWarnings.Add(w); rec.Lines.Add($"{DateTime.Now:HH:mm:ss} WARNUNG {w}"); }, ct); }
             catch (OperationCanceledException ex)
             {
                 if (hyperVSnapshots != null) HyperV.FinishRun(hyperVSnapshots, l => rec.Lines.Add($"{DateTime.Now:HH:mm:ss} {l}"));
                 hyperVSnapshots = null;
-                hyperVError = ex;
+                prepError = ex;
             }
             catch (Exception ex)
             { rec.Lines.Add($"{DateTime.Now:HH:mm:ss} Vorbereitung: {ex.Message}"); }
@@ -127,8 +127,8 @@ public sealed class JobRunner
 
         try
         {
-            if (hyperVError != null)
-                throw hyperVError;
+            if (prepError != null)
+                throw prepError;
             // Disk images only retry on connection problems through WithRetries; file backups run
             // the engine on a worker thread so the async caller is not blocked.
             if (job.Type == JobType.DiskImage)
@@ -149,12 +149,12 @@ public sealed class JobRunner
                     if (hyperVSnapshots != null) HyperV.FinishRun(hyperVSnapshots, l => rec.Lines.Add($"{DateTime.Now:HH:mm:ss} {l}"));
                 }
 
-            // Hyper-V warnings only downgrade a successful run to Warning; errors and alarms keep
-            // their own status and text. At most the first three warnings go into Reason.
-            if (hvWarnings.Count > 0 && rec.Status == RunStatus.Success)
+            // Preparation warnings (Hyper-V, DALNOZO-Transfer) only downgrade a successful run to
+            // Warning; errors and alarms keep their own status and text. At most the first three warnings go into Reason.
+            if (prepWarnings.Count > 0 && rec.Status == RunStatus.Success)
             {
                 rec.Status = RunStatus.Warning;
-                rec.Reason = string.Join(" ", hvWarnings.Take(3));
+                rec.Reason = string.Join(" ", prepWarnings.Take(3));
                 rec.Fix = "Details siehe Protokoll.";
                 rec.Summary = BackupEngine.BuildSummary(rec);
             }
@@ -202,15 +202,15 @@ public sealed class JobRunner
         // Speicherverbrauch messen und für die Übersicht merken
         var storage = MeasureStorage(job);
         // Usage is reported to the online storage only for that target with a valid storage id.
-        // File jobs report from the cached manifest; image jobs report the image names stored by
+        // File jobs report from the cached manifest; image jobs report the image stamps stored by
         // RunImageAsync, and TryRemove uses them up so they are sent only once.
         if (storage != null && job.Target.Kind == TargetKind.DalnozoStorage && job.Target.StorageId > 0)
         {
             Manifest? m = job.Type == JobType.DiskImage ? null : Manifest.LoadCache(job.Id);
-            var immerNoch = m?.Runs
-                ?? (job.Type == JobType.DiskImage && _lastImagesFor.TryRemove(job.Id, out var i) ? i : null);
+            var runs = m?.Runs
+                ?? (job.Type == JobType.DiskImage && _lastImageStamps.TryRemove(job.Id, out var i) ? i : null);
             DalnozoStorage.ReportUsageAsync(job.Target.StorageId, job.Id, job.Name,
-                storage.Total, m != null ? m.Files.Count(f => !f.Value.Deleted) : storage.ImageCount, immerNoch);
+                storage.Total, m != null ? m.Files.Count(f => !f.Value.Deleted) : storage.ImageCount, runs);
         }
         // A single state update writes the storage figures, run history, capacity, USB rotation
         // and last-run fields together.
@@ -438,14 +438,14 @@ public sealed class JobRunner
                 {
                     // The full image must still exist with the same stored size; a changed size
                     // means the base can't be trusted.
-                    var vollv = existing.FirstOrDefault(i => i.File.Equals(chain.FullFile, StringComparison.OrdinalIgnoreCase));
+                    var fullImage = existing.FirstOrDefault(i => i.File.Equals(chain.FullFile, StringComparison.OrdinalIgnoreCase));
                     var lastDifferential = existing.FirstOrDefault(i => i.IsDifferential
                         && i.Parent.Equals(chain.FullFile, StringComparison.OrdinalIgnoreCase));
-                    if (vollv == null) notIncremental = "die Komplett-Sicherung liegt nicht mehr auf dem Ziel";
-                    else if (chain.FullStored > 0 && vollv.StoredBytes != chain.FullStored)
+                    if (fullImage == null) notIncremental = "die Komplett-Sicherung liegt nicht mehr auf dem Ziel";
+                    else if (chain.FullStored > 0 && fullImage.StoredBytes != chain.FullStored)
                         notIncremental = "die Komplett-Sicherung auf dem Ziel wurde verändert";
-                    else if (lastDifferential != null && vollv.StoredBytes > 0
-                             && lastDifferential.StoredBytes * 2 >= vollv.StoredBytes)
+                    else if (lastDifferential != null && fullImage.StoredBytes > 0
+                             && lastDifferential.StoredBytes * 2 >= fullImage.StoredBytes)
                         notIncremental = "die Änderungen schon halb so groß sind wie die Komplett-Sicherung";
                     else
                     {
@@ -469,15 +469,15 @@ public sealed class JobRunner
             // Estimating the size: a differential estimate is the larger of 1.5 times the last
             // changes file or 15% of the full image; a full estimate is the size of the newest
             // full image. Zero means no estimate and turns the space checks off.
-            long? lastSize = differential
+            long? estimatedSize = differential
                 ? Math.Max(lastDiff is { } d ? (long)(d.StoredBytes * 1.5) : 0L, (long)((firstFull?.StoredBytes ?? 0) * 0.15))
                 : firstFull?.StoredBytes;
-            if (lastSize == 0) lastSize = null;
+            if (estimatedSize == 0) estimatedSize = null;
             // Beim Hochladen entsteht das Image zuerst im Zwischenordner — dort muss genug Platz frei sein
-            if (remote && DiskSpace.Free(workDir) is { } tempFree && lastSize is { } ls && (long)(ls * 1.1) is var tempNeed && tempFree < tempNeed)
+            if (remote && DiskSpace.Free(workDir) is { } tempFree && estimatedSize is { } ls && (long)(ls * 1.1) is var tempNeed && tempFree < tempNeed)
                 throw new BackupException("TEMP-VOLL", $"Im Zwischenordner {workDir} ist zu wenig Platz frei: {Format.Bytes(tempFree)} frei, gebraucht etwa {Format.Bytes(tempNeed)}.", "Unter Einstellungen › Erweitert einen temporären Ordner auf einer Platte mit mehr Platz wählen.");
             // Speicher nach „Höchstens so viel Platz reservieren“ aufräumen, bevor das neue Image geschrieben wird
-            if (job.Image.MaxBytes > 0 && freeBefore is { } freeMin && lastSize is { } lsImg
+            if (job.Image.MaxBytes > 0 && freeBefore is { } freeMin && estimatedSize is { } lsImg
                 && freeMin < (long)(lsImg * 1.1) + 200_000_000L)
             {
                 var keepSet = new HashSet<string>(existing.Select(i => i.File), StringComparer.OrdinalIgnoreCase);
@@ -511,7 +511,7 @@ public sealed class JobRunner
                 freeBefore = storage.FreeSpace;
             }
             // Platz prüfen — lieber vorher stoppen als mit defektem Image
-            if (freeBefore is { } freeNow && lastSize is { } last)
+            if (freeBefore is { } freeNow && estimatedSize is { } last)
             {
                 long needed = (long)(last * 1.1);
                 // This last check asks for the estimate plus 10% plus 200 MB of headroom; for a 50
@@ -527,7 +527,7 @@ public sealed class JobRunner
             string baseName = TargetResolver.Safe(job.Name) + "_" + stamp + (differential ? "_Aenderungen" : "") + ".vhdx";
             // The file name shows the format: .vhdx, then .zip if packed, then .biuenc if
             // encrypted. IsImageName accepts exactly these four forms.
-            string fileName = baseName + (job.Image.Zip ? ".zip" : "") + (key != null ? ".biuenc" : "");
+            string fileName = baseName + (job.Image.Zip ? ".zip" : "") + (key != null ? ImageCrypto.Extension : "");
             // The image is written under a .dalnozo-partial name and only renamed after the write and
             // check succeed, so a broken run leaves no half image under a real name.
             string tmp = Path.Combine(workDir, fileName + ".dalnozo-partial");
@@ -575,9 +575,8 @@ public sealed class JobRunner
                         ? DiskImageBuilder.BuildZipEx(src, tmp, baseName, level, Report, ct, 4194304, key, newMap)
                         : DiskImageBuilder.BuildEx(src, tmp, Report, ct, 4194304, key, newMap, null, null);
                 }
-                long stored = result.Stored;
                 string sha = result.Sha256;
-                long image = stored;
+                long image = result.Stored;
                 src.Dispose();
 
                 bool ok = false;
@@ -697,9 +696,9 @@ public sealed class JobRunner
                     try { storage.Delete("Images/" + old.File); storage.Delete("Images/" + Path.GetFileName(ImageCrypto.InfoPath(old.File))); Log(rec, "Altes Image entfernt: " + old.File); }
                     catch { }
                 // The list that is left is stored for MeasureStorage and the usage report after
-                // the run; the names use local time in yyyy-MM-dd_HHmmss form.
+                // the run; the stamps use local time in yyyy-MM-dd_HHmmss form.
                 _lastImages[job.Id] = RemoteImages(storage);
-                _lastImagesFor[job.Id] = _lastImages[job.Id].Select(v => v.CreatedUtc.ToLocalTime().ToString("yyyy-MM-dd_HHmmss")).ToList();
+                _lastImageStamps[job.Id] = _lastImages[job.Id].Select(v => v.CreatedUtc.ToLocalTime().ToString(BackupEngine.StampFormat)).ToList();
                 LimitWarning(job, rec, _lastImages[job.Id], s => Log(rec, s));
                 try { Directory.Delete(workDir, true); } catch { }
             }
@@ -710,7 +709,7 @@ public sealed class JobRunner
                     catch { }
                 var restImages = LocalImages(workDir);
                 _lastImages[job.Id] = restImages;
-                _lastImagesFor[job.Id] = restImages.Select(v => v.CreatedUtc.ToLocalTime().ToString("yyyy-MM-dd_HHmmss")).ToList();
+                _lastImageStamps[job.Id] = restImages.Select(v => v.CreatedUtc.ToLocalTime().ToString(BackupEngine.StampFormat)).ToList();
                 LimitWarning(job, rec, restImages, s => Log(rec, s));
             }
         }, ct);
@@ -743,7 +742,7 @@ public sealed class JobRunner
             try { v = Json.Read<DiskImageInfo>(ImageCrypto.InfoPath(f.FullName)); } catch { }
             v ??= new DiskImageInfo { CreatedUtc = f.LastWriteTimeUtc };
             // Name, size and encryption always come from the actual file, not from the info file.
-            v.File = f.Name; v.StoredBytes = f.Length; v.Encrypted = f.Name.EndsWith(".biuenc", StringComparison.OrdinalIgnoreCase);
+            v.File = f.Name; v.StoredBytes = f.Length; v.Encrypted = f.Name.EndsWith(ImageCrypto.Extension, StringComparison.OrdinalIgnoreCase);
             return v;
         }).ToList();
     }
@@ -766,7 +765,7 @@ public sealed class JobRunner
             try { v = Json.Read<DiskImageInfo>(ImageCrypto.InfoPath(f.FullName)); } catch { }
             v ??= new DiskImageInfo { File = f.Name, CreatedUtc = f.LastWriteTimeUtc };
             v.File = f.FullName; // für Download und Wiederherstellung den vollen Pfad
-            v.StoredBytes = f.Length; v.Encrypted = f.Name.EndsWith(".biuenc", StringComparison.OrdinalIgnoreCase);
+            v.StoredBytes = f.Length; v.Encrypted = f.Name.EndsWith(ImageCrypto.Extension, StringComparison.OrdinalIgnoreCase);
             return v;
         }).ToList();
     }
@@ -784,7 +783,7 @@ public sealed class JobRunner
             if (all.Contains(info))
                 try { using var s = storage.OpenRead("Images/" + info); v = System.Text.Json.JsonSerializer.Deserialize<DiskImageInfo>(s, Json.Options); } catch { }
             v ??= new DiskImageInfo { File = n };
-            v.File = n; v.StoredBytes = storage.GetSize("Images/" + n); v.Encrypted = n.EndsWith(".biuenc", StringComparison.OrdinalIgnoreCase);
+            v.File = n; v.StoredBytes = storage.GetSize("Images/" + n); v.Encrypted = n.EndsWith(ImageCrypto.Extension, StringComparison.OrdinalIgnoreCase);
             return v;
         }).ToList();
     }

@@ -24,7 +24,8 @@ public static class Honeypots
     public const string NamePattern = "~dalnozo-*";
 
     /// <summary>
-    /// The "!" and "zzzz" prefixes put the decoys at both ends of an ordinal name sort.
+    /// The "!" and "zzzz" parts order the decoys among themselves; all of them sort after names
+    /// that start with a letter.
     /// </summary>
     static readonly string[] Names = { "~dalnozo-!0000-Kontouebersicht.xlsx", "~dalnozo-!0001-Rechnungen-2026.docx", "~dalnozo-zzzz-Vertraege.pdf" };
 
@@ -74,7 +75,7 @@ public static class Honeypots
         {
             if (!Directory.Exists(root)) continue;
             // Anlage erst nach dem ersten Schutzdatei-Lauf: vorher nicht melden.
-            var anlage = Names.Any(n => File.Exists(Path.Combine(root, n)));
+            var anyDecoyPresent = Names.Any(n => File.Exists(Path.Combine(root, n)));
             foreach (var f in Names)
             {
                 var path = Path.Combine(root, f);
@@ -82,7 +83,7 @@ public static class Honeypots
                 {
                     // A missing decoy counts only when at least one other decoy still exists in
                     // this root.
-                    if (!File.Exists(path)) { if (anlage) problems.Add(path + " (fehlt)"); continue; }
+                    if (!File.Exists(path)) { if (anyDecoyPresent) problems.Add(path + " (fehlt)"); continue; }
                     if (!File.ReadAllBytes(path).AsSpan().SequenceEqual(ContentFor(f))) problems.Add(path + " (verändert)");
                 }
                 catch (IOException) { /* nicht lesbar – anderes Programm hält sie */ }

@@ -51,20 +51,20 @@ public static class PartitionTable
             return new Layout("GPT", last, n);
         }
         // MBR: Boot-Signatur + 4 Partitionen
-        var m0 = readAt(0, sectorSize);
+        var mbr = readAt(0, sectorSize);
         // A boot signature of 0x55 0xAA at bytes 510 and 511 marks an MBR. The four 16-byte
         // entries start at 446.
-        if (m0[510] == 0x55 && m0[511] == 0xAA)
+        if (mbr[510] == 0x55 && mbr[511] == 0xAA)
         {
             long last = 0; int n = 0;
             for (int p = 0; p < 4; p++)
             {
                 int e = 446 + p * 16;
                 // A partition type byte of 0 marks an empty entry.
-                if (m0[e + 4] == 0) continue;
+                if (mbr[e + 4] == 0) continue;
                 n++;
-                long lba = BinaryPrimitives.ReadUInt32LittleEndian(m0.AsSpan(e + 8));
-                long cnt = BinaryPrimitives.ReadUInt32LittleEndian(m0.AsSpan(e + 12));
+                long lba = BinaryPrimitives.ReadUInt32LittleEndian(mbr.AsSpan(e + 8));
+                long cnt = BinaryPrimitives.ReadUInt32LittleEndian(mbr.AsSpan(e + 12));
                 // The start LBA plus the sector count is exclusive, so the product is the byte
                 // just past the partition.
                 last = Math.Max(last, (lba + cnt) * sectorSize);

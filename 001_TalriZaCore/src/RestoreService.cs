@@ -315,14 +315,14 @@ public sealed class RestoreService(IPlatform platform)
         if (m.ArchiveMode)
         {
             // Archiv wird vor dem Auslesen lokal bereitgestellt.
-            var zipStorage = v != null ? v.Archive : e.Archive;
-            if (zipStorage == null) throw new BackupException("ARCHIV-404", "Das Archiv zu dieser Fassung fehlt.", "Andere Fassung wählen.", null);
-            var archivePath = GetArchive(job, storage, m, zipStorage, archives, log, ct, rp);
+            var archiveName = v != null ? v.Archive : e.Archive;
+            if (archiveName == null) throw new BackupException("ARCHIV-404", "Das Archiv zu dieser Fassung fehlt.", "Andere Fassung wählen.", null);
+            var archivePath = GetArchive(job, storage, m, archiveName, archives, log, ct, rp);
             using var zip = ZipFile.OpenRead(archivePath);
             var entry = zip.GetEntry(key) ??
                         zip.Entries.FirstOrDefault(z => string.Equals(z.FullName, key, StringComparison.OrdinalIgnoreCase));
             if (entry == null)
-                throw new BackupException("ARCHIV-INHALT", "Die Datei fehlt im Archiv " + zipStorage + ".", "Andere Fassung wählen.", null);
+                throw new BackupException("ARCHIV-INHALT", "Die Datei fehlt im Archiv " + archiveName + ".", "Andere Fassung wählen.", null);
             // Byte progress is only shown for a single file; in a folder restore the file count
             // stays in charge.
             if (single) rp?.Bytes("Datei wird ausgepackt und gespeichert", entry.Length);
@@ -394,7 +394,7 @@ public sealed class RestoreService(IPlatform platform)
         // so the percentage stays defined.
         try { foreach (var p in parts) total += storage.GetSize(RelPath.Combine(folder, p)); } catch { total = 0; }
         // Bisherigen Fortschritt merken, um danach wieder auf die Dateizählung umzuschalten.
-        var ph = rp != null ? (rp.Phase, rp.CountsFiles, rp.Done, rp.Total) : default;
+        var savedProgress = rp != null ? (rp.Phase, rp.CountsFiles, rp.Done, rp.Total) : default;
         var fromRemote = storage.LocalRoot == null;
         var encrypted = name.EndsWith(".biuenc");
         rp?.Bytes((fromRemote ? "Archiv wird aus dem TalriZa Speicher geladen" : "Archiv wird gelesen")
@@ -409,7 +409,7 @@ public sealed class RestoreService(IPlatform platform)
             using (var src = new CountingReadStream(new ConcatReadStream(parts.Select(p => (Func<Stream>)(() => storage.OpenRead(RelPath.Combine(folder, p))))), n => rp?.Add(n)))
             using (var fs = new FileStream(zipPath, FileMode.Create, FileAccess.Write))
             {
-                if (name.EndsWith(".biuenc"))
+                if (encrypted)
                 {
                     var password = _platform.UnprotectSecret(job.Archive.PasswordProtected);
                     ArchiveCrypto.Decrypt(src, fs, password, ct);
@@ -428,7 +428,7 @@ public sealed class RestoreService(IPlatform platform)
         cache[name] = zipPath;
         // Switches back to file counting only if the caller was counting files, so a single-file
         // restore keeps showing bytes.
-        if (rp != null && ph.CountsFiles) rp.Files("Dateien werden wiederhergestellt", (int)ph.Done, (int)ph.Total); // Phase zurückschalten
+        if (rp != null && savedProgress.CountsFiles) rp.Files("Dateien werden wiederhergestellt", (int)savedProgress.Done, (int)savedProgress.Total); // Phase zurückschalten
         return zipPath;
     }
 

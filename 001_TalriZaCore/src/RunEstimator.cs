@@ -101,8 +101,8 @@ public static class RunEstimator
                 // A run that is already past its reported or typical end is still running, so its
                 // end is pushed to one minute from now.
                 if (end is { } e && e < nowUtc) end = nowUtc.AddMinutes(1);
-                var senc = start is { } s0 && end is { } e0 ? (e0 - s0).TotalSeconds : typical;
-                var eRun = new Estimate(start, end, senc, "läuft gerade", true, end);
+                var seconds = start is { } s0 && end is { } e0 ? (e0 - s0).TotalSeconds : typical;
+                var eRun = new Estimate(start, end, seconds, "läuft gerade", true, end);
                 // The job must leave the busy set before each return. Otherwise a later lookup
                 // that misses the cache would treat it as a cycle.
                 busy.Remove(id);
@@ -126,10 +126,10 @@ public static class RunEstimator
                      // Boot times within three minutes of each other count as the same boot, so
                      // the job already ran at this start.
                      var missed = st.LastBootUtc is { } lb && Math.Abs((lb - bootUtc).TotalMinutes) < 3;
-                     var kam = !missed && Schedule.StartupDayAllowed(sch, bootUtc.ToLocalTime());
+                     var dueThisBoot = !missed && Schedule.StartupDayAllowed(sch, bootUtc.ToLocalTime());
                      // If the current boot's day is not an allowed day, the job is also treated as
                      // missed and waits for the next allowed boot day.
-                     if (!kam) missed = true;
+                     if (!dueThisBoot) missed = true;
                      var day = nowLocal.Date.AddDays(1);
                      // The search starts tomorrow and checks at most seven more days. If no day is
                      // allowed, it stops on the day after the last one checked.

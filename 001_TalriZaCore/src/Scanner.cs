@@ -27,7 +27,7 @@ public sealed class Scanner(BackupJob job)
         return files;
     }
 
-    private void Walk(List<SourceFile> files, DirectoryInfo dir, string name, string rel, bool hidden, Func<string, string> map, CancellationToken ct)
+    private void Walk(List<SourceFile> files, DirectoryInfo dir, string name, string rel, bool includeHidden, Func<string, string> map, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
         FileSystemInfo[] entries;
@@ -37,11 +37,11 @@ public sealed class Scanner(BackupJob job)
         foreach (var e in entries)
         {
             string r = rel.Length == 0 ? e.Name : rel + "/" + e.Name;
-            // Decoys of the ransomware guard are never backed up, hidden or not.
-            if ((!hidden && e.Attributes.HasFlag(FileAttributes.Hidden)) || Excluded(r, e.Name)
+            // Decoys of the ransomware guard are never backed up, includeHidden or not.
+            if ((!includeHidden && e.Attributes.HasFlag(FileAttributes.Hidden)) || Excluded(r, e.Name)
                 || FileSystemName.MatchesSimpleExpression(Honeypots.NamePattern, e.Name)) continue;
             // Linked folders (junctions) are not followed, so loops cannot occur.
-            if (e is DirectoryInfo d) { if (!d.Attributes.HasFlag(FileAttributes.ReparsePoint)) Walk(files, d, name, r, hidden, map, ct); }
+            if (e is DirectoryInfo d) { if (!d.Attributes.HasFlag(FileAttributes.ReparsePoint)) Walk(files, d, name, r, includeHidden, map, ct); }
             else Add(files, (FileInfo)e, name + "/" + r, map);
         }
     }

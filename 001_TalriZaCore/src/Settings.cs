@@ -80,7 +80,7 @@ public sealed class RansomwareSettings
     /// The expected range is 1 to 3. Nothing here enforces it.
     /// </summary>
     public int Sensitivity { get; set; } = 2; // 1 locker · 2 normal · 3 empfindlich
-    /// <summary>Unsichtbare Honigtopf-Dateien auf allen Laufwerken – schlagen sie an: Alarm.</summary>
+    /// <summary>Unsichtbare Honigtopf-Dateien in den Quellordnern – schlagen sie an: Alarm.</summary>
     public bool HoneypotFiles { get; set; } = true;
     /// <summary>Aufbewahrungsfristen, die nur länger werden können.</summary>
     public bool ImmutableVersions { get; set; } = true;

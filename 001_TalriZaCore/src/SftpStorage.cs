@@ -8,25 +8,25 @@ namespace TalriZa.Core;
 // Sicherungsziel TalriZa-Server per SFTP.
 public sealed class SftpStorage : IStorage, IDisposable
 {
-    private readonly SftpClient _c;
+    private readonly SftpClient _client;
     private string _root;
     private readonly string _rootRel;          // Zielordner so wie in den Einstellungen
     private readonly long? _free;
 
-    public SftpStorage(DalnozoStorage.Access a, int allocId, string rootRel, string describe)
+    public SftpStorage(DalnozoStorage.Access access, int allocId, string rootRel, string describe)
     {
         Describe = describe;
         _rootRel = rootRel.Trim('/');
         _root = "/" + _rootRel;               // einstweilige Annahme „relativ zum Zuhause gemeint“ – nach dem Verbinden auf den tatsächlichen Anmeldeordner korrigiert
         // Free space is only known when a limit is set; zero or less means no limit and gives
         // null. A negative remainder is clamped to 0, e.g. limit 100 GB with 120 GB used gives 0.
-        _free = a.LimitBytes > 0 ? Math.Max(0, a.LimitBytes - a.UsedBytes) : null;
+        _free = access.LimitBytes > 0 ? Math.Max(0, access.LimitBytes - access.UsedBytes) : null;
 
-        var info = new ConnectionInfo(a.Host, a.Port, a.User, new PasswordAuthenticationMethod(a.User, a.Password))
+        var info = new ConnectionInfo(access.Host, access.Port, access.User, new PasswordAuthenticationMethod(access.User, access.Password))
         {
             Timeout = TimeSpan.FromSeconds(30),
         };
-        _c = new SftpClient(info)
+        _client = new SftpClient(info)
         {
             // One complete file upload can take a long time on a slow line; 30 s of keep-alive keeps the session
             // open as long as the transfer works.
@@ -34,10 +34,10 @@ public sealed class SftpStorage : IStorage, IDisposable
             KeepAliveInterval = TimeSpan.FromSeconds(30),
         };
         // Pinned – the host key is checked by DalnozoStorage.CheckHostKey.
-        _c.HostKeyReceived += (_, e) => e.CanTrust = DalnozoStorage.CheckHostKey(allocId, a.Host, e.FingerPrintSHA256);
+        _client.HostKeyReceived += (_, e) => e.CanTrust = DalnozoStorage.CheckHostKey(allocId, access.Host, e.FingerPrintSHA256);
         try
         {
-            _c.Connect();
+            _client.Connect();
         }
         catch (Renci.SshNet.Common.SshAuthenticationException ex)
         {
@@ -57,12 +57,12 @@ public sealed class SftpStorage : IStorage, IDisposable
         {
             throw new BackupException("SPEICHER-NETZ",
                 "Der TalriZa Speicher ist nicht erreichbar: " + ex.Message,
-                "Hat der PC Internet? Firewall prüfen (ausgehend Port " + a.Port + " erlauben).", ex);
+                "Hat der PC Internet? Firewall prüfen (ausgehend Port " + access.Port + " erlauben).", ex);
         }
 
         // Das Ziel liegt relativ zum Anmeldeordner (Arbeitsverzeichnis nach dem Verbinden).
         var home = "";
-        try { home = (_c.WorkingDirectory ?? "").TrimEnd('/'); } catch { }
+        try { home = (_client.WorkingDirectory ?? "").TrimEnd('/'); } catch { }
         // If the working directory can't be read, home stays empty and the root becomes "/" plus
         // the folder. A "/" home becomes "", so the root never starts with "//".
         _root = home + "/" + _rootRel;
@@ -73,7 +73,7 @@ public sealed class SftpStorage : IStorage, IDisposable
         {
             // The session is closed before throwing, because the constructor fails and the caller
             // never gets an object to dispose.
-            try { _c.Disconnect(); } catch { }
+            try { _client.Disconnect(); } catch { }
             throw new BackupException("SPEICHER-ORDNER",
                 "Im TalriZa Speicher lässt sich der Ordner nicht anlegen (" + ex.Message + ").",
                 "TalriZa wurde automatisch informiert. Bei Fragen: service@support.example · 0000 / 0000000.", ex);
@@ -88,37 +88,37 @@ public sealed class SftpStorage : IStorage, IDisposable
     /// Empty rel means the root itself. Backslashes become slashes and outer slashes are cut, so
     /// "a\\b\\" maps to root + "/a/b".
     /// </summary>
-    private string P(string rel) => rel.Length == 0 ? _root : _root + "/" + rel.Replace('\\', '/').Trim('/');
+    private string RemotePath(string rel) => rel.Length == 0 ? _root : _root + "/" + rel.Replace('\\', '/').Trim('/');
 
-    public void TestConnection() => _c.Exists(_root);
+    public void TestConnection() => _client.Exists(_root);
 
     public void EnsureDirectory(string rel)
     {
         // Each level is created from the top down, because CreateDirectory makes only one level at
         // a time. Existing levels are left alone.
-        var parts = P(rel).Split('/', StringSplitOptions.RemoveEmptyEntries);
+        var parts = RemotePath(rel).Split('/', StringSplitOptions.RemoveEmptyEntries);
         var cur = "";
         foreach (var p in parts)
         {
             cur += "/" + p;
-            if (!_c.Exists(cur))
-                _c.CreateDirectory(cur);
+            if (!_client.Exists(cur))
+                _client.CreateDirectory(cur);
         }
     }
 
     /// <summary>
     /// A directory at that path counts as not existing, so callers never take a folder for a file.
     /// </summary>
-    public bool FileExists(string rel) => _c.Exists(P(rel)) && !_c.GetAttributes(P(rel)).IsDirectory;
+    public bool FileExists(string rel) => _client.Exists(RemotePath(rel)) && !_client.GetAttributes(RemotePath(rel)).IsDirectory;
 
-    public long GetSize(string rel) => _c.GetAttributes(P(rel)).Size;
+    public long GetSize(string rel) => _client.GetAttributes(RemotePath(rel)).Size;
 
     // Immer erst in eine Hilfsdatei (<name>.dalnozo-tmp), erst nach vollständigem Upload auf den endgültigen Namen
     // umbenannt – ein abgebrochener Upload läßt so keine kaputte Datei am Zielort liegen.
     public void Upload(Stream source, string rel, Action<long>? progress, CancellationToken ct)
     {
         EnsureDirectory(RelPath.Parent(rel));
-        var final = P(rel);
+        var final = RemotePath(rel);
         var tmp = final + ".dalnozo-tmp";
         long reported = 0;                 // what the library reported so far
         bool finished = false;             // once we say so, late reports from the library must not reach progress any more
@@ -136,14 +136,14 @@ public sealed class SftpStorage : IStorage, IDisposable
         {
             // the stream checks for cancellation and throttles the upload at each read
             using (var rs = new ThrottledReadStream(source, ct))
-                _c.UploadFile(rs, tmp, true, Report);
+                _client.UploadFile(rs, tmp, true, Report);
         }
         catch when (ct.IsCancellationRequested)
         {
             Finish();
             // The temp file is removed on cancel so no half upload is left; a failed delete must
             // not hide the cancel.
-            try { _c.DeleteFile(tmp); } catch { }
+            try { _client.DeleteFile(tmp); } catch { }
             throw new OperationCanceledException(ct);
         }
         finally { Finish(); }
@@ -152,33 +152,33 @@ public sealed class SftpStorage : IStorage, IDisposable
         ct.ThrowIfCancellationRequested();     // canceled mid-upload – throw before the rename step even starts, so a partial temp never becomes the real file
         // The old file is deleted before the rename so an existing target does not make the rename
         // fail. Between the two steps neither version is at the final name.
-        if (_c.Exists(final)) _c.DeleteFile(final);
-        _c.RenameFile(tmp, final);
+        if (_client.Exists(final)) _client.DeleteFile(final);
+        _client.RenameFile(tmp, final);
     }
 
-    public Stream OpenRead(string rel) => _c.OpenRead(P(rel));
+    public Stream OpenRead(string rel) => _client.OpenRead(RemotePath(rel));
 
     public void Move(string fromRel, string toRel)
     {
         EnsureDirectory(RelPath.Parent(toRel));
-        var toPath = P(toRel);
+        var toPath = RemotePath(toRel);
         // Same as in Upload: the target is deleted first so the rename can replace it.
-        if (_c.Exists(toPath)) _c.DeleteFile(toPath);
-        _c.RenameFile(P(fromRel), toPath);
+        if (_client.Exists(toPath)) _client.DeleteFile(toPath);
+        _client.RenameFile(RemotePath(fromRel), toPath);
     }
 
     public void Delete(string rel)
     {
-        var path = P(rel);
-        if (_c.Exists(path)) _c.DeleteFile(path);
+        var path = RemotePath(rel);
+        if (_client.Exists(path)) _client.DeleteFile(path);
     }
 
     public void DeleteDirectory(string rel)
     {
-        var path = P(rel);
-        if (!_c.Exists(path)) return;
+        var path = RemotePath(rel);
+        if (!_client.Exists(path)) return;
         // SshNet cannot delete a non-empty folder in one call → empty it ourselves
-        foreach (var e in _c.ListDirectory(path))
+        foreach (var e in _client.ListDirectory(path))
         {
             // The listing includes the "." and ".." entries; following them would recurse into
             // this folder or its parent.
@@ -186,31 +186,31 @@ public sealed class SftpStorage : IStorage, IDisposable
             if (e.IsDirectory)
                 DeleteDirectory(RelPath.Combine(rel, e.Name));
             else
-                _c.DeleteFile(e.FullName);
+                _client.DeleteFile(e.FullName);
         }
-        _c.DeleteDirectory(path);
+        _client.DeleteDirectory(path);
     }
 
     public IEnumerable<string> ListDirectories(string rel)
     {
-        var path = P(rel);
-        return _c.Exists(path)
-            ? _c.ListDirectory(path).Where(e => e.IsDirectory && e.Name is not "." and not "..").Select(e => e.Name).ToList()
+        var path = RemotePath(rel);
+        return _client.Exists(path)
+            ? _client.ListDirectory(path).Where(e => e.IsDirectory && e.Name is not "." and not "..").Select(e => e.Name).ToList()
             : Array.Empty<string>();
     }
 
     public IEnumerable<string> ListFiles(string rel)
     {
-        var path = P(rel);
-        return _c.Exists(path)
-            ? _c.ListDirectory(path).Where(e => !e.IsDirectory).Select(e => e.Name).ToList()
+        var path = RemotePath(rel);
+        return _client.Exists(path)
+            ? _client.ListDirectory(path).Where(e => !e.IsDirectory).Select(e => e.Name).ToList()
             : Array.Empty<string>();
     }
 
     public void Dispose()
     {
-        try { _c.Disconnect(); } catch { }
-        _c.Dispose();
+        try { _client.Disconnect(); } catch { }
+        _client.Dispose();
     }
 
     // Read-only wrapper: checks for cancellation before each read and throttles by the bytes read.

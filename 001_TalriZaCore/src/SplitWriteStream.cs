@@ -62,8 +62,8 @@ public sealed class SplitWriteStream : Stream
             // A new part is opened only when more bytes arrive, so an exact fit never leaves an
             // empty trailing part.
             if (_split && _inPart >= _partSize) { Finish(); Open(); }
-            // A partSize of 0 or less gives room 0 or negative and the loop never ends; callers
-            // must pass a positive size when splitting.
+            // A partSize of 0 gives room 0 and the loop never ends, a negative one makes Write throw;
+            // callers must pass a positive size when splitting.
             int room = _split ? (int)Math.Min((long)count, _partSize - _inPart) : count;
             _current!.Write(buffer, offset, room);
             _inPart += room; _total += room;

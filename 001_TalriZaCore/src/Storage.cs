@@ -12,7 +12,7 @@ namespace TalriZa.Core;
 public static class StreamUtil
 {
     private static readonly object _lk = new();
-    private static long _last = System.Diagnostics.Stopwatch.GetTimestamp();
+    private static long _lastRefill = System.Diagnostics.Stopwatch.GetTimestamp();
     private static double _allowance;
 
     /// <summary>Token-bucket byte rate, settable live. 0 = unlimited.
@@ -41,15 +41,15 @@ public static class StreamUtil
         var lim = BandwidthLimitBytesPerSec;
         // With no limit the bucket is emptied and the clock reset, so turning a limit on later
         // starts from zero credit instead of a burst built up while unlimited.
-        if (lim <= 0) { lock (_lk) { _allowance = 0; _last = System.Diagnostics.Stopwatch.GetTimestamp(); } return; }
+        if (lim <= 0) { lock (_lk) { _allowance = 0; _lastRefill = System.Diagnostics.Stopwatch.GetTimestamp(); } return; }
         double sleep;
         lock (_lk)
         {
             var now = System.Diagnostics.Stopwatch.GetTimestamp();
             // Credit grows by elapsed seconds times the rate and is capped at one second's worth.
             // Example: at 1,000,000 B/s after 0.25 s idle, 250,000 bytes are added.
-            _allowance = Math.Min(lim, _allowance + (now - _last) / (double)System.Diagnostics.Stopwatch.Frequency * lim);
-            _last = now;
+            _allowance = Math.Min(lim, _allowance + (now - _lastRefill) / (double)System.Diagnostics.Stopwatch.Frequency * lim);
+            _lastRefill = now;
             _allowance -= bytes;
             // A negative balance is debt; the wait is debt divided by rate. Example: 1,048,576
             // bytes charged against 250,000 of credit at 1,000,000 B/s gives about 0.8 s.

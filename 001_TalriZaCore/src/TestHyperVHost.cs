@@ -10,12 +10,12 @@ public sealed class TestHyperVHost : IHyperVHost
 {
     public List<HyperVVm>? ListVms()
     {
-        var vms = TestFile;
-        if (vms is null)
+        var path = TestFile;
+        if (path is null)
             return null;
         // Reads the file again on every call, so edits to the test file take effect without a
         // restart; a malformed file throws rather than returning null.
-        return JsonSerializer.Deserialize<List<HyperVVm>>(File.ReadAllText(vms), Json.Options);
+        return JsonSerializer.Deserialize<List<HyperVVm>>(File.ReadAllText(path), Json.Options);
     }
 
     public string CreateCheckpoint(string vmId)

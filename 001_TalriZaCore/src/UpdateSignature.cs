@@ -12,10 +12,10 @@ public static class UpdateSignature
 
     /// <returns>
     /// <c>ok</c> heißt: installieren erlaubt.
-    /// <c>gate</c> heißt: signiert, aber ohne erwarteten Herausgeber zum Vergleich.
+    /// <c>learn</c> heißt: signiert, aber ohne erwarteten Herausgeber zum Vergleich.
     /// <c>err</c> ist bei nicht ok die Meldung, sonst ggf. ein Hinweis.
     /// </returns>
-    public static (bool ok, bool gate, string err) Decide(bool signed, string subject,
+    public static (bool ok, bool learn, string err) Decide(bool signed, string subject,
         string expected)
     {
         if (expected.Length > 0)

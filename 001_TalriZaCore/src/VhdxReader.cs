@@ -14,8 +14,8 @@ public sealed class VhdxReader : IDisposable
     private readonly long _chunkRatio; private readonly IDisposable? _owner;
     private readonly VhdxReader? _parent;
 
-    private static readonly Guid MetaGuidBat = new("2DC27766-F623-4200-9D64-115E9BFD4A08");
-    private static readonly Guid MetaGuidMetadata = new("8B7CA206-4790-4B9A-B8FE-575F050F886E");
+    private static readonly Guid RegionGuidBat = new("2DC27766-F623-4200-9D64-115E9BFD4A08");
+    private static readonly Guid RegionGuidMetadata = new("8B7CA206-4790-4B9A-B8FE-575F050F886E");
     private static readonly Guid MetaGuidFileParam = new("CAA16737-FA36-4D43-B3B6-33F0AA44E76B");
     private static readonly Guid MetaGuidDiskSize = new("2FA54224-CD1B-4876-B211-5DBED83BF4B8");
     private static readonly Guid MetaGuidLogicalSector = new("8141BF1D-A96F-4709-BA47-F233A8FAAB5F");
@@ -110,11 +110,11 @@ public sealed class VhdxReader : IDisposable
                 uint len = BinaryPrimitives.ReadUInt32LittleEndian(rt.AsSpan(o + 24));
                 // Only the BAT and metadata regions are bounds-checked; the subtraction form avoids
                 // overflow when offset plus length would exceed ulong.
-                if (guid == MetaGuidBat || guid == MetaGuidMetadata)
+                if (guid == RegionGuidBat || guid == RegionGuidMetadata)
                     Check(len <= int.MaxValue && offRaw <= (ulong)fileLen && len <= (ulong)fileLen - offRaw);
                 long off = (long)offRaw;
-                if (guid == MetaGuidBat) { batOff = off; batLen = (int)len; }
-                if (guid == MetaGuidMetadata) { metaOff = off; metaLen = (int)len; }
+                if (guid == RegionGuidBat) { batOff = off; batLen = (int)len; }
+                if (guid == RegionGuidMetadata) { metaOff = off; metaLen = (int)len; }
             }
 
             // The metadata header alone is 32 bytes, so anything shorter, including a missing metadata
@@ -266,7 +266,7 @@ public sealed class VhdxReader : IDisposable
         string dir = Path.GetDirectoryName(Path.GetFullPath(childPath)) ?? "";
         // Order matters: the plain file is preferred over its packed or encrypted forms when
         // several exist.
-        foreach (string cand in new[] { relativeName, relativeName + ".zip", relativeName + ".biuenc", relativeName + ".zip.biuenc" })
+        foreach (string cand in new[] { relativeName, relativeName + ".zip", relativeName + ImageCrypto.Extension, relativeName + ".zip" + ImageCrypto.Extension })
         {
             string p = Path.Combine(dir, cand);
             if (File.Exists(p)) return p;
@@ -317,7 +317,7 @@ public sealed class VhdxReader : IDisposable
         if (own != VhdxBlockState.FullyPresent) { buffer.Clear(); return own == VhdxBlockState.Zero; }
         // Bits 20 and up hold the file offset in megabytes; the low state bits are dropped by the
         // shift.
-        long fileOffset = (long)(entry >>> 20) * (1L << 20);
+        long fileOffset = (long)(entry >>> 20) * VhdxWriter.MB;
         if ((entry & 7) == 7 && _parent != null)
         {
             // Teilweise vorhanden: nur die Sektoren, deren Bit im Sektor-Bitfeld des Abschnitts
@@ -325,7 +325,7 @@ public sealed class VhdxReader : IDisposable
             _parent.ReadBlock(block, buffer);
             ulong bitmap = _bat[(block / _chunkRatio) * (_chunkRatio + 1) + _chunkRatio];
             long perBlock = BlockSize / LogicalSectorSize, first = (block % _chunkRatio) * perBlock;
-            byte[] bits = Read((long)(bitmap >>> 20) * (1L << 20) + first / 8, (int)((perBlock + 7) / 8));
+            byte[] bits = Read((long)(bitmap >>> 20) * VhdxWriter.MB + first / 8, (int)((perBlock + 7) / 8));
             for (int i = 0; i * LogicalSectorSize < buffer.Length; i++)
                 if ((bits[i / 8] & (1 << (i % 8))) != 0)
                 {

@@ -119,7 +119,7 @@ public sealed class VhdxWriter : IDisposable
                     // in MB units from bit 20 upwards; this needs every payload offset to be
                     // MB-aligned, which holds because the data starts after an MB-rounded BAT and
                     // blocks are at least 1 MB.
-                    _bat[EntryIndex(i)] = 6UL | ((ulong)(pos / MB) << 20);
+                    _bat[EntryIndex(i)] = (ulong)VhdxBlockState.FullyPresent | ((ulong)(pos / MB) << 20);
                     pos += BlockSize;
                     _presentCount++;
                 }
@@ -277,7 +277,7 @@ public sealed class VhdxWriter : IDisposable
         BinaryPrimitives.WriteUInt16LittleEndian(item.AsSpan(18), (ushort)count);
         for (int i = 0; i < count; i++)
         {
-            int o = 20 + i * 12;
+            int o = headerSize + i * 12;
             BinaryPrimitives.WriteUInt32LittleEndian(item.AsSpan(o), (uint)layout[i].KeyOff);
             BinaryPrimitives.WriteUInt32LittleEndian(item.AsSpan(o + 4), (uint)layout[i].ValOff);
             BinaryPrimitives.WriteUInt16LittleEndian(item.AsSpan(o + 8), (ushort)layout[i].KeyLen);
@@ -328,7 +328,7 @@ public sealed class VhdxWriter : IDisposable
         Hash.AppendData(BitConverter.GetBytes(block));
         Hash.AppendData(data);
         if (_present is null)
-            _bat[EntryIndex(block)] = 6UL | ((ulong)(_nextPayload / MB) << 20);
+            _bat[EntryIndex(block)] = (ulong)VhdxBlockState.FullyPresent | ((ulong)(_nextPayload / MB) << 20);
         _nextPayload += BlockSize;
         BlocksWritten++;
         BytesStored += BlockSize;
@@ -355,7 +355,7 @@ public sealed class VhdxWriter : IDisposable
         _lastBlock = block;
         // The zero state has no file offset; reading the block returns zeros without any stored
         // payload.
-        _bat[EntryIndex(block)] = 2UL;                      // PAYLOAD_BLOCK_ZERO
+        _bat[EntryIndex(block)] = (ulong)VhdxBlockState.Zero;   // PAYLOAD_BLOCK_ZERO
         BlocksZeroed++;
     }
 

@@ -76,7 +76,7 @@ public sealed partial class WatchdogClient
         _platform = platform;
     }
 
-    // ------------------------------------------------------------ Kenntnis
+    // ------------------------------------------------------------ Kennung
 
     /// <summary>Kennung und Schlüssel dieses PCs; werden beim ersten Aufruf erzeugt und gespeichert.</summary>
     public (string pcId, string secret) GetIdentity()
@@ -297,10 +297,10 @@ public sealed partial class WatchdogClient
     private async Task<Reply> PostAsync(string evt, Dictionary<string, object?>? extra, CancellationToken ct)
     {
         var cfg = _config();
-        var ds = cfg.Settings.Watchdog;
+        var watchdog = cfg.Settings.Watchdog;
         // Without a server address nothing is sent, and the reply is not a network problem, so
         // mails are not queued.
-        if (string.IsNullOrWhiteSpace(ds.ServerUrl)) return new Reply(false, "Keine Server-Adresse eingetragen.", null, false);
+        if (string.IsNullOrWhiteSpace(watchdog.ServerUrl)) return new Reply(false, "Keine Server-Adresse eingetragen.", null, false);
 
         try
         {
@@ -314,9 +314,9 @@ public sealed partial class WatchdogClient
                 ["version"] = AppInfo.Version,
                 ["event"] = evt,
                 ["timeUtc"] = DateTime.UtcNow.ToString("o"),
-                ["watchdog"] = ds.Enabled,
-                ["heartbeatMinutes"] = ds.HeartbeatMinutes,
-                ["offlineAlarmDays"] = ds.OfflineAlarmAfterDays,
+                ["watchdog"] = watchdog.Enabled,
+                ["heartbeatMinutes"] = watchdog.HeartbeatMinutes,
+                ["offlineAlarmDays"] = watchdog.OfflineAlarmAfterDays,
                 ["jobs"] = Plans(cfg),
                 ["recipients"] = AllRecipients(cfg),
                 ["smsPrefs"] = cfg.Settings.Sms.Enabled
@@ -348,7 +348,7 @@ public sealed partial class WatchdogClient
             // Extra fields are applied last and overwrite any base field with the same key.
             if (extra != null) foreach (var kv in extra) body[kv.Key] = kv.Value;
 
-            using var resp = await Http.PostAsJsonAsync(ds.ServerUrl, body, ct);
+            using var resp = await Http.PostAsJsonAsync(watchdog.ServerUrl, body, ct);
             var text = await resp.Content.ReadAsStringAsync(ct);
             JsonObject? obj = null;
             // A body that is not a JSON object leaves obj null; the status code alone then decides
