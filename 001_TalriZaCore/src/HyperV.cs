@@ -1,347 +1,191 @@
-using System.Text.Json;
+using System.IO;
 
 namespace TalriZa.Core;
 
-/// <summary>Freischaltbare Zusatz-Funktionen (z. B. Hyper-V), je PC ein- und ausschaltbar.
-/// Die Liste wird in einer lokalen Datei gemerkt.</summary>
-public static class Addons
+/// <summary>Hyper-V-Zusatz (freischaltbar, Zusatz-ID „hyperv“): Sicherung von VMs als eigener Sicherungs-Typ. Je VM werden
+/// alle Festplatten (mit ihren Eltern-Platten) und Konfigurationsdateien gesichert, bei laufender VM auf Wunsch nach einem
+/// Produktions-Prüfpunkt, dazu eine Beschreibung im Backup-Ordner („DALNOZO-VM.json“). Die angelegten Prüfpunkte werden nach
+/// dem Lauf wieder entfernt. Ohne freigeschalteten Zusatz (oder wenn Hyper-V fehlt) entsteht ein verständlicher Fehler.</summary>
+public static class HyperV
 {
-    private static readonly object Lock = new();
-    private static HashSet<string>? _active;
+    /// <summary>Zusatz-ID (wie der Eintrag in „zusatz.json“).</summary>
+    public const string Addon = "hyperv";
 
-    private static string SettingsFile => Path.Combine(AppPaths.DataRoot, "zusatz.json");
+    /// <summary>Beschreibungs-Datei im Backup-Ordner.</summary>
+    public const string InfoFile = "DALNOZO-VM.json";
 
-    public static bool IsActive(string addon)
+    /// <summary>Host-Schnittstelle (Standard: Test-Host über DALNOZO_TEST_HYPERV).</summary>
+    public static IHyperVHost Host { get; set; } = new TestHyperVHost();
+
+    /// <summary>VM-Name in der Form, die für Quellennamen verwendet wird.</summary>
+    public static string Safe(string vm) => TargetResolver.Safe(vm);
+
+    /// <summary>Quellenname der n-ten Festplatte einer VM.</summary>
+    public static string DiskLabel(string vm, int n) => $"{Safe(vm)} – Platte {n}";
+
+    /// <summary>Quellenname einer Konfigurationsdatei einer VM.</summary>
+    public static string ConfigLabel(string vm, string ext) => Safe(vm) + " – Konfiguration " + ext.TrimStart('.').ToLowerInvariant();
+    public static string InfoLabel(string vm) => Safe(vm) + " – Info";
+
+    /// <summary>true, wenn die Quelle (Quellenname) zu dieser VM gehört.</summary>
+    public static bool IsVmSource(string sourceName, string vm)
+        => sourceName.StartsWith(Safe(vm) + " – ", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Arbeitsordner für die Beschreibungs-Dateien einer Sicherung.</summary>
+    private static string StageDir(string jobId) => Path.Combine(AppPaths.TempDir, Addon, jobId);
+
+    /// <summary>Setzt die Quellen einer Hyper-V-Sicherung aus der Auswahl (VM-Kennungen als „hyperv:Kennung“).</summary>
+    public static void ApplyToJob(BackupJob job)
     {
-        lock (Lock)
+        job.Sources = new();
+        job.SourceLabels = new();
+        for (int i = 0; i < job.HyperV.VmIds.Count; i++)
         {
-            // Loads lazily on first use under the lock, so concurrent callers never read the file
-            // twice or see a half-built set.
-            _active ??= Load();
-            return _active.Contains(addon);
+            // If there are fewer names than IDs, the ID is used as the display label.
+            string name = i < job.HyperV.VmNames.Count ? job.HyperV.VmNames[i] : job.HyperV.VmIds[i];
+            const string marker = "hyperv:";
+            var key = marker + job.HyperV.VmIds[i];
+            job.Sources.Add(key);
+            job.SourceLabels[key] = name;
         }
+        // Disk images of running VMs are held open, so they are read through a shadow copy; hidden
+        // files and large files are allowed too.
+        job.UseShadowCopy = true;
+        job.IncludeHidden = true;
+        job.MaxFileSizeGB = 0;          // keine Dateigröße-Grenze für Festplatten-Bilder
+        job.Excludes = new();
     }
 
-    /// <summary>
-    /// Returns a copy, so callers can iterate it while Set replaces the set.
-    /// </summary>
-    public static List<string> All { get { lock (Lock) { _active ??= Load(); return _active.ToList(); } } }
-
-    /// <summary>Übernimmt (aus der Zentrale). Schreibt nur bei Änderung.</summary>
-    public static void Set(IEnumerable<string> addons)
+    /// <summary>Ersetzt die Quellen durch die Festplatten und Konfigurationsdateien der gewählten VMs und schreibt die
+    /// Beschreibungs-Dateien – gibt die VM-Kennungen mit einem angelegten Produktions-Prüfpunkt für <see cref="FinishRun"/>
+    /// zurück. Fehler (kein freigeschalteter Zusatz, Hyper-V fehlt, keine VMs gefunden) erklären, was zu tun ist.</summary>
+    public static List<string> PrepareRun(BackupJob job, IPlatform platform, Action<string> log, Action<string> warn)
     {
-        lock (Lock)
+        if (!Addons.IsActive(Addon))
+            throw new BackupException("HYPERV-ZUSATZ",
+                "Der Zusatz „Hyper-V sichern“ ist auf diesem PC nicht freigeschaltet.",
+                "Im Programm unter „Hyper-V“ freischalten oder bei TalriZa melden.");
+        var all = Host.ListVms()
+            ?? throw new BackupException("HYPERV-FEHLT",
+                "Hyper-V ist auf diesem PC nicht installiert oder nicht erreichbar.",
+                "Hyper-V in den Windows-Features einschalten bzw. den Hyper-V-Dienst starten.");
+        var stage = StageDir(job.Id);
+        // Leftover manifests from an earlier run of the same job are removed; if deletion fails,
+        // the directory is still recreated and the files overwritten.
+        try { if (Directory.Exists(stage)) Directory.Delete(stage, recursive: true); } catch { }
+        Directory.CreateDirectory(stage);
+        job.Sources = new();
+        job.SourceLabels = new();
+        var checkpointed = new List<string>();
+        // A later step that fails (a manifest, the next checkpoint) must not leave the
+        // checkpoints made so far in Hyper-V.
+        try
         {
-            // Empty names are dropped and comparison ignores case, so "HyperV" and "hyperv" count
-            // as one add-on.
-            var set = new HashSet<string>(
-                addons.Where(a => a.Length > 0), StringComparer.OrdinalIgnoreCase);
-            // Skips the write when nothing changed; on the very first call _active is null, so the
-            // file is always written once.
-            if (_active is not null && set.SetEquals(_active))
-                return;
-            // Memory is updated before the write, so a failed write still leaves the add-ons
-            // active until the process ends.
-            _active = set;
-            try
+            for (int i = 0; i < job.HyperV.VmIds.Count; i++)
             {
-                Json.WriteAtomic(SettingsFile, new { addons = set.ToList(),
-                    gesetzt = DateTime.UtcNow });
-            }
-            catch
-            {
-                // nur lokale Merkdatei
-            }
-        }
-    }
-
-    private static HashSet<string> Load()
-    {
-        try
-        {
-            if (!File.Exists(SettingsFile))
-                return new(StringComparer.OrdinalIgnoreCase);
-            using var doc = JsonDocument.Parse(File.ReadAllText(SettingsFile));
-            // A file without an "addons" array, or with bad JSON, falls into the catch and yields
-            // an empty set, which turns every add-on off.
-            return doc.RootElement.GetProperty("addons").EnumerateArray()
-                .Select(x => x.GetString() ?? "")
-                .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        }
-        catch
-        {
-            return new(StringComparer.OrdinalIgnoreCase);
-        }
-    }
-}
-
-/// <summary>Verschlüsselte Festplatten-Images: das Image wird mit einem Passwort verschlüsselt geschrieben.
-/// Format: 4096 Bytes Kopf (Magic, zufälliger Salt, Nonce, Iterationen, Prüffolge) – danach
-/// die AES-256-CTR-verschlüsselten Image-Bytes (Offset + 4096).</summary>
-public static class ImageCrypto
-{
-    public static readonly byte[] Magic = System.Text.Encoding.ASCII.GetBytes("BIUIMG01");
-    private static readonly byte[] CheckText = System.Text.Encoding.ASCII.GetBytes("DALNOZO-Backup Image");
-    public const int HeaderLength = 4096;
-    public const string Extension = ".biuenc";
-
-    /// <summary>true, wenn die Datei mit dem Magic der verschlüsselten Images beginnt.</summary>
-    public static bool IsEncrypted(string path)
-    {
-        try
-        {
-            using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            var magic = new byte[8];
-            // A file shorter than 8 bytes or one that cannot be opened counts as not encrypted.
-            return fs.Read(magic, 0, 8) == 8 && magic.AsSpan().SequenceEqual(Magic);
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
-    /// <summary>Meta-Datei zum Festplatten-Image (.json neben .vhdx bzw. .vhdx.zip).</summary>
-    public static string InfoPath(string imagePath)
-    {
-        // Strips ".biuenc" first, then ".zip", so "a.vhdx.zip.biuenc", "a.vhdx.zip" and "a.vhdx"
-        // all map to "a.json".
-        var file = imagePath.EndsWith(Extension, StringComparison.OrdinalIgnoreCase)
-            ? imagePath[..^Extension.Length] : imagePath;
-        if (file.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
-            file = file[..^".zip".Length];
-        return Path.ChangeExtension(file, ".json");
-    }
-
-    /// <summary>Die Festplatten-Bilder eines Ordners – auch verschlüsselte (.vhdx.biuenc, .vhdx.zip.biuenc).</summary>
-    public static IEnumerable<FileInfo> List(string dir) => new[] { "*.vhdx", "*.vhdx.biuenc", "*.vhdx.zip", "*.vhdx.zip.biuenc" }
-        .SelectMany(p => new DirectoryInfo(dir).GetFiles(p))
-        .Where(f => f.Name.EndsWith(".vhdx", StringComparison.OrdinalIgnoreCase)
-            || f.Name.EndsWith(".vhdx.biuenc", StringComparison.OrdinalIgnoreCase)
-            || f.Name.EndsWith(".vhdx.zip", StringComparison.OrdinalIgnoreCase)
-            || f.Name.EndsWith(".vhdx.zip.biuenc", StringComparison.OrdinalIgnoreCase))
-        .DistinctBy(f => f.FullName)
-        // -VM.vhdx-Dateien zählen nicht zu den Festplatten-Bildern.
-        .Where(f => !f.Name.EndsWith("-VM.vhdx", StringComparison.OrdinalIgnoreCase));
-
-    public static bool CheckPassword(string path, string password)
-    {
-        try
-        {
-            // Opening checks both the magic and the password check value, so success here means
-            // the password matches; the stream is closed right away.
-            using var s = Open(path, password);
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
-    /// <summary>Verschlüsselter Schreib-Stream auf ein Ziel (Schlüssel aus Passwort + Salt).</summary>
-    public static Stream Create(string path, string password, int iterations = 200_000)
-    {
-        if (string.IsNullOrEmpty(password))
-            throw new BackupException("PASSWORT-LEER",
-                "Für die Verschlüsselung des Images fehlt das Passwort.",
-                "Beim Backup unter „Verschlüsselung“ ein Passwort eingeben.");
-
-        var salt = System.Security.Cryptography.RandomNumberGenerator.GetBytes(16);
-        var nonce = System.Security.Cryptography.RandomNumberGenerator.GetBytes(8);
-        // The header layout is fixed: magic 0–7, salt 8–23, nonce 24–31, iterations 32–35
-        // (little-endian), check value 36–67; the rest of the 4096 bytes stays zero.
-        var (key, check) = Keys(password, salt, iterations);
-
-        var header = new byte[HeaderLength];
-        Magic.CopyTo(header, 0);
-        salt.CopyTo(header, 8);
-        nonce.CopyTo(header, 24);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(32), iterations);
-        check.CopyTo(header, 36);
-
-        // ReadWrite access lets the returned stream seek back and read data it has already
-        // written.
-        var fs = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.None, 1 << 20);
-        fs.Write(header);
-        return new CtrStream(fs, key, nonce);
-    }
-
-    /// <summary>Entschlüsselter Lese-Stream eines Images (Vorschau, Wiederherstellung).</summary>
-    public static Stream Open(string path, string password)
-    {
-        var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20);
-        try
-        {
-            var header = new byte[HeaderLength];
-            fs.ReadExactly(header);
-            if (!header.AsSpan(0, 8).SequenceEqual(Magic))
-                throw new BackupException("VHDX-FORMAT",
-                    "Die Datei ist kein verschlüsseltes DALNOZO-Backup-Image.", "");
-            if (string.IsNullOrEmpty(password))
-                throw new BackupException("IMAGE-PASSWORT",
-                    "Dieses Festplatten-Image ist verschlüsselt. Bitte das Passwort eingeben.",
-                    "Das Passwort, das beim Einrichten des Backups festgelegt wurde.");
-            // The iteration count comes from the header, so images written with a different count
-            // still open.
-            var (key, check) = Keys(password, header[8..24],
-                System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(32)));
-            // Compares in constant time; a wrong password fails here instead of producing garbage
-            // data.
-            if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(check, header.AsSpan(36, 32)))
-                throw new BackupException("IMAGE-PASSWORT",
-                    "Das Passwort für das Festplatten-Image ist falsch.",
-                    "Das Passwort, das beim Einrichten des Backups festgelegt wurde.");
-            // On success the FileStream belongs to the CtrStream and is closed with it; only on
-            // failure is it closed here.
-            return new CtrStream(fs, key, header[24..32]);
-        }
-        catch
-        {
-            fs.Dispose();
-            throw;
-        }
-    }
-
-    /// <summary>Entschlüsselte Kopie eines Images (ohne/mit falschem Passwort: BackupException).</summary>
-    public static void DecryptCopy(string src, string password, string dst,
-                                   Action<long, long>? progress, CancellationToken ct)
-    {
-        using var input = Open(src, password);
-        using var output = new FileStream(dst, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20);
-        var buffer = new byte[4 << 20];
-        long done = 0;
-        int n;
-        while ((n = input.Read(buffer, 0, buffer.Length)) > 0)
-        {
-            ct.ThrowIfCancellationRequested();
-            output.Write(buffer, 0, n);
-            done += n;
-            // input.Length is the file size minus the header, so progress reaches exactly 100% on
-            // the last chunk.
-            progress?.Invoke(done, input.Length);
-        }
-    }
-
-    private static (byte[] Key, byte[] Check) Keys(string password, byte[] salt, int iterations)
-    {
-        // 64 bytes of PBKDF2 output: the first 32 are the AES key, and the last 32 only feed the
-        // check HMAC, so the stored check value does not contain the key.
-        var material = System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(
-            password, salt, iterations, System.Security.Cryptography.HashAlgorithmName.SHA256, 64);
-        return (material[..32],
-                System.Security.Cryptography.HMACSHA256.HashData(material[32..], CheckText));
-    }
-
-    /// <summary>
-    /// AES-256-CTR auf einem Dateistream: der Zähler je 16-Byte-Block ist die Nonce (8 Bytes) plus die
-    /// Blocknummer (big-endian) – dadurch wahlfrei lesend/schreibend. Die Daten beginnen nach dem 4096-Byte-Kopf.
-    /// </summary>
-    public sealed class CtrStream : Stream
-    {
-        private readonly FileStream _fs;
-        private readonly System.Security.Cryptography.Aes _aes;
-        private readonly byte[] _nonce;
-        private long _pos;
-
-        public CtrStream(FileStream fs, byte[] key, byte[] nonce)
-        {
-            _fs = fs;
-            _nonce = nonce;
-            _aes = System.Security.Cryptography.Aes.Create();
-            _aes.Key = key;
-        }
-
-        /// <summary>Ver-/entschlüsselt data mit dem Keystream ab Byte-Offset offset.</summary>
-        private void Apply(long offset, Span<byte> data)
-        {
-            int done = 0;
-            while (done < data.Length)
-            {
-                long pos = offset + done;
-                long blockNo = pos / 16;
-                int blockOffset = (int)(pos % 16);
-                // Example: at offset 20, block 1 starts at byte 16 with blockOffset 4, so a chunk
-                // of at most 1 MB − 4 bytes keeps the counter buffer at 1 MB or less.
-                int chunk = Math.Min((1 << 20) - blockOffset, data.Length - done);   // höchstens 1 MB Keystream je Durchgang
-                // Rounds up to whole blocks so the keystream covers the unaligned start and the
-                // partial last block.
-                int blocks = (blockOffset + chunk + 15) / 16;
-                var counters = new byte[blocks * 16];
-                for (int b = 0; b < blocks; b++)
+                var id = job.HyperV.VmIds[i];
+                // Matching by ID first and then by name keeps a VM whose ID changed after it was
+                // re-imported under the same name.
+                var vm = all.FirstOrDefault(v => v.Id.Equals(id, StringComparison.OrdinalIgnoreCase))
+                         ?? all.FirstOrDefault(v => i < job.HyperV.VmNames.Count
+                             && v.Name.Equals(job.HyperV.VmNames[i], StringComparison.OrdinalIgnoreCase));
+                if (vm is null)
                 {
-                    _nonce.CopyTo(counters, b * 16);
-                    // The low 8 bytes of the counter are the block number, so block k of the data
-                    // always gets the same keystream no matter where a read or write starts.
-                    System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(
-                        counters.AsSpan(b * 16 + 8), blockNo + b);
+                    warn($"Die virtuelle Maschine „{(i < job.HyperV.VmNames.Count ? job.HyperV.VmNames[i] : id)}“ wurde nicht gefunden (gelöscht oder umbenannt?) – übersprungen.");
+                    continue;
                 }
-                var keystream = _aes.EncryptEcb(counters, System.Security.Cryptography.PaddingMode.None);
-                var span = data.Slice(done, chunk);
-                for (int i = 0; i < chunk; i++)
-                    span[i] ^= keystream[blockOffset + i];
-                done += chunk;
+                if (vm.Checkpoints > 0)
+                    warn($"„{vm.Name}“ hat {vm.Checkpoints} eigene Prüfpunkt(e). Gesichert werden alle Prüfpunkt-Dateien; zum Wiederherstellen als neue VM bitte die Prüfpunkte vorher in Hyper-V zusammenführen (löschen).");
+                bool consistent = false;
+                // A stopped VM is consistent on disk; a running VM without the option, or with a
+                // failed checkpoint, is only crash-consistent.
+                if (vm.Running && job.HyperV.Consistent)
+                {
+                    var res = Host.CreateCheckpoint(vm.Id);
+                    if (res == "PRODUKTION")
+                    {
+                        consistent = true;
+                        // Only VMs with a checkpoint created here are returned, so FinishRun removes
+                        // no checkpoints it did not make.
+                        checkpointed.Add(vm.Id);
+                        log($"„{vm.Name}“: Produktions-Prüfpunkt erstellt – Windows in der VM hat alles sauber weggeschrieben.");
+                    }
+                    else
+                    {
+                        warn($"„{vm.Name}“: Kein Produktions-Prüfpunkt möglich ({res}). Gesichert wird trotzdem – aber nur „absturzsicher“, als wäre der VM der Strom weggenommen worden. Abhilfe: in der VM die Hyper-V-Integrationsdienste („Sicherung“) einschalten.");
+                    }
+                }
+                else if (!vm.Running)
+                {
+                    consistent = true;
+                    log($"„{vm.Name}“ ist ausgeschaltet – wird direkt gesichert.");
+                }
+                // Beschreibungs-Datei
+                var manifest = new HyperVManifest
+                {
+                    Name = vm.Name, Id = vm.Id, Generation = vm.Generation, MemoryStartup = vm.MemoryStartup,
+                    Cpus = vm.Cpus, Version = vm.Version, Switch = vm.Switch,
+                    // Gerät, auf dem diese VM läuft
+                    Machine = platform.MachineName, Consistent = consistent,
+                };
+                int n = 0;
+                foreach (var d in vm.Disks)
+                {
+                    n++;
+                    var label = DiskLabel(vm.Name, n);
+                    // Without a known chain, the disk path alone is backed up as a base disk.
+                    var chain = d.Chain.Count > 0 ? d.Chain : new List<string> { d.Path };
+                    for (int k = 0; k < chain.Count; k++)
+                    {
+                        // The disk itself gets the plain label; parents are numbered upward from 1,
+                        // matching the order of Parents in the manifest.
+                        var l = k == 0 ? label : $"{label} Eltern {k}";
+                        job.Sources.Add(chain[k]);
+                        job.SourceLabels[chain[k]] = l;
+                    }
+                    manifest.Disks.Add(new HyperVManifest.ManifestDisk
+                    {
+                        ControllerType = d.ControllerType, ControllerNumber = d.ControllerNumber,
+                        ControllerLocation = d.ControllerLocation, Source = Safe(label),
+                        File = Path.GetFileName(chain[0]),
+                        Parents = chain.Skip(1).Select(Path.GetFileName).Select(x => x!).ToList(),
+                    });
+                }
+                // Konfigurationsdateien (kein Festplatten-Bild)
+                foreach (var cfg in vm.ConfigFiles)
+                {
+                    job.Sources.Add(cfg);
+                    job.SourceLabels[cfg] = ConfigLabel(vm.Name, Path.GetExtension(cfg));
+                }
+                var manifestDir = Path.Combine(stage, TargetResolver.Safe(vm.Name));
+                Directory.CreateDirectory(manifestDir);
+                Json.WriteAtomic(Path.Combine(manifestDir, InfoFile), manifest);
+                // The stage directory is added as its own source so the description ends up in the
+                // backup next to the disks.
+                job.Sources.Add(manifestDir);
+                job.SourceLabels[manifestDir] = InfoLabel(vm.Name);
+                log($"„{vm.Name}“: {vm.Disks.Count} Platte(n), {Format.Bytes(vm.SizeBytes)}.");
             }
         }
+        catch { FinishRun(checkpointed, log); throw; }
+        // Empty only if no selected VM was found, since every VM found adds at least its manifest
+        // folder.
+        if (job.Sources.Count == 0)
+            throw new BackupException("HYPERV-LEER",
+                "Keine der gewählten virtuellen Maschinen wurde gefunden.",
+                "Backup bearbeiten und die VMs neu auswählen.");
+        return checkpointed;
+    }
 
-        public override int Read(byte[] buffer, int offset, int count)
-            => Read(buffer.AsSpan(offset, count));
-
-        public override int Read(Span<byte> buffer)
+    /// <summary>Nach dem Lauf: die angelegten Prüfpunkte wieder entfernen (Hyper-V führt sie im Hintergrund zusammen).</summary>
+    public static void FinishRun(List<string> checkpointed, Action<string> log)
+    {
+        foreach (var id in checkpointed)
         {
-            // Position is set again before every access because reads and writes share one
-            // FileStream and Seek only changes _pos.
-            _fs.Position = HeaderLength + _pos;
-            int n = _fs.Read(buffer);
-            if (n > 0)
-            {
-                Apply(_pos, buffer[..n]);
-                _pos += n;
-            }
-            return n;
-        }
-
-        public override void Write(byte[] buffer, int offset, int count)
-            => Write(buffer.AsSpan(offset, count));
-
-        public override void Write(ReadOnlySpan<byte> buffer)
-        {
-            // Copies because the caller's buffer is read-only and Apply encrypts in place.
-            var enc = buffer.ToArray();
-            Apply(_pos, enc);                              // CTR: Verschlüsseln = Entschlüsseln
-            _fs.Position = HeaderLength + _pos;
-            _fs.Write(enc);
-            _pos += enc.Length;
-        }
-
-        public override bool CanRead => _fs.CanRead;
-        public override bool CanSeek => true;
-        public override bool CanWrite => _fs.CanWrite;
-        /// <summary>
-        /// Never negative, even if the file is shorter than the header.
-        /// </summary>
-        public override long Length => Math.Max(0, _fs.Length - HeaderLength);
-        public override long Position { get => _pos; set => _pos = value; }
-        public override long Seek(long offset, SeekOrigin origin) => _pos = origin switch
-        {
-            SeekOrigin.Begin => offset,
-            SeekOrigin.Current => _pos + offset,
-            _ => Length + offset,
-        };
-        /// <summary>
-        /// The header stays in front of the data, so the data length is shifted by 4096.
-        /// </summary>
-        public override void SetLength(long value) => _fs.SetLength(HeaderLength + value);
-        public override void Flush() => _fs.Flush();
-        public void FlushToDisk() => _fs.Flush(true);     // Dateipuffer bis auf die Platte schreiben
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing)
-            {
-                _fs.Dispose();
-                _aes.Dispose();
-            }
-            base.Dispose(disposing);
+            // A failure for one VM is logged and the loop continues, so the remaining checkpoints
+            // are still removed.
+            try { Host.RemoveCheckpoint(id); log("Prüfpunkt von DALNOZO-Backup wieder entfernt (Hyper-V führt ihn im Hintergrund zusammen)."); }
+            catch (Exception ex) { log("Der Prüfpunkt von DALNOZO-Backup konnte nicht entfernt werden: " + ex.Message + " – bitte in Hyper-V „DALNOZO-Backup“ löschen."); }
         }
     }
 }
