@@ -8,7 +8,7 @@ namespace TalriZa.Core;
 /// Prüft eine vorhandene Sicherung zerstörungsfrei (es wird nichts am Ziel geändert): ob
 /// das Inhaltsverzeichnis lesbar ist, ob alle Dateien da sind und — bei einer vollständigen
 /// Prüfung — ob ihre Prüfsumme stimmt und ob der ganze Bestand in den Archiven vorliegt
-/// (Archive lassen sich nur ganz prüfen, siehe ARCHITECTURE §13).
+/// (Archive lassen sich nur ganz prüfen).
 ///
 /// Läuft nebenher und ohne Bildschirm; der Aufrufer gibt den Fortschritt weiter und kann
 /// unterbrechen.
@@ -18,7 +18,7 @@ public static class ConsistencyChecker
     /// <summary>Meldet Phase, erledigt, insgesamt — Ersatz für die Fortschrittsbalken der Sicherung.</summary>
     public delegate void Progress(string phase, long done, long total);
 
-    /// <returns>Die Mängel, gedeckelt; je eine Zeile, verständlich formuliert (ARCH §11).</returns>
+    /// <returns>Die Mängel, gedeckelt; je eine Zeile, verständlich formuliert.</returns>
     public static ConsistencyResult Run(BackupJob job, IStorage storage, string? password, bool full,
         string cursor, Progress? progress, CancellationToken ct)
     {

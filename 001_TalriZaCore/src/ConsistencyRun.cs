@@ -38,7 +38,7 @@ public sealed class ConsistencyResult
     public int Total { get; set; }
     public long Bytes { get; set; }
     public bool Completed { get; set; }
-    /// <summary>Je Mangel eine Zeile, verständlich formuliert (ARCH §11).</summary>
+    /// <summary>Je Mangel eine Zeile, verständlich formuliert.</summary>
     public List<string> Problems { get; set; } = [];
     /// <summary>Wo weitergemacht wird (Dateischlüssel bzw. Archivname bzw. Imagename).</summary>
     public string Cursor { get; set; } = "";

@@ -1,7 +1,7 @@
 namespace TalriZa.Core;
 
 /// <summary>
-/// Ein gefundener Bereich für den Ersteinrichtungs-Vorschlag (ARCHITECTURE §19.2):
+/// Ein gefundener Bereich für den Ersteinrichtungs-Vorschlag:
 /// Kategorie, Name, Pfad, Beleg in Klartext, Empfehlung.
 /// </summary>
 public sealed record FoundItem(

@@ -160,8 +160,8 @@ public static class HyperV
                 var manifestDir = Path.Combine(stage, TargetResolver.Safe(vm.Name));
                 Directory.CreateDirectory(manifestDir);
                 Json.WriteAtomic(Path.Combine(manifestDir, InfoFile), manifest);
-                // The stage directory is added as its own source so the description ends up in the
-                // backup next to the disks.
+                // The VM's folder in the stage directory is added as its own source so the
+                // description ends up in the backup next to the disks.
                 job.Sources.Add(manifestDir);
                 job.SourceLabels[manifestDir] = InfoLabel(vm.Name);
                 log($"„{vm.Name}“: {vm.Disks.Count} Platte(n), {Format.Bytes(vm.SizeBytes)}.");

@@ -5,8 +5,8 @@ using System.Linq;
 namespace TalriZa.Core;
 
 /// <summary>
-/// Full + Differentials als flache Liste: ein Full, Nachfolger, Neustart bei Erreichen der
-/// max. Kettenlänge (TalriZa#49). Geschützt sind der Vollbackup-Anker und der Neustart-Anker.
+/// Full + Differentials als flache Liste: ein Full, Nachfolger, Neustart nach FullEveryWeeks oder
+/// wenn die Änderungen halb so groß wie der Full sind (TalriZa#49). Geschützt sind der Vollbackup-Anker und der Neustart-Anker.
 /// </summary>
 public static class ImageRetention
 {

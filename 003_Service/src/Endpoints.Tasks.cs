@@ -6,7 +6,7 @@ using Vm = TalriZa.Core.VmExport;
 
 namespace TalriZa.Service;
 
-/// <summary>Handler ohne Vorlage: Backups, Wiederherstellung, Aufgaben, Images, Hyper-V, VM-Export, Prüfung, Lizenz.</summary>
+/// <summary>Handler: Backups, Wiederherstellung, Aufgaben, Images, Hyper-V, VM-Export, Prüfung, Lizenz.</summary>
 internal sealed partial class Endpoints
 {
     BackupJob Job(string id) => orch.Config.FindJob(id) ?? throw new BackupException("AUFTRAG", "Backup nicht gefunden.");
@@ -83,7 +83,7 @@ internal sealed partial class Endpoints
     internal IResult LiveJob(string id)
     {
         var r = orch.LiveRecord(id);
-        // The runner adds lines under lock (rec.Lines), so the copy is taken under the same lock.
+        // BackupEngine adds lines under lock (rec.Lines), so the copy is taken under the same lock.
         string[] lines = [];
         if (r != null) lock (r.Lines) lines = r.Lines.ToArray();
         orch.Progress.TryGetValue(id, out var p);

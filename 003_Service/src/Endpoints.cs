@@ -612,8 +612,8 @@ internal sealed partial class Endpoints
     internal IResult RestoreBrowse(string id, string? folder, string? search, bool? refresh)
     {
         var job = orch.Config.FindJob(id) ?? throw new BackupException("AUFTRAG", "Backup nicht gefunden.");
-        // refresh=true skips the cached manifest; the file and version lists below always pass
-        // true.
+        // refresh=true skips the cached manifest; the file and version lists below always use
+        // the cache (preferCache: true).
         var m = restore.LoadManifest(job, _ => { }, refresh != true);
         var stamps = m.Runs.OrderByDescending(r => r).Take(200)
             .Select(r => new { stamp = r, text = RestoreService.StampText(r) });

@@ -28,7 +28,7 @@ public partial class Program
         // of being killed.
         Console.CancelKeyPress += (_, ev) => { ev.Cancel = true; consoleStop.Cancel(); };   // Strg+C
         using PosixSignalRegistration? sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; consoleStop.Cancel(); });
-        Console.WriteLine("DALNOZO-Backup Dienst läuft im Konsolenmodus: http://127.0.0.1:47811/  (Strg+C beendet)");
+        Console.WriteLine($"DALNOZO-Backup Dienst läuft im Konsolenmodus: http://127.0.0.1:{Port}/  (Strg+C beendet)");
         await RunService(consoleStop.Token);
         return 0;
     }
@@ -277,7 +277,7 @@ public partial class Program
             // password check below.
             job.Archive.Encrypt = true;
             if (job.Type == JobType.Files) job.Archive.Enabled = job.Browser?.Enabled ?? false;
-            // Without an archive, incremental mode is not kept, and the job falls back to mirror.
+            // Without an archive, FullEachTime is not kept, and the job falls back to LiveWithVersions.
             if (job.Type == JobType.Files && !job.Archive.Enabled && job.Mode == BackupMode.FullEachTime) job.Mode = BackupMode.LiveWithVersions;
             if (string.IsNullOrEmpty(job.Archive.PasswordProtected))
                 throw new BackupException("PASSWORT-LEER", "Im TalriZa Speicher wird immer verschlüsselt gesichert. Bitte unter „Verschlüsselung“ ein Passwort eingeben – und gut aufbewahren: Ohne Passwort kommt niemand an die Daten, auch TalriZa nicht.", "", null);
