@@ -160,7 +160,7 @@ public static class Capacity
             case TargetKind.DalnozoStorage:
                 name = !t.StorageLabel.StartsWith("TalriZa Speicher ", StringComparison.OrdinalIgnoreCase)
                     ? "Der TalriZa Speicher" + (t.StorageLabel.Length > 0 && t.StorageLabel != "TalriZa Speicher" ? " „" + t.StorageLabel + "“" : "")
-                    : "Der TalriZa Speicher (" + t.StorageLabel[20..].Trim() + ")";
+                    : "Der TalriZa Speicher (" + t.StorageLabel["TalriZa Speicher ".Length..].Trim() + ")";
                 break;
 
             case TargetKind.StorageBox:

@@ -44,6 +44,16 @@ public class CoreRulesTests
     }
 
     [Fact]
+    public void CapacityWarningNamesTheOnlineStorageBySize()
+    {
+        var job = new BackupJob { Target = new TargetConfig { Kind = TargetKind.DalnozoStorage, StorageLabel = "TalriZa Speicher 100 GB" } };
+        var st = new JobState { CapacityHistory = { new CapacityPoint(DateTime.UtcNow, "", 1000, 20) } };
+        var f = Capacity.ForJob(job, st)!;
+        Assert.Equal("bad", f.Level);
+        Assert.StartsWith("Der TalriZa Speicher (100 GB) ist zu 98 % belegt", f.Text);
+    }
+
+    [Fact]
     public void NetworkRuleMatchesKindWithoutCase()
     {
         var job = new BackupJob();
