@@ -277,7 +277,7 @@ public static class ConsistencyChecker
                     if (full || name == newest)
                     {
                         if (!DiskImageBuilder.Verify(Path.Combine(storage.LocalRoot, "Images", name), info.Sha256,
-                                (d, t2) => progress?.Invoke($"Image {r.Checked + 1} von {r.Total} wird gelesen und verglichen", d, t2), ct, name.EndsWith(".biuenc", StringComparison.OrdinalIgnoreCase) ? password : null))
+                                (d, t2) => progress?.Invoke($"Image {r.Checked + 1} von {r.Total} wird gelesen und verglichen", d, t2), ct, name.EndsWith(ImageCrypto.Extension, StringComparison.OrdinalIgnoreCase) ? password : null))
                             r.Problems.Add("Image beschädigt (Prüfsumme stimmt nicht): " + name);
                         // Bytes counts only images that were actually read.
                         r.Bytes += len;

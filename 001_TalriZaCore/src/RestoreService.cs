@@ -304,7 +304,7 @@ public sealed class RestoreService(IPlatform platform)
             var dir = Path.GetDirectoryName(destination)!;
             var nameS = Path.GetFileNameWithoutExtension(destination);
             var extS = Path.GetExtension(destination);
-            var when = v != null ? v.Stamp : e.Stamp.Length > 0 ? e.Stamp : DateTime.Now.ToString("yyyy-MM-dd_HHmmss");
+            var when = v != null ? v.Stamp : e.Stamp.Length > 0 ? e.Stamp : DateTime.Now.ToString(BackupEngine.StampFormat);
             destination = Path.Combine(dir, $"{nameS} (Stand {when}){extS}");
             // Derselbe Stand schon einmal hierher geholt: freien Namen mit Zähler wählen.
             for (int i = 2; File.Exists(destination); i++) destination = Path.Combine(dir, $"{nameS} (Stand {when}) ({i}){extS}");

@@ -243,7 +243,7 @@ internal sealed partial class Endpoints
         }
         if (job.HyperV.Enabled && job.Type == JobType.Files)
         {
-            if (!Addons.IsActive("hyperv") && old?.HyperV.Enabled != true)
+            if (!Addons.IsActive(HyperV.Addon) && old?.HyperV.Enabled != true)
                 throw new BackupException("HYPERV-ZUSATZ", "Für Hyper-V-Backups muss der Zusatz „Hyper-V sichern“ freigeschaltet sein.", "Im Programm unter „Hyper-V“ freischalten.");
             if (job.HyperV.VmIds.Count == 0)
                 throw new BackupException("QUELLE-LEER", "Bitte mindestens eine virtuelle Maschine auswählen.");
@@ -356,12 +356,12 @@ internal sealed partial class Endpoints
                             }
                             // One job folder can yield both an image entry and a files entry
                             // when it holds images and a manifest.
-                            if (storage.FileExists(RelPath.Combine(new[] { pc, jf, "_biubackup/manifest.json" })))
+                            if (storage.FileExists(RelPath.Combine(new[] { pc, jf, Manifest.TargetPath })))
                             {
                                 Manifest? m = null;
                                 try
                                 {
-                                    using var v = storage.OpenRead(RelPath.Combine(new[] { pc, jf, "_biubackup/manifest.json" }));
+                                    using var v = storage.OpenRead(RelPath.Combine(new[] { pc, jf, Manifest.TargetPath }));
                                     m = JsonSerializer.Deserialize<Manifest>(v, Json.Options);
                                 }
                                 catch { }
