@@ -242,8 +242,8 @@ public static class BrowserData
     private static Bookmark ChromiumNode(JsonObject n)
     {
         var b = new Bookmark { Title = n["name"]?.GetValue<string>() ?? "" };
-        // Chromium stores microseconds since 1601-01-01 UTC; one microsecond is 10 micros, so
-        // 1,000,000 becomes 10,000,000 micros (one second).
+        // Chromium stores microseconds since 1601-01-01 UTC; one microsecond is 10 ticks, so
+        // 1,000,000 becomes 10,000,000 ticks (one second).
         if (n["date_added"]?.GetValue<string>() is { } da && long.TryParse(da, out var micros) && micros > 0)
             try { b.Added = new DateTime(1601, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddTicks(micros * 10); } catch { }
         if (n["type"]?.GetValue<string>() == "url")

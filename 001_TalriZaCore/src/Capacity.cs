@@ -109,8 +109,8 @@ public static class Capacity
 
         }
 
-        // Example: total 1000, free 35 gives 96.5, which rounds to 96 % (half to even). The clamp keeps the value
-        // within 0..100.
+        // Example: total 1000, free 35 gives 96.5, which rounds to 96 % (half to even). The clamp
+        // keeps the value within 0..100.
         var used = (int)Math.Round((last.Total - last.Free) * 100.0 / last.Total);
         used = Math.Clamp(used, 0, 100);
 

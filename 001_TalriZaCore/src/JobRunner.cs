@@ -150,7 +150,8 @@ public sealed class JobRunner
                 }
 
             // Preparation warnings (Hyper-V, DALNOZO-Transfer) only downgrade a successful run to
-            // Warning; errors and alarms keep their own status and text. At most the first three warnings go into Reason.
+            // Warning; errors and alarms keep their own status and text. At most the first three
+            // warnings go into Reason.
             if (prepWarnings.Count > 0 && rec.Status == RunStatus.Success)
             {
                 rec.Status = RunStatus.Warning;

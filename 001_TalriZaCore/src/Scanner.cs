@@ -37,7 +37,7 @@ public sealed class Scanner(BackupJob job)
         foreach (var e in entries)
         {
             string r = rel.Length == 0 ? e.Name : rel + "/" + e.Name;
-            // Decoys of the ransomware guard are never backed up, includeHidden or not.
+            // Decoys of the ransomware guard are never backed up, hidden or not.
             if ((!includeHidden && e.Attributes.HasFlag(FileAttributes.Hidden)) || Excluded(r, e.Name)
                 || FileSystemName.MatchesSimpleExpression(Honeypots.NamePattern, e.Name)) continue;
             // Linked folders (junctions) are not followed, so loops cannot occur.
